@@ -1,0 +1,6 @@
+namespace GalvaRa.Shell.Win;
+
+internal readonly record struct PreparedCaptureDiagnostics(
+    bool HasSensitiveBuffer,
+    long AcceptedFrames,
+    long? ActiveLeaseId);

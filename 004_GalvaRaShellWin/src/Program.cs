@@ -1,0 +1,11 @@
+using System.IO.Pipes;
+using GalvaRa.Core;
+using GalvaRa.Core.Models;
+using GalvaRa.Core.Protocol;
+
+namespace GalvaRa.Shell.Win;
+
+/// <summary>
+/// Readonly record struct: compares by Name and Bits; Bits may be null.
+/// </summary>
+internal readonly record struct ConsoleModeSeen(string Name, uint? Bits);

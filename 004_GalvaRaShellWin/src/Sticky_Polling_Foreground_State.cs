@@ -1,0 +1,3 @@
+using System.Windows;
+
+namespace GalvaRa.Shell.Win;

@@ -1,0 +1,4 @@
+using System.Windows;
+using System.Windows.Interop;
+
+namespace GalvaRa.Shell.Win;

@@ -1,0 +1,4 @@
+using System.Windows;
+using System.Windows.Automation;
+
+namespace GalvaRa.Shell.Win;
