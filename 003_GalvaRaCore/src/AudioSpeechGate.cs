@@ -14,3 +14,18 @@ public interface IAudioSpeechGate : IAsyncDisposable
 {
     ValueTask<SpeechGateObservation> InspectAsync(ReadOnlyMemory<float> samples16kMono, CancellationToken cancellationToken = default);
 }
+
+public sealed record SpeechGateObservation(SpeechGateDecision Decision);
+
+/// <summary>The gate used when no detector is configured: every recording counts as speech.</summary>
+public sealed class PassThroughAudioSpeechGate : IAudioSpeechGate
+{
+    public static PassThroughAudioSpeechGate Instance { get; } = new();
+
+    private PassThroughAudioSpeechGate() { }
+
+    public ValueTask<SpeechGateObservation> InspectAsync(ReadOnlyMemory<float> samples16kMono, CancellationToken cancellationToken = default) =>
+        ValueTask.FromResult(new SpeechGateObservation(SpeechGateDecision.SpeechDetected));
+
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+}

@@ -10,15 +10,17 @@ public enum DictationState
 
 public enum DictationCompletionKind
 {
-    Completed,
+    Success,
     /// <summary>
-    /// Text was produced, but in a reduced way, distinct from a full Completed.
+    /// Text was produced, but in a reduced way, distinct from a full Success.
     /// </summary>
-    CompletedDegraded,
+    DegradedSuccess,
     NoText,
+    Empty,
     TooShort,
     Canceled,
     TimedOut,
     Failed,
+    Faulted,
     Ignored
 }

@@ -108,7 +108,7 @@ public sealed class FaithfulTurkishTextPipeline : ITextPipeline
         var normalized = Normalize(raw, applied);
         // Without a shipped dictionary, a no-op result keeps the later risk checks uniform.
         var dictionaryResult = _dictionary?.Apply(normalized)
-            ?? new LiteralDictionaryResult(normalized, Array.Empty<string>(), sentencePunctuationPreserved: true);
+            ?? new LiteralDictionaryResult(normalized, Array.Empty<string>(), SentencePunctuationPreserved: true);
         foreach (var ruleId in dictionaryResult.AppliedRuleIds)
         {
             applied.Add(ruleId);
@@ -152,19 +152,19 @@ public sealed class FaithfulTurkishTextPipeline : ITextPipeline
         var rejected = _meaningGate && risks.Count > 0;
         var insertable = rejected ? normalized : candidate;
         return new TextPipelineResult(
-            RawTranscript: raw,
-            NormalizedTranscript: normalized,
-            VocabularyCandidate: semantic,
-            SemanticCandidate: semantic,
-            StyledCandidate: candidate,
-            InsertableText: insertable,
+            Raw: raw,
+            Normalized: normalized,
+            Lexicon: semantic,
+            Itn: semantic,
+            Styled: candidate,
+            Output: insertable,
             Mode: request.Mode,
             TargetKind: request.TargetKind,
-            AppliedRuleIds: applied,
-            MeaningGateRejected: rejected,
-            Failed: rejected,
-            ErrorCode: rejected ? "MEANING_RISK" : "SAFE",
-            RiskCodes: risks);
+            AppliedRules: applied,
+            FellBackToRaw: rejected,
+            Degraded: rejected,
+            SafetyCode: rejected ? "MEANING_RISK" : "SAFE",
+            SafetyRiskCodes: risks);
     }
 
     /// <summary>

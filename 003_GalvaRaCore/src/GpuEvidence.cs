@@ -140,6 +140,10 @@ public static class GpuEvidence
         return null;
     }
 
+    // Whether a using line shows the run on a card of this backend.
+    public static bool UsesCard(IEnumerable<string> lines, AsrBackend backend) =>
+        UsedIndex(lines, backend) is not null;
+
     private static int? UsedIndex(IEnumerable<string> lines, AsrBackend backend)
     {
         var tag = backend switch

@@ -12,21 +12,21 @@ public sealed class PassthroughTextPipeline : ITextPipeline
 
         var raw = request.RawTranscript;
         var trimmed = raw.Trim();
-        // Every processed stage is the same trimmed string; only RawTranscript keeps the outer
+        // Every processed stage is the same trimmed string; only Raw keeps the outer
         // whitespace.
         return new TextPipelineResult(
-            RawTranscript: raw,
-            NfcNormalized: trimmed,
-            BlindFixed: trimmed,
-            PreTrim: trimmed,
-            Trimmed: trimmed,
-            Final: trimmed,
+            Raw: raw,
+            Normalized: trimmed,
+            Lexicon: trimmed,
+            Itn: trimmed,
+            Styled: trimmed,
+            Output: trimmed,
             Mode: request.Mode,
             TargetKind: request.TargetKind,
-            TriggeredRules: [],
-            LlmProposedEdit: false,
-            LlmEditRejected: false,
-            ProtectedTokenSetStatus: "SAFE",
-            RejectedPhrases: []);
+            AppliedRules: [],
+            FellBackToRaw: false,
+            Degraded: false,
+            SafetyCode: "SAFE",
+            SafetyRiskCodes: []);
     }
 }

@@ -40,14 +40,6 @@ public readonly record struct DictationGeneration(Guid Id, long Sequence)
     public static DictationGeneration Create(long sequence) => new(Guid.NewGuid(), sequence);
 }
 
-public enum DictationCompletionKind
-{
-    Produced,
-    Cancelled,
-    Discarded,
-    Failed
-}
-
 /// <summary>
 /// Generation may be null, for example when a completion has no generation to report.
 /// </summary>

@@ -486,7 +486,7 @@ public sealed class WhisperAsrEngine : IAsrEngine, IAsyncDisposable
 
     private Func<string, int>? PromptCounter()
     {
-        try { return Scorer()?.GreedyTokenCount; }
+        try { return Scorer() is { } scorer ? scorer.GreedyTokenCount : null; }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return null; }
     }
 

@@ -46,7 +46,9 @@ public enum MakbuzN
     butce_asildi,
     yeniden_cozum_hata,
     alfabe_belirsiz,
-    protokol_reddi
+    protokol_reddi,
+    SN_NS_CANCEL_YOK,
+    SN_NS_ABORT_YOK
 }
 public enum MakbuzPaketKaynagi { gomulu, harici }
 public enum MakbuzProfil { musteri, gelistirici }

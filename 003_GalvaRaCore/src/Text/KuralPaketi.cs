@@ -61,12 +61,12 @@ public sealed class KuralPaketi
     {
         // WarmUp does not count matches, so pre-compiling rules leaves the per-rule statistics
         // untouched.
-        lock (applyGate) return TermRulesV4.ApplyWithPackage(text, null, package: Current, countMatches: false);
+        lock (applyGate) return TermRulesV4.ApplyWithPackage(text, null, package: Current, count: false);
     }
     public TermRulesV4Result Apply(string text, IReadOnlySet<string>? protectedWords = null)
     {
         lock (applyGate)
-            return TermRulesV4.ApplyWithPackage(text, protectedWords, Current, countMatches: true);
+            return TermRulesV4.ApplyWithPackage(text, protectedWords, Current, count: true);
     }
     public bool TryActivate(string json, out string error, Action? beforeChange = null)
     {

@@ -8,6 +8,9 @@ public static partial class TermRulesV4
 {
     private static partial class RuleSet<T>
     {
+        private static readonly TextRule[] TextRules;
+        private static readonly SentenceRule[] SentenceRules;
+
         /// <summary>
         /// Static constructor runs once per closed generic type, so the Bmp instantiation and the
         /// other T each build their own pattern strings and compiled regexes; every field below

@@ -79,11 +79,11 @@ public static partial class TermRulesV4
             {
                 var original = sentence;
                 List<string> pending = new();
-                // A package rule only counts as having fired when ProjectReplace hands back a
+                // A package rule only counts as having fired when Replace hands back a
                 // different TrackedText instance, so pending entries are merged into changes and
                 // counted only then; a timed-out rule returns the untouched original and leaves no
                 // trace.
-                sentence = WithPackageTimeout(original, () => ProjectReplace(original, rule.Expression, m => rule.Definition.id is "E16" or "UVAD" or "UZADA" or "E29" or "E30" or "E31" && m.Value.Any(char.IsLetter) && protectedWords != null && protectedWords.Contains(TurkishLower(NormalizeApostrophes(m.Value))) ? m.Value
+                sentence = WithPackageTimeout(original, () => Replace(original, rule.Expression, m => rule.Definition.id is "E16" or "UVAD" or "UZADA" or "E29" or "E30" or "E31" && m.Value.Any(char.IsLetter) && protectedWords != null && protectedWords.Contains(TurkishLower(NormalizeApostrophes(m.Value))) ? m.Value
                     : rule.Definition.id == "EYAZIM" ? Regex.Replace(m.Value, rule.Expression.ToString(), rule.Definition.bicimler[0].metin, RegexOptions.IgnoreCase, MatchTimeoutFor(m.Index, m.Length))
                     : rule.Definition.id == "E32" ? PreserveSuffix(m, rule.Definition.bicimler[0].metin, 0)
                     : rule.Definition.id == "E33" ? PreserveSuffix(m, rule.Definition.bicimler[0].metin, 0)
@@ -105,6 +105,26 @@ public static partial class TermRulesV4
                 }
             }
             return sentence;
+        }
+
+        /// <summary>
+        /// Re-running a package pattern over one match gets the same 50 ms budget as its compiled
+        /// forms.
+        /// </summary>
+        private static TimeSpan MatchTimeoutFor(int index, int length) => TimeSpan.FromMilliseconds(50);
+
+        /// <summary>
+        /// Replaces the stem of the first matched form at or after <paramref name="form"/> and keeps
+        /// the heard suffix, apostrophe included, as it was spoken.
+        /// </summary>
+        private static string PreserveSuffix(Match match, string replacement, int form)
+        {
+            while (form < 100 && !match.Groups["f" + form].Success) ++form;
+            var suffix = match.Groups["e" + form];
+            if (!suffix.Success || suffix.Length == 0) return replacement;
+            var start = suffix.Index - match.Index;
+            if (start > 0 && match.Value[start - 1] is '\'' or '’') start--;
+            return replacement + match.Value[start..];
         }
 
         /// <summary>
@@ -269,8 +289,8 @@ public static partial class TermRulesV4
                         Olaylar = projection.Events.ToArray(),
                         DusenDuzenleme = projection.Tani.Dusen,
                         RegexZamanAsimi = projection.Tani.Timeout,
-                        RegexZamanAsimlari = new(projection.Tani.TimeoutCounts, StringComparer.Ordinal),
-                        HataSiniflari = new(projection.Tani.ErrorClasses, StringComparer.Ordinal),
+                        RegexZamanAsimlari = new Dictionary<string, int>(projection.Tani.TimeoutCounts, StringComparer.Ordinal),
+                        HataSiniflari = new Dictionary<string, string>(projection.Tani.ErrorClasses, StringComparer.Ordinal),
                         DusenKurallar = projection.Tani.Failures.ToArray()
                     };
                 }

@@ -104,18 +104,8 @@ public static partial class TermRulesV4
                 int eventStart = projection.Events.Count;
                 var pending = new List<string>();
                 var original = sentence;
-                sentence = ProjectRule(original, projection, pending, compiled.Definition.id, () =>
-                {
-                    return compiled.Kind == KuralPaketi.Kind.Degistir
-                        ? ProjectReplace(projection, sentence, compiled.Expression, match =>
-                        {
-                            foreach (var form in compiled.Definition.bicimler)
-                                if (match.Value.Equals(form.metin, StringComparison.Ordinal))
-                                    return form.sonuc;
-                            return null;
-                        }, compiled.Definition.id, pending, protectedWords)
-                        : ProjectReplace(projection, sentence, compiled.Expression, match => match.Value.Insert(match.Length - compiled.Definition.bicimler[0].sonuc.Length, "-"), compiled.Definition.id, pending, protectedWords);
-                }, packageRule: true);
+                sentence = ProjectRule(original, projection, pending, compiled.Definition.id,
+                    () => ProjectPackage(projection, original, compiled, pending, protectedWords), packageRule: true);
                 if (!ReferenceEquals(original, sentence))
                 {
                     if (compiled.Definition.id == "UVAD" && legacyVadTraceIndex >= 0)

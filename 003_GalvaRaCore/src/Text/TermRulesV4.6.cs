@@ -1,10 +1,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using KuralPaketi;
-using GalvaRa.Core.KalipUratmak;
-using GalvaRa.Core.Ortak;
-using GalvaRa.Core.Text.Yazim;
+using static GalvaRa.Core.Text.KuralPaketi;
 
 namespace GalvaRa.Core.Text;
 

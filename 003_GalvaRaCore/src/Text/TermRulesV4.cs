@@ -160,7 +160,7 @@ public static partial class TermRulesV4
                 .ToArray(),
             state.Definition.surum,
             state.Sha256)
-        { ButceAsiminiSay = () => KuralZamanAsimiSayaci.Kaydet(state, new(), true),
+        { ButceAsiminiSay = () => KuralZamanAsimiSayaci.Kaydet(state, new Dictionary<string, int>(), true),
           Say = reglar => { foreach(var kod in reglar) {
               // Codes with no counter in the package state are skipped silently. The increment is
               // interlocked because plans can count from several threads at once.
@@ -292,41 +292,6 @@ public static partial class TermRulesV4
     private static readonly Regex TurkishSuffix =
         new(@"^(?:['’]?(?:" + HistorySuffix + @"))", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex Words = new(@"[\p{Lu}\p{Lt}][\p{L}\p{Nd}\p{Mn}\p{Me}\-_\+&'’]{1,62}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    /// <summary>
-    /// The rules run in array order, so an E1 to E2b match keeps its negative context before E3 can
-    /// rewrite "bulut".
-    /// </summary>
-    private static readonly TextRule[] TextRules =
-    {
-        new("E1", NegativeBefore, (m, _) => m.Groups["neg"].Value),
-        new("E2", NegativeAfter, (m, _) => m.Groups["neg"].Value),
-        new("E2b", NegativeNearAfter, (m, _) => m.Groups["neg"].Value),
-        new("E3", Cloud, (m, _) => m.Groups["term"].Value),
-        new("E5", Ai, (m, _) => m.Groups["term"].Value),
-        new("E5b", NotAi, (m, _) => m.Groups["term"].Value),
-        new("E7", Law, (m, _) => m.Groups["term"].Value),
-        new("E8", MusicReact, (m, _) => m.Groups["term"].Value),
-        new("E9", NotRak, (m, _) => m.Groups["term"].Value),
-        new("E10", CloudBefore, (m, _) => m.Groups["term"].Value),
-        new("E11", N8nContext, (m, _) => m.Groups["term"].Value),
-        new("E11b", DottedN8n, (m, _) => "n8n"),
-        new("E11c", DottedN8nContext, (m, _) => m.Groups["term"].Value),
-        new("E12", RealMatrix, (m, _) => m.Groups["term"].Value),
-        new("E13", MatrixContext, (m, _) => m.Groups["term"].Value),
-        new("E14", Aviation, (m, _) => m.Groups["term"].Value),
-        new("E15", Racing, (m, _) => m.Groups["term"].Value),
-        new("E16", Orifice, (m, _) => m.Groups["term"].Value),
-        new("E17", NotPerplexity, (m, _) => m.Groups["term"].Value),
-        new("E18", RugContext, (m, _) => m.Groups["term"].Value),
-        new("E19", LlamaContext, (m, _) => m.Groups["term"].Value),
-        new("E20", Animal, (m, _) => m.Groups["term"].Value),
-        new("E21", Tunnel, (m, _) => m.Groups["term"].Value),
-    };
-    private static readonly SentenceRule[] SentenceRules =
-    {
-        new((m, _) => m.Groups["term"].Value, EnglishStop),
-        new((m, _) => m.Groups["term"].Value, new Regex(@"(?<!\w)(?<term>(?:n8n|tetikleyici|trigger|\+)[^\.\?!;:]*)(?=\.|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled)),
-    };
     private static readonly Regex LanguageWords = new(@"-[\p{L}\p{M}\p{Nd}_]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     // Akutlar, backtickler ve düz yazım kesme işaretleri bir koruma tokenine
     // kanonikleştirilir. Çift tırnaklı backtick kelimeler başlık olarak düşmesin diye

@@ -1,0 +1,3 @@
+namespace GalvaRa.Core.Text;
+
+public sealed record TermRulesV4Result(string Text, IReadOnlyList<string> Rules);
