@@ -46,7 +46,8 @@ public enum TextPipelineMode
 {
     Raw = 0,
     Fluent = 1,
-    Formal = 2
+    Formal = 2,
+    Whole = 3
 }
 
 public enum TextPipelineTargetKind
@@ -55,7 +56,8 @@ public enum TextPipelineTargetKind
     GeneralText = 1,
     Terminal = 2,
     CodeEditor = 3,
-    Evaluation = 4
+    Evaluation = 4,
+    User = 5
 }
 
 /// <summary>

@@ -138,7 +138,7 @@ public sealed class KisaltmaKatmani {
         foreach (var (S, O) in damgalanmis)
         {
         var s = S.Satir; var o = O;
-        Match[] matches; try { matches = [.. o.Desen.Matches(lower)]; } catch (RegexMatchTimeoutException) { continue; }
+        Match[] matches; try { matches = o.Desen.Matches(lower).ToArray(); } catch (RegexMatchTimeoutException) { continue; }
         {
             foreach (Match m in matches)
             {
@@ -199,7 +199,7 @@ public sealed class KisaltmaKatmani {
     {
         var rows = satirlar.Where(s => s.Satir.Tetik == "unvan").ToDictionary(s => s.Satir.Kisaltma, s => s.Satir);
         if (rows.Count == 0) yield break;
-        Match[] ms; try { ms = [.. UnvanDeseni.Matches(girdi.Metin)]; } catch (RegexMatchTimeoutException) { yield break; }
+        Match[] ms; try { ms = UnvanDeseni.Matches(girdi.Metin).ToArray(); } catch (RegexMatchTimeoutException) { yield break; }
         foreach (Match m in ms)
         {
             // yalnız satır sonu pürüzü: aynı satırdaki geniş boşluk

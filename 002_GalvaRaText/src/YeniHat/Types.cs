@@ -20,7 +20,14 @@ namespace GalvaRa.Text.YeniHat
         EsnekKisaltma,
         Eslestirici,
         Dilbilgisi,
-        Soru
+        Soru,
+        Bulanik,
+        Buyuk,
+        Kelimelerim,
+        Kucuk,
+        Normalleme,
+        Paket,
+        V4
     }
 
     /// <summary>
@@ -31,7 +38,37 @@ namespace GalvaRa.Text.YeniHat
         Yok,
         Catisma,
         EzberKokIci,
-        Izli
+        Izli,
+        KelimeDegistirilemez,
+        KesinGovde,
+        Serbest = Yok
+    }
+
+    /// <summary>
+    /// How a layer's edits may touch locked spans: KilitKoru keeps locks (U8 terms may still widen a
+    /// one-word body), GovdeGenislet lets a case-only edit widen a locked body, KesinEsleme ignores
+    /// locks.
+    /// </summary>
+    public enum KatmanPolitikasi
+    {
+        KilitKoru,
+        GovdeGenislet,
+        KesinEsleme
+    }
+
+    /// <summary>Whether a word is Turkish, as far as the checker can tell.</summary>
+    public enum Turkcelik
+    {
+        Bilinmiyor,
+        Turkce,
+        TurkceDegil,
+        Degil = TurkceDegil
+    }
+
+    /// <summary>One layer of the text chain: proposes a plan for the given view without applying it.</summary>
+    public interface IMetinKatmani
+    {
+        ValueTask<DuzenlemePlani> OnerAsync(MetinGorunumu girdi, DikteAnlik anlik, CancellationToken ct);
     }
 
     /// <summary>

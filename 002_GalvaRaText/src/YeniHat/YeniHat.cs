@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using GalvaRa.Core.Text;
-using GalvaRa.Core.Text.Yazim;
 using GalvaRa.Core.Makbuz;
 namespace GalvaRa.Text.YeniHat;
 public static class YeniV4Calistirici

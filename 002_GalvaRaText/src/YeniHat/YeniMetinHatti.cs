@@ -53,7 +53,7 @@ namespace GalvaRa.Text.YeniHat
             // A timer is created here only when the caller passes none; only such a local timer is
             // completed by this method, and the using disposes it on every exit.
             using var localSure = sure is null
-                ? new YeniSureOlcumu(olcumAcik: true)
+                ? new YeniSureOlcumu(etkin: true)
                 : null;
             sure ??= localSure;
             sure.Baslat();
@@ -125,7 +125,7 @@ namespace GalvaRa.Text.YeniHat
                     var plan = layer.OnerAsync(input, anlik, ct).GetAwaiter().GetResult();
                     // A dry run of the whole plan catches structural rejection before any meaning
                     // calls are spent on individual edits.
-                    var structural = MetinUygulayici.Uygula(input, plan, policy, doldur: false);
+                    var structural = MetinUygulayici.Uygula(input, plan, policy, sonKatmanKorumasi: false);
                     if (structural.YapisalRet)
                     {
                         errors++; records.Add(new MakbuzL { k = "K03", d = MakbuzD.Zorunlu, n = MakbuzN.MetinGirisiHatasiRet });
@@ -148,7 +148,7 @@ namespace GalvaRa.Text.YeniHat
                                         input,
                                         plan with { Duzenlemeler = new[] { edit }.ToImmutableArray() },
                                         policy,
-                                        doldur: false);
+                                        sonKatmanKorumasi: false);
                                     // True only for package edits where neither the replacement
                                     // nor the replaced span contains '.', '!' or '?', meaning the
                                     // edit cannot move a sentence boundary.
@@ -191,7 +191,7 @@ namespace GalvaRa.Text.YeniHat
 
                     // The filtered plan is applied for real; edits refused by locks are counted in
                     // rejected rather than errors.
-                    var applied = MetinUygulayici.Uygula(input, plan, policy, doldur: false);
+                    var applied = MetinUygulayici.Uygula(input, plan, policy, sonKatmanKorumasi: false);
                     if (applied.YapisalRet)
                     {
                         errors++;

@@ -53,7 +53,7 @@ public sealed class YeniSayiAdaptor
         // work is done.
         if (MetinUygulayici.Uygula(input, new DuzenlemePlani(input.Surum, ImmutableArray<Duzenleme>.Empty), KatmanPolitikasi.KilitKoru).YapisalRet)
             return Atla(input, MakbuzN.YAPIMERDIVEN);
-        var ogdonusum = donusturucu is not null ? donusturucu(input.Metin) : MetinZinciri.Sayilar(input.Metin, kapali: true); // ÖG her zaman kapalı
+        var ogdonusum = donusturucu is not null ? donusturucu(input.Metin) : MetinZinciri.Sayilar(input.Metin, enabled: true);
         ct.ThrowIfCancellationRequested();
         var edits = Bol(input.Metin, ogdonusum, ct);
         // A null split means the alignment was too large; it is reported as one candidate that was

@@ -26,3 +26,19 @@ namespace GalvaRa.Text.YeniHat
         }
     }
 }
+
+namespace GalvaRa.Text.YeniHat
+{
+    /// <summary>Why the number gate refused an edit; written as "SAYI-RET-" + name.</summary>
+    public enum SayiRet
+    {
+        PARA,
+        TARIH,
+        BIRIM,
+        BELIRSIZ,
+        DEGER,
+        ISARET,
+        YUZDE,
+        AYRAC
+    }
+}

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace GalvaRa.Core.Makbuz;
 
-public enum MakbuzBackend { cpu, cuda, vulkan, bilinmiyor }
+public enum MakbuzBackend { cpu, cuda, vulkan, bilinmiyor, KuralHattı }
 /// <summary>
 /// The Tel attribute supplies the written form, so renaming a member does not change what receipts
 /// contain.
@@ -11,21 +11,32 @@ public enum MakbuzBackend { cpu, cuda, vulkan, bilinmiyor }
 public enum MakbuzBicim
 {
     [Tel("kural-paketi/1")] v1,
-    [Tel("kural-paketi/2")] v2
+    [Tel("kural-paketi/2")] v2,
+    Yerleik
 }
 /// <summary>
 /// Lowercase member names match the written receipt codes, so keep them lowercase when adding
 /// members.
 /// </summary>
-public enum MakbuzD { calisti, atlandi, hata, bilinmiyor }
+public enum MakbuzD
+{
+    calisti, atlandi, hata, bilinmiyor, uygulandi,
+    [Tel("uygulandi")] Uygulandi = uygulandi, [Tel("uygulandi")] Applied = uygulandi,
+    [Tel("atlandi")] Atlandi = atlandi, [Tel("atlandi")] atla = atlandi, [Tel("calisti")] Calisti = calisti,
+    Zorunlu, Fallback, Duzyazi, DNUYARMADI, DUZENLEME, AtlandiHata
+}
 public enum MakbuzDonguKip { kapali, olcum, deney }
 public enum MakbuzGuvenKaynagi { p, logprob, plog, yok, bilinmiyor }
 public enum MakbuzHarita { gecerli, gecersiz, bilinmiyor }
 public enum MakbuzImzaDurumu { gecti, reddedildi, bilinmiyor }
 public enum MakbuzKapi { yok, gecti, geri_aldi, bilinmiyor }
 public enum MakbuzKararlilik { lt05, ge05, bilinmiyor }
-public enum MakbuzKaynak { urun, u9, katman_arac }
-public enum MakbuzKodKategorisi { PaketSurum, ModelKimligi, KuralPaketiSurum, KuralKodu, IpucuSurum }
+public enum MakbuzKaynak { urun, u9, katman_arac, Dikte }
+public enum MakbuzKodKategorisi
+{
+    PaketSurum, ModelKimligi, KuralPaketiSurum, KuralKodu, IpucuSurum,
+    Aktor = PaketSurum, Model = ModelKimligi, Surum = KuralPaketiSurum, Kural = KuralKodu
+}
 /// <summary>
 /// Member names are the codes written into receipts, so renaming or deleting one breaks receipts
 /// that are already written.
@@ -48,12 +59,22 @@ public enum MakbuzN
     alfabe_belirsiz,
     protokol_reddi,
     SN_NS_CANCEL_YOK,
-    SN_NS_ABORT_YOK
+    SN_NS_ABORT_YOK,
+    uygulandi,
+    [Tel("uygulandi")] Uygulandi = uygulandi, [Tel("uygulandi")] Applied = uygulandi,
+    [Tel("yok")] Yok = yok,
+    [Tel("iptal")] IptalFlush = iptal, [Tel("iptal")] ret_iptal = iptal, [Tel("iptal")] IptalAtlandi = iptal,
+    MetinGirisiHatasiRet, KatmanKarantina, KatmanHataRet, atlama_bayat, atlama_deger, ret_yapisal,
+    atlama_kural, ret_zaman, DonmusSurum, YapisalRet, BekcidenTavan, RegexTavan, A7, HarvardBeklenti,
+    Haric, IlgisizMalzeme, YolNormallemedi, ParitedenKucuk, OnekFazlaGeldi, GenislikCakisi,
+    BelirsizDegeri, HarfsizOkuma, AnlamHata, Hizmet, AnlamYok, OyunBitti, PIgilgirKrm, Degismedi,
+    KAPALI, YAPIMERDIVEN, KURALTASARI, SAYYAPILANMASI, AtlandiSahipsiz, AtlandiKapali, AtlandiVeri,
+    AtlandiHata, IzoleHata, AnlamAtlandi
 }
-public enum MakbuzPaketKaynagi { gomulu, harici }
-public enum MakbuzProfil { musteri, gelistirici }
+public enum MakbuzPaketKaynagi { gomulu, harici, [Tel("gomulu")] Gomulu = gomulu, Kullanici }
+public enum MakbuzProfil { musteri, gelistirici, Kelimelerim, YalnizKuralPaketi }
 public enum MakbuzSesDurumu { ram, birakildi, yok, bilinmiyor }
-public enum MakbuzSonuc { teslime_hazir, kurtarma, iptal, golge, bilinmiyor }
+public enum MakbuzSonuc { teslime_hazir, kurtarma, iptal, golge, bilinmiyor, Uygulandi }
 /// <summary>
 /// Digit-leading bucket names cannot be identifiers, so Tel keeps their written form while members
 /// take a d prefix.
@@ -69,5 +90,5 @@ public enum MakbuzSureDilimi
 }
 public enum MakbuzUKarar { devam, otomatik_teslimi_durdur, bos, bilinmiyor }
 public enum MakbuzUyumDurumu { uyumlu, uyumsuz, bilinmiyor }
-public enum MakbuzVad { hazir, bekliyor, basarisiz, bilinmiyor }
-public enum MakbuzZemberekDurum { hazir, bekliyor, basarisiz }
+public enum MakbuzVad { hazir, bekliyor, basarisiz, bilinmiyor, C0Sabit }
+public enum MakbuzZemberekDurum { hazir, bekliyor, basarisiz, Uygulandi, Hazirlaniyor, Hata, Yok }

@@ -62,6 +62,9 @@ public static class YeniV4PlanKoprusu
     public static V4PlanAnlik Al() =>
         TermRulesV4.PlanAnlik(null, null, null);
 
+    public static V4PlanAnlik Al(KuralPaketi package) =>
+        TermRulesV4.PlanAnlik(null, null, package);
+
     public static V4PlanAnlik Al(Action<string, int>? kabulDenetimi) =>
         TermRulesV4.PlanAnlik(kabulDenetimi, null, null);
 
