@@ -27,13 +27,13 @@ public static class YeniKesinEslemeKoprusu
         // as the package; matches always respect word boundaries.
         var json = JsonSerializer.Serialize(new
         {
-            version = 1,
-            terms = normalized.Select(t => new
+            schemaVersion = 1,
+            entries = normalized.Select(t => new
             {
                 id = t.Id,
-                target = t.Canonical,
+                canonical = t.Canonical,
                 variants = t.Variants,
-                caseSensitive = t.CasePolicy.ToString(),
+                casePolicy = t.CasePolicy.ToString(),
                 boundaryOnly = true
             })
         });

@@ -229,6 +229,7 @@ public static class MakbuzCodec
         var buffer = new ArrayBufferWriter<byte>();
         using var w = new Utf8JsonWriter(buffer);
         YazDeger(w, root, typeof(MakbuzR), null, m);
+        w.Flush();
         return buffer.WrittenSpan.ToArray();
     }
 

@@ -21,9 +21,9 @@ public enum MakbuzBicim
 public enum MakbuzD
 {
     calisti, atlandi, hata, bilinmiyor, uygulandi,
+    Zorunlu, Fallback, Duzyazi, DNUYARMADI, DUZENLEME, AtlandiHata,
     [Tel("uygulandi")] Uygulandi = uygulandi, [Tel("uygulandi")] Applied = uygulandi,
-    [Tel("atlandi")] Atlandi = atlandi, [Tel("atlandi")] atla = atlandi, [Tel("calisti")] Calisti = calisti,
-    Zorunlu, Fallback, Duzyazi, DNUYARMADI, DUZENLEME, AtlandiHata
+    [Tel("atlandi")] Atlandi = atlandi, [Tel("atlandi")] atla = atlandi, [Tel("calisti")] Calisti = calisti
 }
 public enum MakbuzDonguKip { kapali, olcum, deney }
 public enum MakbuzGuvenKaynagi { p, logprob, plog, yok, bilinmiyor }
@@ -61,17 +61,17 @@ public enum MakbuzN
     SN_NS_CANCEL_YOK,
     SN_NS_ABORT_YOK,
     uygulandi,
-    [Tel("uygulandi")] Uygulandi = uygulandi, [Tel("uygulandi")] Applied = uygulandi,
-    [Tel("yok")] Yok = yok,
-    [Tel("iptal")] IptalFlush = iptal, [Tel("iptal")] ret_iptal = iptal, [Tel("iptal")] IptalAtlandi = iptal,
     MetinGirisiHatasiRet, KatmanKarantina, KatmanHataRet, atlama_bayat, atlama_deger, ret_yapisal,
     atlama_kural, ret_zaman, DonmusSurum, YapisalRet, BekcidenTavan, RegexTavan, A7, HarvardBeklenti,
     Haric, IlgisizMalzeme, YolNormallemedi, ParitedenKucuk, OnekFazlaGeldi, GenislikCakisi,
     BelirsizDegeri, HarfsizOkuma, AnlamHata, Hizmet, AnlamYok, OyunBitti, PIgilgirKrm, Degismedi,
     KAPALI, YAPIMERDIVEN, KURALTASARI, SAYYAPILANMASI, AtlandiSahipsiz, AtlandiKapali, AtlandiVeri,
-    AtlandiHata, IzoleHata, AnlamAtlandi
+    AtlandiHata, IzoleHata, AnlamAtlandi,
+    [Tel("uygulandi")] Uygulandi = uygulandi, [Tel("uygulandi")] Applied = uygulandi,
+    [Tel("yok")] Yok = yok,
+    [Tel("iptal")] IptalFlush = iptal, [Tel("iptal")] ret_iptal = iptal, [Tel("iptal")] IptalAtlandi = iptal
 }
-public enum MakbuzPaketKaynagi { gomulu, harici, [Tel("gomulu")] Gomulu = gomulu, Kullanici }
+public enum MakbuzPaketKaynagi { gomulu, harici, Kullanici, [Tel("gomulu")] Gomulu = gomulu }
 public enum MakbuzProfil { musteri, gelistirici, Kelimelerim, YalnizKuralPaketi }
 public enum MakbuzSesDurumu { ram, birakildi, yok, bilinmiyor }
 public enum MakbuzSonuc { teslime_hazir, kurtarma, iptal, golge, bilinmiyor, Uygulandi }
