@@ -19,6 +19,17 @@ static class ProductAsrProtocol
     internal const string ResultKind = "result";
     internal const string StopKind = "stop";
     /// <summary>
+    /// How the shell hands a worker its session: the 32-byte capability as hex in this variable,
+    /// and "&lt;pipe name&gt; &lt;worker generation&gt; &lt;runtime&gt;" as its command line.
+    /// </summary>
+    internal const string CapabilityEnvironmentVariable = "WISPER_ASR_WORKER_CAPABILITY";
+    /// <summary>RecordingId and RequestId of the handshake (challenge, proof, start, started).</summary>
+    internal const string HandshakeId = "handshake";
+    /// <summary>The worker's gate: digitally silent audio is refused before Whisper runs.</summary>
+    internal const string WorkerSpeechGate = "digital-silence";
+    /// <summary>Key of the result trace that carries "passed" or "rejected".</summary>
+    internal const string SpeechGateTraceKey = "speechGate";
+    /// <summary>
     /// Both sides check frame sizes against these limits, so changing one changes what the other
     /// accepts or rejects.
     /// </summary>
