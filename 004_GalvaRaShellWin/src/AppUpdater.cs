@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Win32;
 using Velopack;
+using Timer = System.Threading.Timer;
 using Velopack.Locators;
 using Velopack.Sources;
 

@@ -1,4 +1,3 @@
-using GalvaRa.Shell.Win.Firm;
 
 namespace GalvaRa.Shell.Win;
 

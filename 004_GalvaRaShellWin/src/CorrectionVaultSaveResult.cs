@@ -15,6 +15,6 @@ internal sealed record CorrectionVaultRecord(
     string CorrectedText,
     bool RememberRequested,
     short[] AudioPcm16,
-    GalvaRa.Core.AudioSignalDiagnostics Diagnostics,
+    AudioSignalDiagnostics Diagnostics,
     CorrectionPipelineSnapshot? PipelineSnapshot = null,
     string SampleKind = "correction");

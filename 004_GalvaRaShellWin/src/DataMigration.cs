@@ -1,7 +1,6 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using GalvaRa.Host;
 
 namespace GalvaRa.Shell.Win;
 

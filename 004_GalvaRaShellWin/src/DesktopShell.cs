@@ -1,8 +1,5 @@
 using System.Runtime.Versioning;
-using GalvaRa.App.Services;
 using GalvaRa.Core;
-using GalvaRa.Lexicon;
-using GalvaRa.Shell.UI;
 
 namespace GalvaRa.Shell.Win;
 

@@ -425,8 +425,6 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
     private abstract record Command;
     private sealed record StartCommand(DictationStartRequest Request,
         TaskCompletionSource<DictationGeneration?> Completion) : Command;
-    private sealed record PasteCanceledCommand(DictationStartRequest Request, string Text,
-        TaskCompletionSource<DictationGeneration?> Completion) : Command;
     /// <summary>
     /// Shutdown goes through the command channel so that earlier commands run first. If it can't be
     /// written, it runs directly after the pump ends. Failures are gathered and the first routed

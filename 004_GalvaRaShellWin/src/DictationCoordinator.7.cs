@@ -5,8 +5,6 @@ namespace GalvaRa.Shell.Win;
 
 internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictationOverlayLifecycleSource
 {
-    private sealed record FatalCommand(Exception Failure) : Command;
-
     /// <summary>
     /// Carries the generation that produced it, so a result can be compared against the dictation
     /// that is current when it arrives.

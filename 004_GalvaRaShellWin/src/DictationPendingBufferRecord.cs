@@ -1,4 +1,3 @@
-using GalvaRa.Insertion;
 
 namespace GalvaRa.Shell.Win;
 

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 
-using GalvaRa.Audio;
 
 namespace GalvaRa.Shell.Win;
 

@@ -48,7 +48,3 @@ internal interface IHotkeySettingStore
     void Write(int virtualKey);
 }
 
-internal interface IHotkeySignalDispatcher
-{
-    void Post(Action action);
-}

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-using GalvaRa.Audio;
 using GalvaRa.Core.Text;
 using GalvaRa.Core;
 

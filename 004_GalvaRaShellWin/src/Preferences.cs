@@ -32,14 +32,6 @@ internal enum PreferenceSchemaOutcome
     Failed,
 }
 
-internal enum ReleaseStatus
-{
-    Inside,
-    Warn14,
-    Warn3,
-    Expired,
-    Store,
-}
 
 internal enum ReleaseWarning
 {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using GalvaRa.Native.Discovery;
 
 namespace GalvaRa.Shell.Win;
 

@@ -1,7 +1,5 @@
 using System.IO.Pipes;
 using GalvaRa.Core;
-using GalvaRa.Core.Models;
-using GalvaRa.Core.Protocol;
 
 namespace GalvaRa.Shell.Win;
 

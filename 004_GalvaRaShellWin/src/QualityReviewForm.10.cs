@@ -3,9 +3,7 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GalvaRa.AsrProductProtocol;
-using GalvaRa.Logging;
 using GalvaRa.NativeUiaInterop;
-using GalvaRa.Shell.Win.Models;
 using GalvaRa.Text;
 using WinFormsKeyEventArgs = System.Windows.Forms.KeyEventArgs;
 using WinFormsKeys = System.Windows.Forms.Keys;
@@ -27,7 +25,7 @@ internal partial class QualityReviewForm : Form
     /// <summary>One line on a settings page: the name of the setting, a sentence on what happens while it
     /// is on, and a label that states the state next to its action.</summary>
     internal sealed class SettingLine : System.Windows.Forms.Panel {
-        private readonly GalvaRa.Shell.Win.Appearance.DesktopAppearance _appearance;
+        private readonly DesktopAppearance _appearance;
         private (int Width, int Height)? _measured;
 
         internal Label Title { get; }
@@ -36,7 +34,7 @@ internal partial class QualityReviewForm : Form
         internal Control? Action { get; }
 
         internal SettingLine(
-            GalvaRa.Shell.Win.Appearance.DesktopAppearance appearance,
+            DesktopAppearance appearance,
             Label title, Control description, Control? action, Label word)
         {
             _appearance = appearance;

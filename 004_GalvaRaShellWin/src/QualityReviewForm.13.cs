@@ -333,7 +333,7 @@ internal partial class QualityReviewForm : Form
         }
     }
 
-    private sealed class StatsView
+    internal sealed partial class StatsView
     {
         public QualityReviewForm form;
         public FlowLayoutPanel choices;

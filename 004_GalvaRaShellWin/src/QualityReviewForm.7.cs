@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using GalvaRa.Shell.State;
 
 namespace GalvaRa.Shell.Win;
 

@@ -7,12 +7,6 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Velopack;
-using GalvaRa.Shared;
-using GalvaRa.Shell.Win.Accessibility;
-using GalvaRa.Shell.Win.Log;
-using GalvaRa.Text.Morphology;
-using GalvaRa.Win.Editor;
-using GalvaRa.Win.Native;
 
 namespace GalvaRa.Shell.Win
 {

@@ -9,11 +9,6 @@ namespace GalvaRa.Shell.Win;
 /// <summary>Build-age status. Store builds always report Store.</summary>
 internal enum ReleaseStatus { Inside, Warn14, Warn3, Expired, Store }
 
-/// <summary>
-/// NewWarning is None when nothing new is due, or when the due warning was already recorded for
-/// this release date.
-/// </summary>
-internal readonly record struct ReleaseState(ReleaseStatus Status, int? DaysLeft, ReleaseWarning NewWarning);
 
 /// <summary>The per-user ledger under HKCU. Key set is fixed: SurumSaati (QWORD
 /// day number), SurumUyari14 / SurumUyari3 (string release date).</summary>

@@ -36,6 +36,8 @@ internal enum MicrophoneCheckState
     Completed,
     NoSignal,
     Failed,
+    NoSound,
+    Stopped,
 }
 
 internal enum MicrophonePreferenceStatus

@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using Timer = System.Threading.Timer;
 using System.Diagnostics;
 
 #pragma warning disable CA1873

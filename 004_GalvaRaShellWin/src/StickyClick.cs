@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using GalvaRa.Shell.Win.Automation;
-using GalvaRa.Shell.Win.Native;
 
 namespace GalvaRa.Shell.Win;
 

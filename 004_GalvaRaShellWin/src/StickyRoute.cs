@@ -1,5 +1,3 @@
-using GalvaRa.Shell.Win.Automation;
-using GalvaRa.Shell.Win.Native;
 
 namespace GalvaRa.Shell.Win;
 

@@ -1,4 +1,3 @@
-using GalvaRa.Shell.Win.Native;
 
 namespace GalvaRa.Shell.Win;
 

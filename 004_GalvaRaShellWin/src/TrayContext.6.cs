@@ -5,8 +5,6 @@ using GalvaRa.Text;
 using GalvaRa.Text.YeniHat;
 using Windows.Win32;
 using Microsoft.Win32;
-using GalvaRa.Shell.Win.A11y;
-using GalvaRa.Shell.Win.Dictation;
 
 namespace GalvaRa.Shell.Win;
 

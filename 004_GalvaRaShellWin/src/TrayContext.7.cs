@@ -14,7 +14,7 @@ public sealed partial class TrayContext : ApplicationContext
         Stop
     }
 
-    private async Task OnToggleRequested(HotkeyToggleSignal signal, IDictationLatencyTrace trace)
+    private async Task HandleToggleRequestAsync(HotkeyToggleSignal signal, IDictationLatencyTrace trace)
     {
         Guid correlationId = signal.CorrelationId;
         using ShellObservationBuffer.Attempt attempt = _shellObservations.Begin(correlationId);

@@ -4,17 +4,12 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using NAudio.CoreAudioApi;
 using GalvaRa.AsrProductProtocol;
-using GalvaRa.Audio;
 using System.Linq;
 using GalvaRa.Core;
-using GalvaRa.Personal;
 using GalvaRa.Text;
-using GalvaRa.Telemetry;
 using Microsoft.Win32;
-using GalvaRa.Win32;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using KeyEvent = GalvaRa.Win32.KeyboardLowLevelHook.KeyEvent;
 
 namespace GalvaRa.Shell.Win;
 

@@ -1,5 +1,4 @@
 using GalvaRa.Core;
-using GalvaRa.Shell.Services;
 
 namespace GalvaRa.Shell.Win;
 

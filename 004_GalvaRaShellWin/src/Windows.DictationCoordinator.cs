@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using GalvaRa.AsrProductProtocol;
 using GalvaRa.Core;
-using GalvaRa.Shell.Win.Diagnostics;
 
 namespace GalvaRa.Shell.Win;
 

@@ -3,7 +3,6 @@ using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.Input.KeyboardAndMouse;
 using Windows.Win32.UI.WindowsAndMessaging;
-using GalvaRa.Text.Recorder;
 using static Windows.Win32.UI.Input.KeyboardAndMouse.VIRTUAL_KEY;
 using static Windows.Win32.UI.WindowsAndMessaging.SEND_MESSAGE_TIMEOUT_FLAGS;
 

@@ -1,4 +1,3 @@
-using GalvaRa.Native.Discovery;
 
 namespace GalvaRa.Shell.Win;
 
