@@ -8,5 +8,12 @@ public enum AsrBackend
     Unknown = 0,
     Cuda12 = 1,
     Cpu = 2,
-    Vulkan = 3
+    Vulkan = 3,
+    // Backends of other engines; this engine never reports them.
+    Gpu = 4,
+    DirectML = 5,
+    Npu = 6,
+    // The shell's names: the shipped CUDA package, and a card used without it.
+    ShippedGpu = Cuda12,
+    GpuMissing = Vulkan,
 }

@@ -3,7 +3,9 @@ namespace GalvaRa.Core;
 public enum SpeechGateDecision
 {
     SpeechDetected = 0,
-    NoSpeech = 1
+    NoSpeech = 1,
+    NotSpeech = NoSpeech,
+    Skip = NoSpeech
 }
 
 /// <summary>

@@ -5,7 +5,18 @@ public enum DictationState
     Idle,
     Recording,
     Processing,
-    RecoverableError
+    RecoverableError,
+    /// <summary>The process hit a failure it cannot recover from; no new dictation starts.</summary>
+    Faulted,
+
+    // Shell names for the same phases.
+    Listening = Recording,
+    Transcribing = Processing,
+    Stopping = Processing,
+    StoppingToFinal = Processing,
+    Finalizing = Processing,
+    Inserting = Processing,
+    Error = RecoverableError,
 }
 
 public enum DictationCompletionKind

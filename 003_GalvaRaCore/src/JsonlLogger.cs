@@ -60,6 +60,55 @@ public sealed class JsonlLogger
 
     public string? LastFailureCode => Volatile.Read(ref _lastFailureCode);
 
+    /// <summary>
+    /// Appends one record. A record larger than MaxRecordBytes is replaced by a marker naming its
+    /// event; records lost to write failures are counted and reported by the next record written.
+    /// Ordinary I/O failures are swallowed only when the options say so.
+    /// </summary>
+    public void Log(string evt, object? data)
+    {
+        byte[] bytes;
+        try
+        {
+            bytes = Encode(evt, data!);
+        }
+        catch (Exception e) when (e is NotSupportedException or JsonException or InvalidOperationException)
+        {
+            bytes = Encode("log_record_unserializable", new { evt, error = e.GetType().Name });
+        }
+
+        if (bytes.Length > _options.MaxRecordBytes)
+            bytes = Encode("log_record_too_large", new { evt, bytes = bytes.Length });
+        lock (_lock)
+        {
+            try
+            {
+                if (_lost > 0)
+                {
+                    byte[] lost = Encode("log_records_lost", new { count = _lost });
+                    Append(lost);
+                    _lost = 0;
+                }
+
+                Append(bytes);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                _lost++;
+                Volatile.Write(ref _lastFailureCode, e is UnauthorizedAccessException ? "LOG_ACCESS_DENIED" : "LOG_WRITE_FAILED");
+                if (!_options.SuppressOrdinaryWriteFailures) throw;
+            }
+        }
+    }
+
+    private void Append(byte[] bytes)
+    {
+        RotateOrTolerate(bytes.Length);
+        // Shared so a support report or a viewer can read the file while it is written.
+        using var stream = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+        stream.Write(bytes);
+    }
+
     private static byte[] Encode(string evt, object data)
     {
         var rec = new { ts = DateTimeOffset.Now.ToString("o"), evt, data };

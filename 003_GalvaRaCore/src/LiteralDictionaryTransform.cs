@@ -567,8 +567,9 @@ internal sealed partial class LiteralDictionaryTransform
     private static LiteralCasePolicy ParseCasePolicy(string? policy)
         => policy switch
         {
-            null or "OrdinalIgnoreCase" => LiteralCasePolicy.OrdinalIgnoreCase,
-            "TurkishIgnoreCase" => LiteralCasePolicy.TurkishIgnoreCase,
+            // PersonalTermCasePolicy.ToString() may give an alias name for the same value.
+            null or "OrdinalIgnoreCase" or "CaseInsensitive" => LiteralCasePolicy.OrdinalIgnoreCase,
+            "TurkishIgnoreCase" or "Flexible" or "AsrCaseInsensitive" => LiteralCasePolicy.TurkishIgnoreCase,
             _ => throw new InvalidDataException("Turkish dictionary case policy is invalid.")
         };
 

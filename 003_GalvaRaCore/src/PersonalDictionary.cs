@@ -6,7 +6,11 @@ namespace GalvaRa.Core;
 public enum PersonalTermCasePolicy
 {
     OrdinalIgnoreCase = 0,
-    TurkishIgnoreCase = 1
+    TurkishIgnoreCase = 1,
+    // The shell's names for the same two policies; values stay 0 and 1.
+    CaseInsensitive = OrdinalIgnoreCase,
+    Flexible = TurkishIgnoreCase,
+    AsrCaseInsensitive = TurkishIgnoreCase,
 }
 
 public enum SearchMatchKind

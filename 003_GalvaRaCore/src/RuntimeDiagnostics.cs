@@ -47,7 +47,10 @@ public enum TextPipelineMode
     Raw = 0,
     Fluent = 1,
     Formal = 2,
-    Whole = 3
+    Whole = 3,
+    // Shell request modes; stored by number, so numbers never change.
+    Dictation = 4,
+    Insert = 5,
 }
 
 public enum TextPipelineTargetKind
@@ -57,7 +60,12 @@ public enum TextPipelineTargetKind
     Terminal = 2,
     CodeEditor = 3,
     Evaluation = 4,
-    User = 5
+    User = 5,
+    // Shell target kinds; stored by number, so numbers never change.
+    Default = 6,
+    ClipboardPaste = 7,
+    CursorInsert = 8,
+    DirectInsertion = 9,
 }
 
 /// <summary>

@@ -46,4 +46,8 @@ public readonly record struct DictationGeneration(Guid Id, long Sequence)
 public sealed record DictationCompletion(
     DictationCompletionKind Kind,
     DictationGeneration? Generation,
-    string? ErrorCode = null);
+    string? ErrorCode = null)
+{
+    /// <summary>A stop that a cancel queued ahead of it made pointless; it names no generation.</summary>
+    public static DictationCompletion Superseded() => new(DictationCompletionKind.Ignored, null);
+}

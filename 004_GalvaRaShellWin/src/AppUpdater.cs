@@ -250,9 +250,9 @@ internal sealed class AppUpdater : IDisposable
     internal bool BeforeExit(UpdateOnExit mode)
     {
         var candidate = Volatile.Read(ref _downloaded);
-        // Returns false when nothing was handed over: no pending update, the mode is No, or the
+        // Returns false when nothing was handed over: no pending update, the mode is None, or the
         // engine threw.
-        if (mode == UpdateOnExit.No || candidate is null) return false;
+        if (mode == UpdateOnExit.None || candidate is null) return false;
         try
         {
             // Applied once this process has exited; ApplyAndRestart starts the app again afterward.
@@ -265,6 +265,18 @@ internal sealed class AppUpdater : IDisposable
             _log("update_apply", new { result = "error:" + ex.GetType().Name, to = candidate.Version });
             return false;
         }
+    }
+
+    /// <summary>
+    /// Before an install exit: lets a running check (not a download) settle for at most
+    /// AnswerLimit; true when a downloaded update is ready to apply.
+    /// </summary>
+    internal async Task<bool> DismissForExit()
+    {
+        Task<UpdateAnswer>? check;
+        lock (_gate) check = _running == 1 && _downloading is null ? _answer.Task : null;
+        if (check is not null) await Task.WhenAny(check, Task.Delay(AnswerLimit)).ConfigureAwait(false);
+        return Volatile.Read(ref _downloaded) is not null;
     }
 
     void ScheduleRetry() => _timer?.Change(BusyRetry, Every);

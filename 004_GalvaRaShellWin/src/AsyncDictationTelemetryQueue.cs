@@ -113,8 +113,8 @@ internal sealed class AsyncDictationTelemetryQueue : IDictationTelemetryQueue, I
         _writeSessionMarker?.Invoke(new DictationLatencySessionMarker(
             _identity,
             DictationLatencySessionState.Started,
-            WrittenCount: 0,
-            DroppedCount: 0));
+            sampleCount: 0,
+            droppedCount: 0));
         _consumer = Task.Run(ConsumeAsync);
         // The observer captures consumer failure and always completes DrainCompletion, so a
         // faulted consumer never leaves DisposeAsync waiting past the timeout.

@@ -17,7 +17,9 @@ internal enum AudioDeviceSelectionReason
     NoActiveDevices,
     EnumerationFailed,
     ProviderInitializationFailed,
-    PreferredProviderFailed
+    PreferredProviderFailed,
+    None,
+    NoActiveCaptureDevice = NoActiveDevices,
 }
 
 internal sealed record AudioDeviceSelection(
@@ -38,7 +40,9 @@ internal enum AudioEndpointChangeKind
     Added,
     Removed,
     StateChanged,
-    DefaultChanged
+    DefaultChanged,
+    PropertyChanged,
+    DeviceAdded = Added,
 }
 
 internal readonly record struct AudioEndpointChange(AudioEndpointChangeKind Kind);

@@ -60,7 +60,7 @@ internal sealed class CorrectionDialogService : ICommittingDailyCorrectionDialog
             initialText,
             _enableTermLearning,
             enableUnchangedSamples: false,
-            dailyMode: true,
+            dailyCorrection: true,
             qualitySampleAvailable,
             tryCommit);
         return _modalHost.Show(form, owner) == DialogResult.OK
@@ -80,10 +80,10 @@ internal sealed class CorrectionDialogService : ICommittingDailyCorrectionDialog
             initialText,
             enableTermLearning: true,
             enableUnchangedSamples: false,
-            dailyMode: true,
+            dailyCorrection: true,
             qualitySampleAvailable: false,
-            tryCommit: commit,
-            proposeHistory: propose);
+            tryDailyCommit: commit,
+            historyProposal: propose);
 
         return _modalHost.Show(form, owner) == DialogResult.OK
             ? form.EditResult

@@ -146,7 +146,7 @@ internal static class CorrectionTermLearning
         // refuse are rejected here rather than at save time.
         try
         {
-            _ = PersonalTermDictionary.Create(new[] { candidate }, replacementEnabled: true);
+            _ = PersonalTermDictionary.Create(new[] { candidate }, enabled: true);
         }
         catch (Exception ex) when (!AudioEndpointExceptionPolicy.IsCritical(ex))
         {
@@ -272,7 +272,7 @@ internal static class CorrectionTermLearning
             else
                 terms.Add(term);
             // Checks the merged list is accepted by the dictionary before it is saved.
-            _ = PersonalTermDictionary.Create(terms, replacementEnabled: true);
+            _ = PersonalTermDictionary.Create(terms, enabled: true);
             return controller.Save(new(true, terms)) == PersonalTermStoreStatus.Success;
         }
         catch (Exception ex) when (!AudioEndpointExceptionPolicy.IsCritical(ex))

@@ -151,6 +151,11 @@ internal sealed class DesktopAppearance : IDisposable
     internal Label Label(string text, float size = BodySize, bool bold = false) { return new Label { Text = text, AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false, Font = Type(size, bold ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular), ForeColor = Ink, Margin = new Padding(0, 0, 0, 10) }; }
     internal LiveStatusLabel StatusLabel(string text, float size = BodySize, bool bold = false) { return new LiveStatusLabel { Text = text, AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false, Font = Type(size, bold ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular), ForeColor = Ink, Margin = new Padding(0, 0, 0, 10) }; }
     internal Button Button(string text, bool primary = false) { return new DesktopButton { Text = text, AutoSize = true, MinimumSize = new Size(72, 32), Padding = new Padding(12, 2, 12, 2), FlatStyle = FlatStyle.Flat, BackColor = primary ? Accent : Soft, ForeColor = primary ? AccentText : Ink, Font = Type(BodySize, primary ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular), Margin = new Padding(0, 0, 8, 6), UseVisualStyleBackColor = false, DisabledFill = Soft, DisabledInk = Faint, FlatAppearance = { BorderColor = Border, BorderSize = 0 } }; }
+    /// <summary>A button that reads as a link: copper text on the canvas, no fill.</summary>
+    internal Button Link(string text) { var button = Button(text); button.BackColor = Canvas; button.ForeColor = CopperText; button.Font = Type(BodySize, System.Drawing.FontStyle.Bold); button.MinimumSize = new Size(0, 28); button.Padding = new Padding(6, 0, 6, 0); return button; }
+    private Font? _body;
+    /// <summary>The body font, made once.</summary>
+    internal Font Body => _body ??= Type(BodySize);
     internal Button Toggle(string text) {
         // High contrast falls back to a plain button, so the custom switch drawing and its colours
         // are never used there.

@@ -24,7 +24,8 @@ internal sealed record DictationCoordinatorUpdate(
     bool TranscriptReady = false,
     DictationAutoStopReason AutoStop = DictationAutoStopReason.None,
     bool KeepsCanceledText = false,
-    bool PastesCanceledText = false);
+    bool PastesCanceledText = false,
+    string? PreservePath = null);
 
 /// <summary>
 /// Text produced for a canceled dictation generation, tagged with the
@@ -32,7 +33,7 @@ internal sealed record DictationCoordinatorUpdate(
 /// </summary>
 internal sealed record CanceledDictationText(
     Guid GenerationId,
-    string Text,
+    string? Text,
     bool Failed);
 
 /// <summary>
@@ -61,8 +62,8 @@ internal sealed record PlacementOutcomeSummary(
             outcome.TargetKind,
             PlacementOutcomeSemantics.Certainty(outcome),
             outcome.Progress is not null,
-            outcome.Background,
-            outcome.Evidence,
+            outcome.Background ?? BackgroundDeliveryNote.None,
+            outcome.Evidence ?? DeliveryEvidence.NotEstablished,
             outcome.CheckQueuedBackgroundWrite);
 }
 

@@ -205,7 +205,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
     }
 
     private string CleanFinal(string text)
-        => AlfabeMetadata.Final(text, AlfabeLog);
+        => GalvaRa.Text.MetinZinciri.Final(text, AlfabeLog);
 
     internal DictationStageTimings LastStageTimings => Volatile.Read(ref _lastStageTimings);
     internal ProcessingTimeoutReport LastTimeout => Volatile.Read(ref _lastTimeout);

@@ -242,12 +242,12 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             // The tail is transcribed only when audio remains past the warm-up's cut. If the
             // warm-up already covers the whole buffer, or produced nothing, the full buffer goes
             // through the main engine instead.
-            if (warmed is { } done && done.Next < samples.Length)
+            if (warmed is { } done && done.Covered < samples.Length)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The range operator on an array allocates a new array, which is why the finally
                 // below clears it.
-                var rest = samples[done.Next..];
+                var rest = samples[done.Covered..];
                 try
                 {
                     var cleanTail = (await preTranscriber.Engine
@@ -255,7 +255,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
                         .ConfigureAwait(false)).Trim();
                     LongDictationPreTranscriber.Diagnostic?.Invoke(
                         "asr_piece_final", new { tailMs = rest.Length / 16 });
-                    return (LongDictationPreTranscriber.Join(done.Text, cleanTail, done.Cut),
+                    return (LongDictationPreTranscriber.Join(done.Text, cleanTail, done.QuietCut),
                         false, preTranscriber.Pieces, rest.Length / 16);
                 }
                 catch (Exception exception) when (!cancellationToken.IsCancellationRequested
@@ -616,7 +616,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             PipelineSafetyCode: pipelineSafetyCode,
             PlacementElapsedMilliseconds: placementElapsedMilliseconds,
             TotalElapsedMilliseconds: totalElapsedMilliseconds,
-            IsTranscriptReady: transcriptReady));
+            TranscriptReady: transcriptReady));
         ResetProcessingTiming();
         // Queued recordings start only after this generation has fully finished and published.
         TryBeginQueuedProcessing();
@@ -648,7 +648,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             {
                 RemoveQueuedRecording(waiting, DictationCompletionKind.TimedOut,
                     DictationUpdateKind.TimedOut, "PROCESSING_TIMEOUT",
-                    keepRecovery: false);
+                    keep: false);
             }
             return;
         }

@@ -138,7 +138,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             if (context is not null)
                 await ReleaseOverlappingCaptureAsync(context, true).ConfigureAwait(false);
             Publish(new(DictationUpdateKind.Failed, State, generation,
-                Code: MicStartErrorCode(exception)));
+                ErrorCode: MicStartErrorCode(exception)));
             command.Completion.TrySetResult(null);
         }
     }
@@ -191,7 +191,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             samples = null;
             RefreshVisibleSnapshot();
             Publish(new(DictationUpdateKind.ProcessingStarted, DictationState.Processing, pending.Generation,
-                AudioSeconds: seconds, AutoStopReason: autoStop));
+                AudioSeconds: seconds, AutoStop: autoStop));
             TrackBackground(PostTimeoutAsync(pending.Generation, DictationPhase.Processing,
                 RemainingBudget(pending), pending.Timeout.Token));
             TryBeginQueuedProcessing();
@@ -204,8 +204,8 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             }
             await ReleaseOverlappingCaptureAsync(recording, cancel: true).ConfigureAwait(false);
             CompleteQueuedWaiters(recording.Waiters, new DictationCompletion(
-                DictationCompletionKind.Failed, recording.Generation, Code: "MIC_STOP"));
-            Publish(new(DictationUpdateKind.Failed, State, recording.Generation, Code: "MIC_STOP"));
+                DictationCompletionKind.Failed, recording.Generation, ErrorCode: "MIC_STOP"));
+            Publish(new(DictationUpdateKind.Failed, State, recording.Generation, ErrorCode: "MIC_STOP"));
         }
     }
 
@@ -372,9 +372,9 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             Array.Clear(pending.Samples);
         }
         RefreshVisibleSnapshot();
-        CompleteQueuedWaiters(pending.Waiters, new DictationCompletion(completion, pending.Generation, Code: code));
+        CompleteQueuedWaiters(pending.Waiters, new DictationCompletion(completion, pending.Generation, ErrorCode: code));
         Publish(new(update, State, pending.Generation, code, keep ? pending.Samples.Length / 16_000d : 0,
-            AutoStopReason: DictationAutoStopReason.None, PreserveSamples: keep));
+            AutoStop: DictationAutoStopReason.None, KeepsCanceledText: keep));
     }
 
     /// <summary>
@@ -389,22 +389,30 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
         TrackBackground(Run());
         async Task Run()
         {
+            var marked = false;
             try
             {
                 await _criticalFailures.AwaitQuiescenceAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
                 if (State != DictationState.Processing && CurrentGeneration is null)
                 {
                     SetSnapshot(DictationState.Processing, generation);
+                    marked = true;
                 }
                 string path = await RecoveryStore.PersistAsync(samples).ConfigureAwait(false);
                 Publish(new(DictationUpdateKind.Failed, State, generation, "MIC_STOP", PreservePath: path));
             }
             finally
             {
+                // The kept words come back through CanceledTextReady even when persisting failed;
+                // the bytes stay charged until then.
+                await RecoverCanceledAsync(generation, samples).ConfigureAwait(false);
                 Array.Clear(samples);
                 Interlocked.Add(ref _queuedAudioBytes, -(long)samples.Length * sizeof(float));
                 Interlocked.Decrement(ref _queuedRecoveries);
-                if (State != DictationState.Idle) SetSnapshot(DictationState.Idle, null);
+                // Only the state this recovery set is undone; a session started since keeps its own.
+                if (marked && ProcessingGeneration == generation) SetSnapshot(DictationState.Idle, null);
+                // A clip queued behind the recovery starts on the pump once it wakes.
+                Post(new BarrierCommand(CompletionSource<bool>()));
             }
         }
     }

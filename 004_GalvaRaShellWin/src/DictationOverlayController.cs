@@ -885,4 +885,6 @@ internal readonly record struct OverlayStartAcknowledgement(
     Guid CorrelationId,
     long AcceptedTimestamp,
     bool MicrophoneLive = false,
-    float LiveLevel = 0);
+    float LiveLevel = 0,
+    bool TransientUiPresented = false,
+    long DisplayPresentDurationMs = 0);

@@ -44,7 +44,7 @@ internal static class DictationStatisticsApp
             $@"(?<![\p{{L}}\p{{N}}]){Regex.Escape(site.Item1)}(?![\p{{L}}\p{{N}}])",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant), site.Item2)).ToArray();
 
-    internal static bool IsBrowserProcess(string processName) => Browsers.Contains(OverlayTargetResolver.AppName(processName));
+    internal static bool IsBrowserProcess(string processName) => Browsers.Contains(OverlayTargetResolver.AppName(processName, null));
 
     /// <summary>Spoken seconds only, never the silence that ended the recording.</summary>
     internal static double SpokenSeconds(double audio, bool silenceStop) =>

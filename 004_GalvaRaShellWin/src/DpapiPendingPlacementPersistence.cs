@@ -118,7 +118,7 @@ internal sealed class DpapiPendingPlacementPersistence : IPendingPlacementPersis
                     persisted.Status,
                     persisted.NativeError,
                     persisted.TargetKind,
-                    progress: progress);
+                    Progress: progress);
                 items.Add(new PendingPlacementItem(
                     request,
                     outcome,
@@ -292,7 +292,7 @@ internal sealed class DpapiPendingPlacementPersistence : IPendingPlacementPersis
                 item.Status,
                 item.NativeError,
                 item.TargetKind,
-                progress: new PlacementProgress(
+                Progress: new PlacementProgress(
                     item.FullyAcceptedPrefix,
                     item.AmbiguousSegment,
                     item.DefinitelyNotAttemptedSuffix,

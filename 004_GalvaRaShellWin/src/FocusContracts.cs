@@ -244,6 +244,8 @@ internal enum NativeFocusKind
     EditDocument,
     TerminalText,
     WordTextImage,
+    SafeEdit = EditDocument,
+    WebArticle = EditDocument,
 }
 
 internal enum NativeFocusReadRoute

@@ -44,7 +44,7 @@ public readonly record struct HotkeyToggleSignal(
     /// <summary>
     /// Why the foreground's age is unknown; null when the age is valid.
     /// </summary>
-    internal string ForegroundAgeUnknown { get; init; }
+    internal string? ForegroundAgeUnknown { get; init; }
 
     /// <summary>Whether the entry input is the shell's own.</summary>
     internal bool LastInputOnShell { get; init; }

@@ -80,13 +80,13 @@ internal sealed record KabukMetinHattiKurulumu(
         // KisaltmaYukle sits inside the factory lambda, so the package is loaded only if and when
         // the factory is invoked, not on the legacy path.
         var secilen = KabukHatSecimi.Sec(eski, () => new YeniHatKabukKoprusu(
-            anlikYolu: () => DikteAnlik.Al(AppContext.BaseDirectory, words(), () => correction() is { } araciCorrection ? YeniU8Araci.Al(araciCorrection) : null),
-            anlikOnar: anlik => new TermTextFinisher(v4, () => anlik.EkTerimler,
-                spellingRepairer: (text, keep) => correction()?.RepairSpelling(text, keep) ?? text),
-            sayiCevirici: numbers,
-            v4Etkin: v4,
-            u8Etkin: u8,
-            yazimOnar: (text, keep) => YeniYazimAdaptor.Onar(correction(), text, keep),
+            snapshot: () => DikteAnlik.Al(AppContext.BaseDirectory, words(), () => correction() is { } araciCorrection ? YeniU8Araci.Al(araciCorrection) : null),
+            finisher: anlik => new TermTextFinisher(v4, () => anlik.EkTerimler,
+                repairSpelling: (text, keep) => correction()?.RepairSpelling(text, keep) ?? text),
+            numbers: numbers,
+            v4: v4,
+            u8: u8,
+            yazimOnarimi: (text, keep) => YeniYazimAdaptor.Onar(correction(), text, keep),
             kisaltmaPaketi: KisaltmaYukle(log)), yeniHatEtkin);
         // With the new bridge, term finishing comes from the bridge itself; otherwise a separate
         // finisher uses the snapshot's canonical terms only while the snapshot is enabled, and
@@ -97,7 +97,7 @@ internal sealed record KabukMetinHattiKurulumu(
                 () => words() is { Enabled: true } snapshot ? snapshot.Terms.Select(term => term.Canonical) : Array.Empty<string>(),
                 (text, keep) => correction() is { } c && u8() ? c.Apply(text, keep) : text,
                 log,
-                spellingRepairer: (text, keep) => correction()?.RepairSpelling(text, keep) ?? text).Apply;
+                repairSpelling: (text, keep) => correction()?.RepairSpelling(text, keep) ?? text).Apply;
         var pipeline = secilen;
         // In lab capture, the chain is wrapped so startup spelling depends on the correction tool
         // being ready.

@@ -57,7 +57,7 @@ internal sealed class KarincaPromptForm : Form
         // Choosing the decline button as default only applies to yes/no prompts; a single-button
         // prompt has nothing else to fall back to.
         var declineIsDefault = two && defaultButton == MessageBoxDefaultButton.Button2;
-        AcceptChoice = _appearance.Button(accept ?? (two ? "Evet" : "Tamam"), emphasized: true);
+        AcceptChoice = _appearance.Button(accept ?? (two ? "Evet" : "Tamam"), primary: true);
         // The danger colour follows the danger flag, or when that is null, an accept label of
         // "Sil". High contrast mode keeps system colours so the button stays legible.
         if (two && (danger ?? accept == "Sil") && !SystemInformation.HighContrast)
@@ -157,10 +157,11 @@ internal sealed class KarincaPromptForm : Form
             : DialogResult.OK;
     }
 
-    internal static (bool Accepted, bool ChoiceChecked) AskWithChoice(
-        string caption, string message, string accept, string? choice, bool danger = true)
+    internal static (bool Confirmed, bool Checked) AskWithChoice(
+        string caption, string message, string accept, string? choice, bool danger = true, bool alsoDefaultChecked = false)
     {
         var option = choice is null ? null : NewChoice(choice);
+        if (option is not null) option.Checked = alsoDefaultChecked;
         using var prompt = new KarincaPromptForm(caption, message, MessageBoxButtons.YesNo,
             MessageBoxDefaultButton.Button2, accept, null, option, danger: danger, contentTakesFocus: false);
         var accepted = prompt.ShowDialog() == DialogResult.Yes;

@@ -25,4 +25,5 @@ internal enum LabCaptureOutcome
     Text,
     NoText,
     NoSpeech,
+    Success = Text,
 }

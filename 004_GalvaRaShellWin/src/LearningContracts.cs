@@ -73,6 +73,10 @@ internal enum LearningEndReason
     refused,
     failed,
     notFound,
+    /// <summary>A terminal field that never became readable after the paste.</summary>
+    startupTimeout,
+    /// <summary>The pasted-into control went away.</summary>
+    controlLost,
 }
 
 internal enum LearningEndpoint

@@ -1,7 +1,7 @@
 namespace GalvaRa.Shell.Win;
 
 /// <summary>Immutable native field identity. Array inputs are copied so the identity cannot change.</summary>
-internal sealed class NativeFocusIdentity
+internal class NativeFocusIdentity
 {
     private readonly int[] _rootRuntimeId;
     private readonly int[] _anchorRuntimeId;

@@ -366,7 +366,7 @@ internal sealed class NestScene : Control
         {
             g.SmoothingMode = SmoothingMode.None;
             ColonySprites.DrawWalkFrame(g, frames, layout.Foot.X, layout.Foot.Y,
-                layout.PixelScale, layout.Facing, layout.Phase, alpha);
+                layout.PixelScale, layout.Facing, layout.Phase, alpha, 1f);
         }
         finally { g.Restore(ant); }
     }

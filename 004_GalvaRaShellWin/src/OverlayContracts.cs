@@ -205,6 +205,8 @@ internal enum PreviousDictationState
     Failed,
     Canceled,
     NoText,
+    /// <summary>Another dictation is still being worked on; only its title is shown.</summary>
+    TitleOnly,
 }
 
 internal enum StartTargetRule
@@ -224,4 +226,5 @@ internal enum StickySource
     Click,
     Carried,
     Hap,
+    Memory = Click,
 }

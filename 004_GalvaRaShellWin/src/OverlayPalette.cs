@@ -15,7 +15,7 @@ internal static class OverlayPalette
     /// <summary>
     /// The skin's glass colour at any alpha; GlassAlpha 255 gives it fully opaque.
     /// </summary>
-    internal static Color Glass(int alpha) => Color.FromArgb(alpha, GlassRgb);
+    internal static Color Glass(int alpha = GlassAlpha) => Color.FromArgb(alpha, GlassRgb);
     internal static Color Ink => Surface.Ink;
     internal static Color Ink2 => Surface.Ink2;
     internal static Color Quiet => Surface.Quiet;

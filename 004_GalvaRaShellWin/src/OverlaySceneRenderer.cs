@@ -80,7 +80,7 @@ internal static partial class OverlaySceneRenderer
         {
             var still = ColonyWorld.Still(f.Phase, width, f.Level * look.Motion);
             still.Draw(g, size, accent, f.PhaseSeconds, bare: false, light: f.Bare
-                ? new ColonyLight(0, 0, 0, 0, bare: true) : null);
+                ? new ColonyLight(0, 0, 0, 0, Bare: true) : null);
             return;
         }
         if (memory.Colony == null)

@@ -10,7 +10,7 @@ namespace GalvaRa.Shell.Win;
 /// <param name="Warning">What Sticky found out as it wrote, when that is worth the user's eyes.</param>
 internal sealed record OverlayTarget(
     string App,
-    string? Title,
+    string? Title = null,
     string? IconPath = null,
     TargetWarning? Warning = null)
 {
@@ -645,16 +645,17 @@ internal sealed class OverlayTargetFeed : IDisposable
 
         var current = probe.Current();
         // The policy weighs the captured target against the live foreground using input and switch
-        // times; only UserChose and Stuck name a window.
-        var verdict = StopTargetPolicy.Judge(stuck, current, since, clock.LastInput, clock.ForegroundSince(current.WindowHandle), invokedAt: null,
-                userInitiatedForeground: clock.LastInputOnShell);
+        // times; only a user choice or an unmoved target names a window.
+        var verdict = StopTargetPolicy.Judge(stuck, current, since, clock.LastInput, clock.ForegroundSince(current.WindowHandle),
+                inputOnShell: clock.LastInputOnShell);
         if (verdict == StopTargetVerdict.UserChose)
         {
             // His taskbar choice, and the decision to write here (Design §3.4), both live in the clock.
             clock.MarkLineChoice(current, Stopwatch.GetTimestamp());
             Name(current, remember: true);
         }
-        else if (verdict == StopTargetVerdict.Stuck) Name(stuck, remember: true);
+        // The captured window stands when nothing moved or nobody chose the newcomer.
+        else if (verdict is StopTargetVerdict.Same or StopTargetVerdict.NotChosen) Name(stuck, remember: true);
         // else: someone else's foreground; nothing is shown, and nothing is discarded
     }
 

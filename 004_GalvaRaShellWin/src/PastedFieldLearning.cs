@@ -38,7 +38,7 @@ internal sealed class PastedFieldLearning : IDisposable
         _delay = delay ?? Task.Delay;
         _targetClass = targetClass ?? LearningTargetClassifier.Read;
         _time = timeProvider ?? TimeProvider.System;
-        _memory = memory ?? new(timeProvider: _time);
+        _memory = memory ?? new(time: _time);
         _safety = safety ?? (_ => null);
         _terminalLearning = terminalLearning ?? UiaPastedFieldReader.TerminalLearning;
         _bKapisi = bKapisi;
@@ -261,7 +261,7 @@ internal sealed class PastedFieldLearning : IDisposable
             {
                 ChangedWords = CorrectionTermLearning.ChangedWordCount(pasted, candidate)
             };
-            var term = CorrectionTermLearning.Suggest(pasted, candidate, out var rejected, auditable: false);
+            var term = CorrectionTermLearning.Suggest(pasted, candidate, out var rejected);
             if (term is null)
                 return result with { Outcome = PastedFieldOutcome.NotTerm, Rejected = rejected };
             var variant = term.Variants.Single();

@@ -42,4 +42,10 @@ internal enum PersonalTermStoreStatus
     /// NewerVersion means data came from a newer schema and must not be rewritten.
     /// </summary>
     NewerVersion,
+    /// <summary>The file is unreadable and no backup exists; it is kept as it is.</summary>
+    BackupUnavailable,
+    /// <summary>The file and its backup are both unreadable; both are kept.</summary>
+    UnreadableRetained,
+    Loaded = Success,
+    NotFound = Missing,
 }

@@ -36,6 +36,12 @@ internal enum PlacementStatus
     VerificationFailed,
     DeferredToUser,
     ActivationDisabled,
+    Typed = Verified,
+    Placed = Verified,
+    Delivered = Verified,
+    Auto = Verified,
+    SessionOk = Verified,
+    Clipboard = DeferredToUser,
 }
 
 internal enum PlacementTargetPolicy

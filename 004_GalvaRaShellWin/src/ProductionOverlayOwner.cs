@@ -48,7 +48,7 @@ internal sealed class DefaultProductionOverlayControllerFactory : IProductionOve
             () => new NoActivateOverlayForm(),
             () => new WinFormsOverlayRefreshTimer(),
             () => new DictationOverlayStateMachine(
-                inputIdleProbe: UserInputClock.SinceLastInput))
+                sinceLastInput: UserInputClock.SinceLastInput))
     {
     }
 

@@ -28,7 +28,7 @@ internal static class ProductionPersonalTermComposition
             return new(
                 FaithfulTurkishTextPipeline.LoadDefaultRules(baseDirectory),
                 PersonalTermStoreStatus.IoFailure,
-                IsLoaded: false);
+                Loaded: false);
         }
     }
 
@@ -42,7 +42,7 @@ internal static class ProductionPersonalTermComposition
         // A missing snapshot becomes an empty list so the reloadable pipeline always has a
         // snapshot to compare against later.
         var snapshot = load.Snapshot ?? new PersonalTermStoreSnapshot(
-            StoreLoaded: true,
+            Enabled: true,
             Array.Empty<PersonalTermDefinition>());
         // Without a loaded snapshot, the default rules are used rather than a personal pipeline
         // built from the empty list.
@@ -56,8 +56,8 @@ internal static class ProductionPersonalTermComposition
                 initial,
                 snapshot,
                 load.Status,
-                storeLoaded: load.Snapshot is not null),
+                loaded: load.Snapshot is not null),
             load.Status,
-            IsLoaded: load.Snapshot is not null);
+            Loaded: load.Snapshot is not null);
     }
 }

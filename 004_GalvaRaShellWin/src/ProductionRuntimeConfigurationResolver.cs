@@ -2,7 +2,7 @@ using GalvaRa.Core;
 
 namespace GalvaRa.Shell.Win;
 
-internal sealed class ProductionRuntimeConfigurationResolver
+internal sealed partial class ProductionRuntimeConfigurationResolver
 {
     /// <summary>
     /// Only this exact file name, byte size and hash is accepted as the production model.

@@ -37,6 +37,8 @@ internal enum ProductionAsrState
     Failed,
     Disposed,
     Sleeping,
+    /// <summary>The admission check's name for Preparing: a worker is being started.</summary>
+    Starting = Preparing,
 }
 
 internal enum ProductionAsrManualRetryStatus
@@ -110,6 +112,9 @@ internal enum RuntimeConfigurationStatus
     SettingsUnavailable,
     ModelMissing,
     ModelInvalid,
+    /// <summary>The model setup's names for the two model failures.</summary>
+    Missing = ModelMissing,
+    Invalid = ModelInvalid,
 }
 
 /// <summary>

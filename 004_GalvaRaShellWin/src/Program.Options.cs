@@ -112,7 +112,9 @@ internal sealed record ClipboardTransactionDiagnostic(
     bool FallbackAttempted = false,
     bool? FallbackSucceeded = null,
     bool Fatal = false,
-    int? NativeError = null);
+    int? NativeError = null,
+    bool SnapshotDisposed = false,
+    bool CloseFailedHandleMayRemainAcquired = false);
 
 internal sealed record RawClipboardStageResult(
     RawClipboardStageStatus Status,

@@ -11,10 +11,10 @@ internal partial class QualityReviewForm : Form
     {
         private static readonly System.Globalization.CultureInfo Turkish = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
 
-        public IReadOnlyList<StatsBar> Bars { get; init; }
-        public string BarsLabel { get; init; }
-        public IReadOnlyList<StatsApp> Apps { get; init; }
-        public IReadOnlyList<StatsKind> Kinds { get; init; }
+        public IReadOnlyList<StatsBar> Bars { get; init; } = Bars;
+        public string BarsLabel { get; init; } = BarsLabel;
+        public IReadOnlyList<StatsApp> Apps { get; init; } = Apps;
+        public IReadOnlyList<StatsKind> Kinds { get; init; } = Kinds;
 
         // The first and the last day counted.
         internal DateOnly First { get; init; }

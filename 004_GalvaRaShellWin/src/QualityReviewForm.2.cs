@@ -240,7 +240,7 @@ internal partial class QualityReviewForm : Form
             Margin = Padding.Empty,
             Anchor = AnchorStyles.Top | AnchorStyles.Left,
         };
-        _retryAsr = _appearance.Button("Yeniden dene", highlight: true);
+        _retryAsr = _appearance.Button("Yeniden dene", primary: true);
         _retryAsr.Name = "retry-asr";
         _retryAsr.Visible = false;
         _retryAsr.Margin = new Padding(16, 0, 0, 0);
@@ -249,7 +249,7 @@ internal partial class QualityReviewForm : Form
         {
             if (_desktopActions?.RetryAsr is not { } retry) return;
             _retryAsr.Enabled = false;
-            await RunDesktopCommandAsync(retry, rethrow: true);
+            await RunDesktopCommandAsync(retry, whileDictating: true);
             _retryAsr.Enabled = true;
         };
         status.Controls.Add(_statusMark, 0, 0);
@@ -370,7 +370,7 @@ internal partial class QualityReviewForm : Form
             ForeColor = _appearance.Ink,
             Font = _appearance.Type(12.75f, FontStyle.Regular),
             AccessibleName = "Son dikte metni",
-            Text = HomeEmptyText(DictationHotkey.CapsLock),
+            Text = HomeEmptyText(DictationHotkey.CapsLock, null),
         };
         Panel frame = new()
         {

@@ -305,7 +305,7 @@ internal partial class QualityReviewForm : Form
         meter.Controls.Add(_microphoneCheckStatus, 0, 1);
         meter.SetColumnSpan(_microphoneCheckStatus, 2);
         sectionHeading.AddBelow(meter);
-        _startMicrophoneCheck.Click += (_, _) => _desktopActions?.MicrophoneCheck?.Start();
+        _startMicrophoneCheck.Click += new MicrophoneCheckView { form = this, page = page, sectionHeading = sectionHeading }.StartCheck;
         _stopMicrophoneCheck.Click += (_, _) => _desktopActions?.MicrophoneCheck?.Stop();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>

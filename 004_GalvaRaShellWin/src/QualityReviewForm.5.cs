@@ -228,7 +228,7 @@ internal partial class QualityReviewForm
         // When the index finishes building with an empty query, only the status line needs
         // updating. With a query, the list is marked stale and rebuilt so the earlier partial
         // results are replaced.
-        _recentSearch.IndexReady += () => { if (IsDisposed) return; if (_recentQuery.Length == 0) RefreshRecentStatus(); else { _recentSearchStale = true; RefreshRecentList(_lastDesktopState, warming: true); } };
+        _recentSearch.IndexReady += () => { if (IsDisposed) return; if (_recentQuery.Length == 0) RefreshRecentStatus(); else { _recentSearchStale = true; RefreshRecentList(_lastDesktopState, searchOnly: true); } };
         _recentSearchClock.Tick += (_, _) => { _recentSearchClock.Stop(); SearchRecentNow(); };
         // The search is released along with the timers when the form is disposed, so no index
         // callback runs after disposal.
@@ -372,7 +372,7 @@ internal partial class QualityReviewForm
             // not the half second that started before they had a search at all.
             if (!_warming) TouchMeter.Begin("onceki:ara");
             _recentQuery = query;
-            RefreshRecentList(_lastDesktopState, warming: true);
+            RefreshRecentList(_lastDesktopState, searchOnly: true);
         }
     }
 

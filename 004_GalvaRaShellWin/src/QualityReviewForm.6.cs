@@ -618,7 +618,7 @@ internal partial class QualityReviewForm : Form
     }
 
     private SettingLine Row(DesktopCard group, string title,
-                            Control description, Control? action,
+                            Control description, Control? action = null,
                             Label? word = null)
     {
         var titleLabel = new DesktopLeadLabel

@@ -238,7 +238,7 @@ internal partial class QualityReviewForm : Form
 						// On failure the old texts are kept and only the refresh runs again.
 						if (task.IsCompletedSuccessfully)
 						{
-							_labRecordsText = task.Result.labRecords.HasValue ? LabRecordsText(task.Result.labRecords.Value) : null;
+							_labRecordsText = task.Result.labRecords is { } labRecords ? LabRecordsText(labRecords) : null;
 							_journalHasFiles = task.Result.journal == true;
 						}
 						RefreshOptionSettings(_lastDesktopState);

@@ -426,9 +426,9 @@ internal partial class QualityReviewForm : Form
             BackColor = _appearance.Canvas
         };
         Building(choices);
-        _statsResetRange = RadioChoice("stats-reset-range", false);
+        _statsResetRange = RadioChoice(choices, "stats-reset-range", false);
         // The second argument appears to select the "all" choice by default.
-        _statsResetAll = RadioChoice("stats-reset-all", true);
+        _statsResetAll = RadioChoice(choices, "stats-reset-all", true);
         _statsResetAll.Text = "Hepsi";
         body.Controls.Add(choices, 0, 1);
         _statsResetNote = new Label

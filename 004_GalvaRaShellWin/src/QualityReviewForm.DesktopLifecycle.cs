@@ -410,8 +410,8 @@ internal partial class QualityReviewForm
     // window appears finished rather than assembling into view.
     internal void ShowLaidOutOnce()
     {
-        TouchMeter.WindowRevealed(GalvaRa.Ui.WindowReveal.Show(
-            new GalvaRa.Ui.DwmWindowCloak(Handle),
+        TouchMeter.WindowRevealed(WindowReveal.Show(
+            new DwmWindowCloak(Handle),
             ShowWithBatchedLayout,
             () =>
             {

@@ -350,7 +350,7 @@ internal partial class QualityReviewForm : Form
         _displayedHotkey = null;
         // While a command or another dictation is pending, the save is refused and the old key
         // stays in force.
-        if (DesktopCommandRefused(commands: true))
+        if (DesktopCommandRefused(whileDictating: true))
         {
             // A command or another dictation is pending: the old key keeps
             // working, so nothing redirects to a dead end
@@ -528,7 +528,7 @@ internal partial class QualityReviewForm : Form
             return;
         }
         // The timer keeps running while a command cannot run, so the save is tried again later.
-        if (!CanRunDesktopCommand(refusePendingReload: false)) return;
+        if (!CanRunDesktopCommand(whileDictating: false)) return;
         _microphoneSaveWait.Stop();
         InputSaveTask = SaveMicrophoneAsync();
     }
@@ -560,7 +560,7 @@ internal partial class QualityReviewForm : Form
 
     private async Task SaveMicrophoneAsync()
     {
-        if (!CanRunDesktopCommand(refusePendingReload: false)
+        if (!CanRunDesktopCommand(whileDictating: false)
             || _desktopActions?.ReadState().IsDictationBusy != false
             || _microphoneChoice.SelectedItem is not MicrophonePreferenceOption option
             || !option.IsAvailable

@@ -161,7 +161,7 @@ internal partial class QualityReviewForm : Form
         // disposal of the player and selection.
         if (disposing && !_closing)
         {
-            if (_firstVisibilityTimer is not null) _firstVisibility.Publish(FirstVisibilityElapsed, commitBaseline: true);
+            if (_firstVisibilityTimer is not null) _firstVisibility.Publish(FirstVisibilityElapsed, observationEnded: true);
             _firstVisibilityTimer?.Stop();
             _firstVisibilityTimer?.Dispose();
             _firstVisibilityTimer = null;
@@ -360,7 +360,7 @@ internal partial class QualityReviewForm : Form
                 DailyTermChangeStatus.Unavailable => "Kelime listen şu an kullanılamıyor; eklenmedi.",
                 _ => "Kelime eklenemedi. Düzeltmen duruyor; yeniden deneyebilirsin."
             };
-        }, activateAppliedPreference: true);
+        }, whileDictating: true);
     }
 
     private void UndoDailyTerm()
@@ -379,7 +379,7 @@ internal partial class QualityReviewForm : Form
                 DailyTermChangeStatus.Conflict => "Kelime listen değişti; geri alınmadı.",
                 _ => "Geri alınamadı; listen olduğu gibi duruyor. Yeniden deneyebilirsin."
             };
-        }, activateAppliedPreference: true);
+        }, whileDictating: true);
     }
 
     /// <summary>Enters draft mode only from a user text change of the currently
@@ -545,6 +545,6 @@ internal partial class QualityReviewForm : Form
         SaveDailyEdit();
         // Copy only the exact saved text; a failed save leaves the draft untouched.
         if (_dailyExpected is not null) return;
-        RunDesktopCommand(() => actions.Read() != saved ? "Son dikte değişti; başka bir metin kopyalanmadı." : copy(saved.EntryId), activateAppliedPreference: false);
+        RunDesktopCommand(() => actions.Read() != saved ? "Son dikte değişti; başka bir metin kopyalanmadı." : copy(saved.EntryId), whileDictating: false);
     }
 }

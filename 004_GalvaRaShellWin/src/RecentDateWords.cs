@@ -1,3 +1,5 @@
+using GalvaRa.Core;
+
 namespace GalvaRa.Shell.Win;
 
 // Turns day words in a search into the days they stand for before the search runs:

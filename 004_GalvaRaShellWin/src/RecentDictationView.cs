@@ -102,6 +102,9 @@ internal sealed class RecentSearch
         ? _readyVersion == _version
         : _small.Ready;
 
+    /// <summary>True while a large list's search runs in the background; its answer comes with IndexReady.</summary>
+    internal bool Pending => _large && _request is not null;
+
     internal event Action? IndexReady;
 
     internal void Follow(IReadOnlyList<RecentDictationEntry> entries)
@@ -369,7 +372,7 @@ internal sealed class RecentSearch
                 yield return new RecentHit(
                     entry,
                     match,
-                    match.Kind == SearchMatchKind.Phrase);
+                    match.Kind == SearchMatchKind.Similar);
             }
         }
     }

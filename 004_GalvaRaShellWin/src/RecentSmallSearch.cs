@@ -223,7 +223,7 @@ internal sealed class RecentSmallSearch
         {
             if (byId.TryGetValue(id, out var entry))
             {
-                yield return new RecentHit(entry, match, match.Kind == SearchMatchKind.Time);
+                yield return new RecentHit(entry, match, match.Kind == SearchMatchKind.Similar);
             }
         }
     }

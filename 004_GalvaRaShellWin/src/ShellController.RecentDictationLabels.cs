@@ -110,8 +110,12 @@ internal static class RecentDictationLabel
         ["Oca", "Şub", "Mar", "Nis", "May", "Haz", "Tem", "Ağu", "Eyl", "Eki", "Kas", "Ara"];
 
     /// <summary>When, for a Turkish reader: the time alone today, "dün" plus the time yesterday, the date before that.</summary>
-    internal static string When(DateTimeOffset at, DateTimeOffset now, bool withTime = true)
+    internal static string When(DateTimeOffset at, DateTimeOffset now, bool withTime = true, bool relative = false)
     {
+        // Relative reads the last hour as minutes ago; anything older keeps the clock form.
+        var ago = now - at;
+        if (relative && ago >= TimeSpan.Zero && ago < TimeSpan.FromHours(1))
+            return ago < TimeSpan.FromMinutes(1) ? "az önce" : $"{(int)ago.TotalMinutes} dk önce";
         // Both times are converted to the local zone before their dates are compared, so "today"
         // and "dün" follow the user's calendar.
         var local = at.ToLocalTime().DateTime;

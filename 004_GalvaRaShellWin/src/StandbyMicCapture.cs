@@ -25,6 +25,7 @@ internal enum MicCaptureFailureCode
 {
     SelectionUnavailable,
     BackendCreateFailed,
+    Unavailable = SelectionUnavailable,
 }
 
 internal enum MicrophoneCheckState
@@ -48,6 +49,7 @@ internal enum MicrophonePreferenceStatus
     Unavailable,
     Stale,
     SaveFailed,
+    Selected = Applied,
 }
 
 /// <summary>
@@ -100,7 +102,7 @@ internal interface IMicEndpointVolume
 
 internal interface IMicPostRollSource
 {
-    MicPostRollMeasurement PostRoll { get; }
+    MicPostRollMeasurement? PostRoll { get; }
 }
 
 internal interface IMicAutoLevelStore

@@ -17,6 +17,9 @@ internal enum TargetEngine
     Java,
     Qt,
     CharWindow,
+    ConsoleCharacterPost = Console,
+    ConsoleWriteConsole = Console,
+    RenderText = Console,
 }
 
 /// <summary>

@@ -38,6 +38,32 @@ internal sealed class TargetPickState
     internal PickedWindow? Locked { get { lock (_gate) return _locked; } }
     internal StartTargetDecision? Decision { get { lock (_gate) return _decisions.GetValueOrDefault(_recording); } }
     internal StartTargetDecision? DecisionOf(Guid id) { lock (_gate) return _decisions.GetValueOrDefault(id); }
+    internal bool HasStartDecision(Guid id) { lock (_gate) return _decisions.ContainsKey(id); }
+    // Where the words of the armed recording go right now.
+    internal StartTargetDecision? RoutingNow() => Decision;
+    // The window a menu shows as chosen: the armed recording's target, or while idle the lock or
+    // sticky window the next dictation would carry.
+    internal PickedWindow? Choice { get { lock (_gate) return _recording != Guid.Empty ? _picked : _locked ?? _sticky; } }
+    internal bool TryUnlockFromCap() => Locked is not null && PickChanged(null, true);
+    internal bool ChooseFront(PickedWindow window) => PickChanged(window, true);
+    // A pick from the capsule. While idle it is kept as the lock the next start reads.
+    internal bool PickChanged(PickedWindow? window, bool captureStartRequestIfIdle)
+    {
+        if (TryChoose(window)) return true;
+        var identity = window is null || !captureStartRequestIfIdle ? null : _identifyLock(window);
+        bool released;
+        lock (_gate)
+        {
+            if (!captureStartRequestIfIdle || _recording != Guid.Empty) return false;
+            released = window is null && _locked is not null;
+            _locked = window; _lockIdentity = identity;
+            if (window is not null) { _sticky = window; _stickySource = StickySource.Pick; _stickyAt = System.Diagnostics.Stopwatch.GetTimestamp(); _chosenAt = Math.Max(_chosenAt, _stickyAt); }
+        }
+        if (window is not null) Tell("set", StickySource.Pick, null);
+        if (released) Tell("cleared", StickySource.Hap, "lock_released");
+        Changed?.Invoke(window);
+        return true;
+    }
     internal StartTargetDecision PrepareStart(Guid id, HotkeyToggleSignal signal, uint ownProcess)
     {
         // A hook timestamp of zero or less means none was recorded, so the press time falls back
@@ -55,7 +81,7 @@ internal sealed class TargetPickState
         }
         finally { lock (_gate) if (_preparingStartAt == pressedAt) _preparingStartAt = 0; }
     }
-    internal StartTargetDecision PrepareStart(Guid id, PickedWindow? front, bool own, bool hasField, bool userArrival, long? foregroundAgeMs,
+    internal StartTargetDecision PrepareStart(Guid id, PickedWindow? front, bool own, bool hasField, bool userArrival = false, long? foregroundAgeMs = null,
         long pressedAt = 0, nint? foregroundRoot = null)
     {
         // A dead lock is replaced by a live window with the same identity before it is read, so a
@@ -99,7 +125,7 @@ internal sealed class TargetPickState
         if (decision is null) return target;
         // With a decision but no overlay target, a clipboard-only target is created so routing and
         // warnings still show.
-        target ??= new OverlayTarget(Clipboard: "Pano", Input: null, Output: null, Warning: null);
+        target ??= new OverlayTarget("Pano", null);
         return target with { Routing = decision.Rule, Ambiguous = decision.Warned, Locked = decision.Locked,
             Warning = decision.ClosedLock ? new TargetWarning(ClosedLockWords, ClipboardRest)
                 : decision.ClipboardOnly ? new TargetWarning(UnclearWords, ClipboardRest) : target.Warning };

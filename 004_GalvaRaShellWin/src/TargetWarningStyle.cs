@@ -17,7 +17,7 @@ internal static class TargetWarningStyle
 
     internal static bool Active(OverlayScenePhase phase, OverlayTarget? target) =>
         target?.Ambiguous == true
-        && phase is OverlayScenePhase.Listening or OverlayScenePhase.Thinking;
+        && phase is OverlayScenePhase.Listening or OverlayScenePhase.Working;
 
     /// <summary>
     /// Only U3 takes 24 extra pixels, and only while the warning is active.

@@ -11,6 +11,10 @@ internal enum TerminalFieldWindowRelation
     Windowless,
     OwnedChild,
     Root,
+    /// <summary>Names the focus-path reader and policy use for the same relations.</summary>
+    None = Windowless,
+    Absent = Windowless,
+    Child = OwnedChild,
 }
 
 internal enum TerminalFieldClassCategory

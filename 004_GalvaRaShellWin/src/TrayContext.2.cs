@@ -21,10 +21,10 @@ public sealed partial class TrayContext : ApplicationContext
     readonly StartWithWindowsPreference _startWithWindows =
         new(new RegistryStartupRegistry(), Environment.ProcessPath ?? Application.ExecutablePath, null);
 
-    readonly Dictionary<Guid, (string Value, bool Programlama, bool Terminal)> _statisticsTargets = new();
+    readonly Dictionary<Guid, (string App, bool AutoStop, bool Clipboard)> _statisticsTargets = new();
 
     readonly System.Collections.Concurrent.ConcurrentDictionary<Guid,
-        (ForegroundTarget Target, bool IdeFallback)> _statisticsWindows = new();
+        (ForegroundTarget Target, bool Clipboard)> _statisticsWindows = new();
 
     readonly RegistryOverlayLookStore _lookStore = new();
     readonly CoordinatorUpdateGate _updateGate = new();
@@ -41,7 +41,7 @@ public sealed partial class TrayContext : ApplicationContext
         IDictationLatencyTrace> _latencyTraces = new();
 
     readonly System.Collections.Concurrent.ConcurrentDictionary<Guid,
-        (IDictationLatencyTrace Trace, string Reason, bool Success)> _terminalLatencies = new();
+        (IDictationLatencyTrace Trace, string Outcome, bool MicrophoneLive)> _terminalLatencies = new();
 
     /// <summary>
     /// The counter's starting point is the Stopwatch timestamp taken when the tray context is

@@ -46,7 +46,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // window list, the sticky wiring and every click below.
         bool selfElevated = ProcessElevationProbe.IsCurrentProcessElevated();
         int ownProcessId = Environment.ProcessId;
-        CapsulePick.ListWindows = () => BackgroundWindows.Enumerate(elevation, ownProcessId);
+        CapsulePick.ListWindows = () => BackgroundWindows.List(ownProcessId, selfElevated, elevation);
         CapsulePick.Current = () => picks.Choice;
         CapsulePick.Choose = window => picks.PickChanged(window, captureStartRequestIfIdle: true);
         // The handler is kept in a field so the same delegate can be unsubscribed later. It runs
@@ -55,7 +55,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // Named windows are what the matrix compares an exe-named identity's
         // destination against: a window named like an exe is only that exe when
         // it owns that exe's documents. Event-driven, like the list itself.
-        CapsulePick.Named = BackgroundWindows.NamedWindows;
+        CapsulePick.Named = () => _targetFeed.NamedWindow;
         // The right-click's first choice: the window frontmost right now, quite
         // possibly one a moment ago. Chosen WITHOUT switching focus — the click
         // already decided (issue 0057).
@@ -424,7 +424,7 @@ public sealed partial class TrayContext : ApplicationContext {
 
     private void OnCapsuleCancel(string via)
     {
-        DictationCancelSignal? signal;
+        DictationCancelSignal signal;
         // Only a successful reservation proceeds, so a second cancel from the capsule cannot fire
         // while the first is still held.
         if (_coordinator.TryReservePhysicalCancel(out signal))
@@ -521,7 +521,7 @@ public sealed partial class TrayContext : ApplicationContext {
                 _copySource,
                 _engine as ISpeechGateStatusSource,
                 updateTrace?.TextObservation,
-                candidatePipelineActive: _candidatePipeline is not null,
+                yeniMetinHatti: _candidatePipeline is not null,
                 textProcessEntered: updateTrace?.TextProcessEntered ?? false)
             : null;
         // Hold is queued before the update is applied. Release is queued after it, and it
@@ -542,7 +542,7 @@ public sealed partial class TrayContext : ApplicationContext {
     }
 
     private void OnOverlayFirstRendered(OverlayRenderReceipt receipt) {
-        _shellObservations.Mark(ShellObservationKind.VisibleGeneration, receipt.CorrelationId, renderedTimestamp: receipt.RenderedTimestamp);
+        _shellObservations.Mark(ShellObservationKind.VisibleGeneration, receipt.CorrelationId, at: receipt.RenderedTimestamp);
         // One workflow's reservation remains present in its private retention slot until
         // a complete render receipt applies; a resumption/write metric
         // predecessor is retired separately and cannot stomp its answer.
@@ -681,6 +681,7 @@ public sealed partial class TrayContext : ApplicationContext {
         if (update.Kind is DictationUpdateKind.Completed or DictationUpdateKind.CompletedDegraded)
             _ruleCounts?.Flush();
         CompleteLatencyTraceIfTerminal(update);
+        _runtimeStatus.Observe(update);
         _undo.Finished(update);
         if (_autoStops.Observe(update) is { } autoStop)
         {

@@ -231,7 +231,7 @@ public sealed partial class TrayContext : ApplicationContext
     {
         // The event is AutoReset, so each Set wakes the loop for exactly one toggle. The "Local\\"
         // prefix limits it to this session.
-        var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\KarincaAI-dev-toggle");
+        var signal = new EventWaitHandle(false, EventResetMode.AutoReset, DeveloperAudioMode.ToggleEventName);
         new Thread(() =>
         {
             while (signal.WaitOne())
@@ -268,7 +268,7 @@ public sealed partial class TrayContext : ApplicationContext
                 {
                     // Add on the exact snapshot, through the shared
                     // PersonalTermEdits seam.
-                    string error = PersonalTermEdits.TryAdd(before.Terms, heard, correct, out System.Collections.Generic.List<PersonalTermDefinition> terms, learned: false);
+                    string error = PersonalTermEdits.TryAdd(before.Terms, heard, correct, out System.Collections.Generic.List<PersonalTermDefinition> terms, learning: false);
                     return (error, before with { Terms = [.. terms] });
                 },
                 "Eklendi. Sonraki diktelerde “" + heard.Trim() + "” yerine “" + correct.Trim() + "” yazılır."),
@@ -512,7 +512,7 @@ public sealed partial class TrayContext : ApplicationContext
             variant,
             canonical,
             out var terms,
-            learned: true) is not null)
+            learning: true) is not null)
         {
             return false;
         }

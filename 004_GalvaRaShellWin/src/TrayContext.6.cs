@@ -472,9 +472,7 @@ public sealed partial class TrayContext : ApplicationContext
             // The thread pool does not own a tray; its work has to be marshaled
             // onto the tray thread before the menu item can be touched.
             version => Marshal(() => OnUpdateReady(version)),
-            onFinished: null,
-            installRetry: true,
-            onWithdrawn: () => Marshal(OnUpdateWithdrawn));
+            withdrawn: () => Marshal(OnUpdateWithdrawn));
         if (ruleDirectory is not null)
         {
             _ruleDownloader = new KuralPaketiIndirici(

@@ -198,10 +198,8 @@ public sealed partial class TrayContext
         // Created once and reused, so later calls share the same learning state even if the recent
         // list changes.
         var learning = _dailyTermLearning ??= new DailyTermLearning(terms, _recentDictations);
-        return new DesktopDailyTermActions(
-            proposalForToggleOn => learning.TryEnableFromRecent(proposalForToggleOn),
-            learning.TryDisableByOptOut,
-            learning.FriendlyNamesText);
+        // No undo description (null) means nothing can be taken back.
+        return new DesktopDailyTermActions(learning.Save, learning.Undo, () => learning.UndoDescription!);
     }
 
     private DesktopDailyCorrectionActions? CreateDailyCorrectionActions()
@@ -210,7 +208,7 @@ public sealed partial class TrayContext
         if (daily is null) return null;
 
         return new DesktopDailyCorrectionActions(
-            load: () =>
+            Read: () =>
             {
                 // A busy pipeline returns null, the same as a read failure, so the editor cannot
                 // load text that a dictation is about to replace.
@@ -219,7 +217,7 @@ public sealed partial class TrayContext
                 catch (Exception error) when (ProcessCriticalFailureCatchPolicy.IsOrdinary(error, _criticalFailures))
                 { return null; }
             },
-            save: (expected, corrected) =>
+            Save: (expected, corrected) =>
             {
                 if (IsDictationPipelineBusy())
                     return new DesktopDailyCorrectionResult(
@@ -404,11 +402,11 @@ public sealed partial class TrayContext
         () => _updater is not null,
         () => _microphoneMenu is not null,
         () => _termJournalStore is not null,
-        () => _bench.AutoSaveEnabled,
+        () => _bench?.AutoSaveEnabled == true,
         () => _runtimeStatus.LastSafe is not null || _runtimeStatus.LastDetail is not null || _copySource.Count > 0,
         () => _elevator.ProbeCanPrompt() || _elevatedNow == true,
         () => _elevator.RestartElevated(ExternalExitHandoff),
-        level => _updater?.ApplyOnExit(level),
+        level => RequestExit(level),
         () => HasPreparingDictation,
         DesktopExitRequests.PostTo(_anchor),
         (name, detail) => _log.Log(name, detail),

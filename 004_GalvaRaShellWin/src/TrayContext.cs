@@ -109,7 +109,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private Action _capsuleMenuCancel;
     private readonly DictationStatistics _statistics;
     private KuralSayaci _ruleCounts;
-    private SayacliKuralPaketi _userRules;
+    private KullaniciKuralPaketi _userRules;
 
     /// <summary>
     /// The daily self-updating rule pack's one worker.
@@ -171,7 +171,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private UserPreferenceChangedEventHandler _skinContrast;
 
     // Hot loop 5 (r-040 TS-B): arrived while Busy -> run after the current attempt.
-    private HotkeyPreference.DictationHotkey? _deferredHotkey;
+    private DictationHotkey? _deferredHotkey;
     private bool _silenceGuardReported;
     private bool _termsStoreReported;
 
@@ -226,7 +226,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     /// <summary>
     /// Owner P0-3: attaches the bounded usage-learning source. Called once from Program.Main.
     /// </summary>
-    internal void AttachUserRules(SayacliKuralPaketi rules) =>
+    internal void AttachUserRules(KullaniciKuralPaketi rules) =>
         _userRules = rules;
 
     /// <summary>
@@ -257,7 +257,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     /// Falls back to CapsLock while no hotkey preference exists, so the tip and bubbles always have
     /// a key name to show.
     /// </summary>
-    private HotkeyPreference.DictationHotkey CurrentHotkey => _hotkeyPreference?.Current ?? HotkeyPreference.DictationHotkey.CapsLock;
+    private DictationHotkey CurrentHotkey => _hotkeyPreference?.Current ?? DictationHotkey.CapsLock;
 
     private void RefreshIdleTip()
     {

@@ -13,4 +13,8 @@ internal enum UiaPollTrigger
     Event,
     Request,
     Selection,
+    ForegroundAll,
+    ForegroundDirty,
+    ForegroundDocument,
+    ForegroundCheap,
 }

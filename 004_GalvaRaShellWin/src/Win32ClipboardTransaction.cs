@@ -219,7 +219,7 @@ internal sealed class Win32ClipboardTransaction
             result = (ClipboardRestoreResult.Failed,
                 new ClipboardTransactionDiagnostic(
                     "native_exception",
-                    snapshotDisposed: true));
+                    SnapshotDisposed: true));
 
         }
 
@@ -238,10 +238,10 @@ internal sealed class Win32ClipboardTransaction
                     closeRetried
                         ? "close_failed_retry_succeeded"
                         : "close_failed_retry_failed",
-                    rollbackAttempted: result.Diagnostic.RollbackAttempted,
-                    rollbackSucceeded: result.Diagnostic.RollbackSucceeded,
-                    closeFailedHandleMayRemainAcquired: !closeRetried,
-                    win32Error: replacementError == 0 ? null : replacementError)
+                    RollbackAttempted: result.Diagnostic.RollbackAttempted,
+                    RollbackSucceeded: result.Diagnostic.RollbackSucceeded,
+                    CloseFailedHandleMayRemainAcquired: !closeRetried,
+                    NativeError: replacementError == 0 ? null : replacementError)
             );
         }
 
@@ -263,7 +263,7 @@ internal sealed class Win32ClipboardTransaction
                 snapshot.ReleaseRestore();
                 mustDispose = true;
                 return (ClipboardRestoreResult.Failed,
-                    new ClipboardTransactionDiagnostic("open_failed", snapshotDisposed: true));
+                    new ClipboardTransactionDiagnostic("open_failed", SnapshotDisposed: true));
             }
             var currentSequence = _api.GetClipboardSequenceNumber();
             if (currentSequence == 0)
@@ -271,7 +271,7 @@ internal sealed class Win32ClipboardTransaction
                 snapshot.ReleaseRestore();
                 mustDispose = true;
                 return (ClipboardRestoreResult.Failed,
-                    new ClipboardTransactionDiagnostic("sequence_zero", snapshotDisposed: true));
+                    new ClipboardTransactionDiagnostic("sequence_zero", SnapshotDisposed: true));
             }
             if (currentSequence != expectedSequence)
             {
@@ -301,18 +301,18 @@ internal sealed class Win32ClipboardTransaction
                 return (ClipboardRestoreResult.Restored,
                     new ClipboardTransactionDiagnostic(
                         attempt.RetryAttempted ? "restored_after_retry" : "restored",
-                        rollbackAttempted: attempt.RetryAttempted,
-                        rollbackSucceeded: attempt.RetryAttempted ? true : null));
+                        RollbackAttempted: attempt.RetryAttempted,
+                        RollbackSucceeded: attempt.RetryAttempted ? true : null));
             }
 
             return (ClipboardRestoreResult.Failed,
                 new ClipboardTransactionDiagnostic(
                     attempt.FallbackSucceeded == true ? "restore_failed_staged_fallback" : "restore_failed",
-                    rollbackAttempted: attempt.RetryAttempted,
-                    rollbackSucceeded: attempt.RetryAttempted ? false : null,
-                    snapshotDisposed: !attempt.MutationStarted,
-                    fallbackAttempted: attempt.FallbackAttempted,
-                    fallbackSucceeded: attempt.FallbackSucceeded));
+                    RollbackAttempted: attempt.RetryAttempted,
+                    RollbackSucceeded: attempt.RetryAttempted ? false : null,
+                    SnapshotDisposed: !attempt.MutationStarted,
+                    FallbackAttempted: attempt.FallbackAttempted,
+                    FallbackSucceeded: attempt.FallbackSucceeded));
         }
     }
 
@@ -357,7 +357,7 @@ internal sealed class Win32ClipboardTransaction
             { result.Dispose(); return RawClipboardStageStatus.Unsupported; }
             if (skipUnsupported &&
                 id != NativeClipboardFormats.Bitmap &&
-                id != NativeClipboardFormats.Enhmetafile &&
+                id != NativeClipboardFormats.EnhMetafile &&
                 !NativeClipboardFormats.IsGlobalMemory(id)) continue;
 
             var handle = _api.GetClipboardData(id);
@@ -374,7 +374,7 @@ internal sealed class Win32ClipboardTransaction
                 captures.Add((id, handle, true, (nuint)size));
                 continue;
             }
-            if (id == NativeClipboardFormats.Enhmetafile && skipUnsupported)
+            if (id == NativeClipboardFormats.EnhMetafile && skipUnsupported)
             {
                 if (!_api.TryGetEnhMetafileSizeBytes(handle, out var size) ||
                     !TryAddSnapshotBytes(ref totalBytes, size)) continue;
@@ -402,7 +402,7 @@ internal sealed class Win32ClipboardTransaction
         {
             // A metafile that cannot be duplicated is skipped rather than failing, matching the
             // lenient path that admitted it.
-            if (supported && id == NativeClipboardFormats.Enhmetafile)
+            if (supported && id == NativeClipboardFormats.EnhMetafile)
             {
                 var duplicate = _api.CopyEnhMetafile(handle);
                 if (duplicate != nint.Zero)
@@ -603,10 +603,10 @@ internal sealed class Win32ClipboardTransaction
         bool fallbackAttempted = false, bool? fallbackSucceeded = null,
         bool closeFailedHandleMayRemainAcquired = false, int? win32Error = null)
         => new(status, 0, null, new ClipboardTransactionDiagnostic(step,
-            rollbackAttempted: rollbackAttempted, rollbackSucceeded: rollbackSucceeded,
-            fallbackAttempted: fallbackAttempted, fallbackSucceeded: fallbackSucceeded,
-            closeFailedHandleMayRemainAcquired: closeFailedHandleMayRemainAcquired,
-            win32Error: win32Error));
+            RollbackAttempted: rollbackAttempted, RollbackSucceeded: rollbackSucceeded,
+            FallbackAttempted: fallbackAttempted, FallbackSucceeded: fallbackSucceeded,
+            CloseFailedHandleMayRemainAcquired: closeFailedHandleMayRemainAcquired,
+            NativeError: win32Error));
 
     private sealed class PreparedClipboardItem(NativeClipboardItem item, nint handle)
     {

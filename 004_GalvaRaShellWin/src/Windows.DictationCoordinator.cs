@@ -271,7 +271,11 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
         PublishCanceledText(new CanceledDictationText(generation.Id, text, failed));
     }
 
-    private void ClearGenerationResources(bool cancel)
+    /// <summary>
+    /// A normal completion passes disposeCommitArbiter: false, leaving the arbiter with the owner
+    /// it already has instead of closing it.
+    /// </summary>
+    private void ClearGenerationResources(bool cancel = true, bool disposeCommitArbiter = true)
     {
         // Exchange makes the abandon happen once even if teardown runs concurrently with another
         // clear.
@@ -284,7 +288,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
         // commit can land for this generation.
         var arbiter = Interlocked.Exchange(ref _activeCommitArbiter, null);
         Interlocked.Exchange(ref _activeCancelGate, null);
-        arbiter?.Close();
+        if (disposeCommitArbiter) arbiter?.Close();
         _activeLatencyTrace = null;
         var source = _generationCancellation;
         _generationCancellation = null;
@@ -727,6 +731,12 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             _currentGeneration = generation;
             RefreshVisibleSnapshot();
         }
+    }
+
+    /// <summary>Changes the state and keeps the generation it belongs to.</summary>
+    private void SetSnapshot(DictationState state)
+    {
+        lock (_snapshotSync) SetSnapshot(state, _currentGeneration);
     }
 
     private void Publish(DictationCoordinatorUpdate update)

@@ -159,7 +159,7 @@ internal sealed class WindowsInputInjector : IInputInjector
         // INPUT is a struct, so this edits a copy and the pressed entry in the chord stays
         // unchanged.
         var input = pressed;
-        input.ki.dwFlags |= KEYBD_EVENT_FLAGS.KEYEVENTF_KEYUP;
+        input.Anonymous.ki.dwFlags |= KEYBD_EVENT_FLAGS.KEYEVENTF_KEYUP;
         return input;
     }
 
@@ -167,12 +167,12 @@ internal sealed class WindowsInputInjector : IInputInjector
         => new()
         {
             type = INPUT_TYPE.INPUT_KEYBOARD,
-            ki = new KEYBDINPUT
+            Anonymous = { ki = new KEYBDINPUT
             {
                 wVk = key, wScan = scan,
                 dwFlags = (keyUp ? KEYBD_EVENT_FLAGS.KEYEVENTF_KEYUP : 0) |
                     (extended ? KEYBD_EVENT_FLAGS.KEYEVENTF_EXTENDEDKEY : 0),
                 time = 0, dwExtraInfo = NativeMethods.SENTINEL
-            }
+            } }
         };
 }
