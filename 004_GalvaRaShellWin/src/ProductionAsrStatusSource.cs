@@ -21,6 +21,15 @@ internal interface IProductionAsrStatusSource
 /// <summary>One started worker process of one generation; disposing stops it.</summary>
 internal interface IProductionAsrWorkerSession : IAsyncDisposable
 {
+    /// <summary>The worker's started message: backend, device and speech gate.</summary>
+    GalvaRa.AsrProductProtocol.ProductStarted Started { get; }
+
+    /// <summary>Completes when the worker process has exited, for whatever reason.</summary>
+    Task Exited { get; }
+
+    /// <summary>One recording; failures throw ProductionAsrWorkerException.</summary>
+    Task<ProductionAsrWorkerResult> TranscribeAsync(float[] samples16kMono, string recordingId, string hints,
+        bool piece, string[]? termBoostTerms, CancellationToken ct);
 }
 
 internal enum ElevatedTaskResult

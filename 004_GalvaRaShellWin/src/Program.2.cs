@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win;
 
-internal static class Program {
+internal static partial class Program {
   const string TrayMutexName = @"Local\GalvaRa.SingleInstance.v1";
   internal const string DevDataRootVariable = "WISPER_DEV_DATA_ROOT";
   // A named, diagnosable refusal for the one case the override is ignored:

@@ -96,7 +96,7 @@ public sealed partial class TrayContext
             _retryAsrItem.Visible = ProductionAsrPresentation.CanRetry(transition.State);
             // Enabled follows Visible so a hidden retry item can never be triggered by a keyboard
             // shortcut or accelerator.
-            _retryAsrItem.Enabled = _retryAsrItem.Visible;
+            _retryAsrItem.Enabled = _retryAsrItem.Available;
         }
         if (_sleepItem is not null)
         {

@@ -81,14 +81,6 @@ internal static class UiaPollStats
         Interlocked.Increment(ref _reads);
         Interlocked.Add(ref _readTicks, elapsedTicks);
     }
-
-    /// <summary>The counts so far, for the lab log; resets them.</summary>
-    internal static object Take() => new
-    {
-        polls = Enum.GetValues<UiaPollTrigger>().ToDictionary(t => t.ToString(), t => Interlocked.Exchange(ref Polls[(int)t], 0)),
-        reads = Interlocked.Exchange(ref _reads, 0),
-        readMs = TimeSpan.FromTicks(Interlocked.Exchange(ref _readTicks, 0)).TotalMilliseconds,
-    };
 }
 
 /// <summary>Checks a native focus capture against the live field before the paste is sent.</summary>

@@ -1,0 +1,22 @@
+# Sourced by start.sh and test.sh: a Wine prefix and a display for running the Windows build here.
+# Wine stands in for Windows; Xvfb is the display when there is none. The prefix maps the Windows
+# UI fonts the program asks for to fonts that exist here (Wine's GDI+ has no fallback of its own).
+wine=/usr/lib/wine/wine64
+command -v "$wine" >/dev/null || wine=$(command -v wine64 || command -v wine)
+export WINEPREFIX=${WINEPREFIX:-$PWD/artifacts/wineprefix} WINEDEBUG=${WINEDEBUG:--all} WINEDLLOVERRIDES="mshtml=;winedbg.exe=d"
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:${GALVARA_DISPLAY:-79}
+  Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &
+  sleep 1
+fi
+if [ ! -f "$WINEPREFIX/system.reg" ]; then
+  "$wine" wineboot --init >/dev/null 2>&1
+  for font in "Segoe UI" "Segoe UI Semibold" "Segoe UI Variable Text" "Segoe UI Variable Text Semibold" "Microsoft Sans Serif" "Tahoma"; do
+    "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans" /f >/dev/null
+  done
+  for font in "Consolas" "Cascadia Mono" "Cascadia Mono SemiBold" "Cascadia Code"; do
+    "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans Mono" /f >/dev/null
+  done
+fi
+# A Windows path for a file here.
+winpath() { "$wine" winepath -w "$1" 2>/dev/null; }
