@@ -1,6 +1,13 @@
 #!/usr/bin/env bash
 # Builds the whole solution and runs every test: the README's test command.
+# The library and worker tests run natively; the shell's tests run as a win-x64 build under Wine.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build GalvaRa.slnx -c Release -nologo -clp:ErrorsOnly
 dotnet test tests/GalvaRa.Tests/GalvaRa.Tests.csproj -c Release --no-build -nologo
+
+rid=win-$( [ "$(uname -m)" = aarch64 ] && echo arm64 || echo x64 )
+dotnet publish tests/GalvaRa.Shell.Win.Tests/GalvaRa.Shell.Win.Tests.csproj -c Release -r "$rid" --self-contained -o artifacts/shell-tests -nologo -clp:ErrorsOnly
+dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$rid" --self-contained -o artifacts/launch -nologo -clp:ErrorsOnly
+. scripts/wine-env.sh
+"$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)"

@@ -3,6 +3,7 @@
 # UI fonts the program asks for to fonts that exist here (Wine's GDI+ has no fallback of its own).
 wine=/usr/lib/wine/wine64
 command -v "$wine" >/dev/null || wine=$(command -v wine64 || command -v wine)
+export DOTNET_EnableWriteXorExecute=0
 export WINEPREFIX=${WINEPREFIX:-$PWD/artifacts/wineprefix} WINEDEBUG=${WINEDEBUG:--all} WINEDLLOVERRIDES="mshtml=;winedbg.exe=d"
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:${GALVARA_DISPLAY:-79}

@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using GalvaRa.Shell.Win;
+using Microsoft.Win32;
+
+namespace GalvaRa.Shell.Win.Tests;
+
+/// <summary>The program as a user starts it: the published executable, in developer mode with a generated model.</summary>
+public sealed class ShellStartTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("galvara-shell-").FullName;
+
+    [Fact]
+    public void Start_brings_the_tray_and_worker_up_and_a_second_start_hands_over()
+    {
+        var shell = ShellProcess.Start(_root);
+        Assert.True(shell.WaitForLog("\"asr_worker_ready\"", TimeSpan.FromMinutes(3)), shell.Log());
+        Assert.Contains("\"startup\"", shell.Log());
+
+        using var second = ShellProcess.StartRaw(_root, SingleInstanceActivation.TaskArgument, "2");
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Equal(0, second.ExitCode);
+        Assert.True(shell.Process.WaitForExit(60_000), shell.Log());
+        Assert.Equal(0, shell.Process.ExitCode);
+    }
+
+    public void Dispose() => ShellProcess.Cleanup(_root);
+}
+
+/// <summary>Starts GalvaRa.Shell.Win.exe from the test's folder in developer mode, data kept under a test root.</summary>
+internal sealed class ShellProcess
+{
+    internal Process Process { get; }
+    private readonly string _root;
+
+    private ShellProcess(Process process, string root) { Process = process; _root = root; }
+
+    internal static ShellProcess Start(string root, params string[] args) => new(StartRaw(root, args), root);
+
+    internal static Process StartRaw(string root, params string[] args)
+    {
+        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
+            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+        var model = Path.Combine(root, "tiny.bin");
+        if (!File.Exists(model)) TinyWhisperModel.Write(model);
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe")) { UseShellExecute = false };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment[Program.DevDataRootVariable] = Path.Combine(root, "data");
+        start.Environment[DeveloperTestInput.Variable] = "1";
+        start.Environment[DeveloperTestInput.ModelVariable] = model;
+        return Process.Start(start)!;
+    }
+
+    internal string Log() =>
+        string.Concat(Directory.EnumerateFiles(Path.Combine(_root, "data"), "*.jsonl", SearchOption.AllDirectories)
+            .Select(file => { using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); return reader.ReadToEnd(); }));
+
+    internal bool WaitForLog(string text, TimeSpan timeout)
+    {
+        for (var clock = Stopwatch.StartNew(); clock.Elapsed < timeout && !Process.HasExited; Thread.Sleep(500))
+            if (Directory.Exists(Path.Combine(_root, "data")) && Log().Contains(text)) return true;
+        return false;
+    }
+
+    internal static void Cleanup(string root)
+    {
+        foreach (var process in Process.GetProcessesByName("GalvaRa.Shell.Win").Concat(Process.GetProcessesByName("GalvaRa.AsrWorker")))
+            try { process.Kill(); process.WaitForExit(10_000); } catch (InvalidOperationException) { }
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+}
