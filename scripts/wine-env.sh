@@ -10,14 +10,15 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &
   sleep 1
 fi
-if [ ! -f "$WINEPREFIX/system.reg" ]; then
-  "$wine" wineboot --init >/dev/null 2>&1
+if [ ! -f "$WINEPREFIX/.galvara-fonts" ]; then
+  "$wine" wineboot --init >/dev/null 2>&1 || true
   for font in "Segoe UI" "Segoe UI Semibold" "Segoe UI Variable Text" "Segoe UI Variable Text Semibold" "Microsoft Sans Serif" "Tahoma"; do
     "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans" /f >/dev/null
   done
   for font in "Consolas" "Cascadia Mono" "Cascadia Mono SemiBold" "Cascadia Code"; do
     "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans Mono" /f >/dev/null
   done
+  touch "$WINEPREFIX/.galvara-fonts"
 fi
 # A Windows path for a file here.
 winpath() { "$wine" winepath -w "$1" 2>/dev/null; }
