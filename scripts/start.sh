@@ -21,12 +21,14 @@ if [ "$dev" = 1 ]; then
   # The product's own registry key, read from the code rather than written out here.
   key=$(sed -n 's/.*NewKeyPath = @"\([^"]*\)".*/\1/p' 004_GalvaRaShellWin/src/ProductRegistry.cs)
   "$wine" reg add "HKCU\\$key" /v DeveloperMode /t REG_DWORD /d 1 /f >/dev/null
-  mkdir -p artifacts/dev
-  [ -f artifacts/dev/tiny.bin ] || dotnet run --project tests/TinyWhisperModel -- artifacts/dev/tiny.bin >/dev/null
-  [ -f artifacts/dev/speech.wav ] || python3 scripts/tone-wav.py artifacts/dev/speech.wav
+  # Inside the prefix's C: drive: the program refuses paths through links, and Z: is one.
+  dev_dir=$WINEPREFIX/drive_c/galvara-dev
+  mkdir -p "$dev_dir"
+  [ -f "$dev_dir/tiny.bin" ] || dotnet run --project tests/TinyWhisperModel -- "$dev_dir/tiny.bin" >/dev/null
+  [ -f "$dev_dir/speech.wav" ] || python3 scripts/tone-wav.py "$dev_dir/speech.wav"
   export WISPER_DEV_TEST_INPUT=1
-  export WISPER_DEV_MODEL_FILE=${WISPER_DEV_MODEL_FILE:-$(winpath "$root/artifacts/dev/tiny.bin")}
-  export WISPER_DEV_AUDIO_FILE=${WISPER_DEV_AUDIO_FILE:-$(winpath "$root/artifacts/dev/speech.wav")}
+  export WISPER_DEV_MODEL_FILE=${WISPER_DEV_MODEL_FILE:-'C:\galvara-dev\tiny.bin'}
+  export WISPER_DEV_AUDIO_FILE=${WISPER_DEV_AUDIO_FILE:-'C:\galvara-dev\speech.wav'}
 fi
 
 exec "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath "$root/artifacts/shell/GalvaRa.Shell.Win.exe")" "$@"
