@@ -10,4 +10,5 @@ rid=win-$( [ "$(uname -m)" = aarch64 ] && echo arm64 || echo x64 )
 dotnet publish tests/GalvaRa.Shell.Win.Tests/GalvaRa.Shell.Win.Tests.csproj -c Release -r "$rid" --self-contained -o artifacts/shell-tests -nologo -clp:ErrorsOnly
 dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$rid" --self-contained -o artifacts/launch -nologo -clp:ErrorsOnly
 . scripts/wine-env.sh
-"$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)"
+# A hung Wine run fails the command instead of holding it.
+timeout 1800 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)"

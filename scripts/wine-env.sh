@@ -5,6 +5,10 @@ wine=/usr/lib/wine/wine64
 command -v "$wine" >/dev/null || wine=$(command -v wine64 || command -v wine)
 export DOTNET_EnableWriteXorExecute=0
 export WINEPREFIX=${WINEPREFIX:-$PWD/artifacts/wineprefix} WINEDEBUG=${WINEDEBUG:--all} WINEDLLOVERRIDES="mshtml=;winedbg.exe=d"
+# No sound card here: ALSA's null device is the default, so Wine lists one speaker and one (silent)
+# microphone, as a computer with sound has.
+mkdir -p "$WINEPREFIX/.config/alsa" && echo 'pcm.!default { type null }' > "$WINEPREFIX/.config/alsa/asoundrc"
+export XDG_CONFIG_HOME=$WINEPREFIX/.config
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:${GALVARA_DISPLAY:-79}
   Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &

@@ -69,18 +69,11 @@ internal enum CorrectionWorkflowStatus
     EmptyCorrectionDiscarded,
     DuplicateSuppressed,
     ClippedCapture,
-    TextChanged,
     SaveFailed,
     Saved,
     SavedUnchanged,
     SavedAndLearned,
-    SavedAndRemembered,
     SavedLearningFailed,
-    SavedTermFailed,
-    SavedQualityAndTermFailed,
-    SavedTextAndRemembered,
-    SavedTextAndTerm,
-    SavedTextQualityFailed,
     TextSaved,
     TextSaveFailed,
     TextSavedAndLearned,
@@ -88,6 +81,14 @@ internal enum CorrectionWorkflowStatus
     TextSavedLearningFailed,
     TextSavedSampleFailed,
     TextSavedSampleAndLearningFailed,
+    // The correction workflow's names for the same outcomes.
+    SavedAndRemembered = SavedAndLearned,
+    SavedTermFailed = SavedLearningFailed,
+    SavedQualityAndTermFailed = TextSavedSampleAndLearningFailed,
+    SavedTextAndRemembered = TextSavedAndLearned,
+    SavedTextAndTerm = TextSavedLearningFailed,
+    SavedTextQualityFailed = TextSavedSampleFailed,
+    TextChanged = TextSaveFailed,
 }
 
 internal enum DailyTermChangeStatus

@@ -163,9 +163,14 @@ internal static class StaClipboardWriter
             catch (Exception error) when (error is ExternalException or ThreadStateException)
             {
             }
+            // OLE's clipboard window must not outlive this thread, or no later writer can open the clipboard.
+            finally { OleUninitialize(); }
         }) { IsBackground = true, Name = "Clipboard write" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return thread.Join(TimeSpan.FromSeconds(3)) && written;
     }
+
+    [DllImport("ole32.dll")]
+    private static extern void OleUninitialize();
 }

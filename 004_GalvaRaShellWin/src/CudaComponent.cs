@@ -9,12 +9,30 @@ internal sealed record CudaFetchProblem(string Kind, int? Status, bool GaveUp);
 /// The GPU runtime files on disk under root: downloads land in a staging folder, and Publish turns
 /// a complete staging folder into the versioned CudaFolderName folder with a ready record.
 /// </summary>
-internal sealed class CudaComponent(string root)
+internal sealed class CudaComponent(string root) : ICudaRuntimeSource
 {
     const string ReadyRecord = "ready.v1";
 
     internal string Folder => Path.Combine(root, ProductComponents.CudaFolderName);
     string Staging => Folder + ".staging";
+
+    /// <summary>The published runtime's library folder, its ready record held open while a worker
+    /// uses it; null until the package is published.</summary>
+    public ICudaRuntimeLease? TryLease()
+    {
+        try
+        {
+            return IsRecordedReady() ? new Lease(Path.Combine(Folder, ProductComponents.CudaFilesFolder),
+                File.OpenRead(Path.Combine(Folder, ReadyRecord))) : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    }
+
+    sealed class Lease(string root, FileStream hold) : ICudaRuntimeLease
+    {
+        public string Root => root;
+        public void Dispose() => hold.Dispose();
+    }
 
     internal long PackedTotal => ProductComponents.Cuda.Sum(file => file.PackedSize);
 

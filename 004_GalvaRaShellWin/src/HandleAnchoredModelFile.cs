@@ -96,7 +96,7 @@ internal static class HandleAnchoredModelFile
     }
 
     /// <summary>Volume, file index, size and times of the open file; null where the call fails.</summary>
-    static ModelFileFingerprint? Fingerprint(SafeFileHandle handle)
+    internal static ModelFileFingerprint? Fingerprint(SafeFileHandle handle)
     {
         if (!OperatingSystem.IsWindows() || !GetFileInformationByHandle(handle, out var info)) return null;
         return new(info.VolumeSerialNumber, ((ulong)info.FileIndexHigh << 32) | info.FileIndexLow,

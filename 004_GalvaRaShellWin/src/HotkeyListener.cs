@@ -53,6 +53,7 @@ internal sealed class HotkeyListener : ITrayDictationRequests, IDisposable
     private readonly object _lifecycle = new();
     private readonly object _foregroundSync = new();
     private readonly uint _ownProcess = (uint)Environment.ProcessId;
+    private readonly bool _testInput = DeveloperTestInput.Enabled;
 
     private Thread? _thread;
     private ManualResetEvent? _stop;
@@ -312,7 +313,9 @@ internal sealed class HotkeyListener : ITrayDictationRequests, IDisposable
         var input = new HotkeyEventSnapshot(vk, message, flags, extra,
             _native.IsKeyDown(VK_CONTROL), _native.IsKeyDown(VK_MENU), _native.IsKeyDown(VK_SHIFT),
             _native.IsKeyDown(VK_LWIN) || _native.IsKeyDown(VK_RWIN), _classifier.IsHeld(vk), scan, time);
-        bool physical = !input.IsInjected && extra != NativeMethods.SENTINEL;
+        bool physical = DeveloperTestInput.Accepted(input.IsInjected, extra, _testInput);
+        // An injected key the developer test input accepts counts as the user's own from here on.
+        if (physical && input.IsInjected) input = input with { Flags = flags & ~0x12u };
         long now = Stopwatch.GetTimestamp();
         long priorInput = Math.Max(Volatile.Read(ref _lastKeyAt), Volatile.Read(ref _lastClickAt));
         if (physical)

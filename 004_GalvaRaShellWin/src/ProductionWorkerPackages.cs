@@ -90,7 +90,7 @@ internal interface ICudaRuntimeSource
     /// <summary>
     /// Returns a lease that must be disposed to release the runtime root.
     /// </summary>
-    ICudaRuntimeLease TryLease();
+    ICudaRuntimeLease? TryLease();
 }
 
 internal enum ModelCheckResult

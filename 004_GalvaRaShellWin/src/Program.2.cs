@@ -108,7 +108,7 @@ internal static partial class Program {
         Name = "KarincaAI model check" }.Start();
   }
 
-  static long NvidiaSmiVramMb(ProcessCriticalFailureRouter criticalFailures) {
+  internal static long NvidiaSmiVramMb(ProcessCriticalFailureRouter criticalFailures) {
     try {
       var path = SystemTools.InSystem32("nvidia-smi.exe");
       if (path is null) return -1;

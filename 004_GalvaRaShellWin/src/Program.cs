@@ -27,6 +27,9 @@ internal static partial class Program {
       return PersonalTermExport.Run(args,
           () => ProductionPersonalTermComposition.OpenStore(AppPaths.CreateDefault()), Console.Out, Console.Error);
     }
+    if (selftest && args.Contains("--replay", StringComparer.OrdinalIgnoreCase)) {
+      return ReplayRunner.Run(args);
+    }
 
     using var lease = OverlayActivationLeaseFactory.CreateForLaunchMode(PlacementLaunchModeParser.Parse(args));
     if (args.Contains(DictationSounds.OnArgument, StringComparer.OrdinalIgnoreCase)) {
@@ -130,6 +133,7 @@ internal static partial class Program {
         ? new DeveloperAudioFileCaptureFactory(audioFile) : microphones;
     using var theme = WindowsThemeWatcher.Shared = new WindowsThemeWatcher();
 
+    var cuda = new CudaComponent(AppPaths.ResolveSafeDescendant(paths.ProductRoot, "Runtimes"));
     var options = new ProductionAsrWorkerOptions(
         Path.Combine(AppContext.BaseDirectory, "AsrWorker", "GalvaRa.AsrWorker.exe"),
         runtime.ModelPath ?? "",
@@ -139,7 +143,8 @@ internal static partial class Program {
         OperationTimeout: TimeSpan.FromMinutes(2),
         ShutdownTimeout: TimeSpan.FromSeconds(5),
         WorkerPackage: ProductAsrWorkerPackageManifest.ReadEmbedded(AppContext.BaseDirectory),
-        Runtime: nvidia ? "Cuda12" : "Cpu");
+        Runtime: nvidia ? "Cuda12" : "Cpu",
+        CudaRuntime: nvidia ? cuda : null);
     var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(options), logger.Log);
 
     var ctx = new TrayContext(logger, paths, criticalFailures, engine, engine, placement, ticket, history, autoPaste,
@@ -159,6 +164,12 @@ internal static partial class Program {
     // A developer copy asks, but does not relaunch itself.
     ctx.AttachElevatedOffer(elevatedOffer, !DeveloperSwitches.Enabled);
     ctx.AttachTargetPicks(picks);
+    // The GPU package is fetched only where an NVIDIA card answered; the switch restarts the worker.
+    if (nvidia) {
+      ctx.AttachCudaFetcher(busy => new CudaComponentFetcher(cuda, new ComponentDownloader(), busy,
+          async _ => await engine.SleepAsync() && await engine.WakeAsync(), logger.Log,
+          backend: () => engine.Probe.Backend.ToString()));
+    }
     ctx.AllowRecordingWhileEngineStarts(() => nvidia);
     ctx.SetStartupSpellingOrigin(origin);
     engine.Start();

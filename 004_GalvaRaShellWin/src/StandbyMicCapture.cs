@@ -37,8 +37,9 @@ internal enum MicrophoneCheckState
     Completed,
     NoSignal,
     Failed,
-    NoSound,
-    Stopped,
+    // The check service's names for the same ends.
+    NoSound = NoSignal,
+    Stopped = Completed,
 }
 
 internal enum MicrophonePreferenceStatus

@@ -26,6 +26,7 @@ public sealed partial class TrayContext : ApplicationContext {
         if (_foregroundTicket is { } startRequests) {
             startRequests.HasStartDecision = picks.HasStartDecision;
             startRequests.PrepareDestinationAtStop = picks.PrepareStop;
+            startRequests.DestinationOf = picks.DestinationOf;
         }
         // "Where will my words go right now?" — settled by the coordinator's ticket
         // and the chip's lock, computed before the label exists. Downgrades NEVER

@@ -28,6 +28,9 @@ public sealed partial class TrayContext : ApplicationContext
                 return new DesktopCommandResult(
                     result.Message ?? "Düzeltmeden geri dönüldü.",
                     result.Status is CorrectionWorkflowStatus.Saved
+                        or CorrectionWorkflowStatus.SavedUnchanged
+                        or CorrectionWorkflowStatus.SavedAndLearned
+                        or CorrectionWorkflowStatus.SavedLearningFailed
                         or CorrectionWorkflowStatus.ClippedCapture
                         or CorrectionWorkflowStatus.EmptyCorrectionDiscarded
                         or CorrectionWorkflowStatus.DuplicateSuppressed);

@@ -94,7 +94,8 @@ public sealed partial class TrayContext : ICanceledUndoHost
             _overlay.TryAttach(_coordinator, (IOverlayPendingProjectionSource)placement.Pending);
 
             _correctionWorkflow = new CorrectionWorkflow(corrections, new DpapiCorrectionVault(paths.QualityRoot),
-                new CorrectionDialogService(), personalTermSettings, null, recentDictations, _writeRecentClipboard,
+                new CorrectionDialogService(new WinFormsCorrectionDialogModalHost(), enableTermLearning: true), personalTermSettings,
+                new LocalCorrectionReviewLauncher(new LocalQualityReviewStore(paths.QualityRoot), log.Log), recentDictations, _writeRecentClipboard,
                 historyLog: log.Log);
             _microphonePreference = new MicrophonePreference(settings,
                 static () => new NAudioAudioEndpointSnapshotSource(), IsDictationPipelineBusy);
@@ -185,7 +186,7 @@ public sealed partial class TrayContext : ICanceledUndoHost
         }
 
         (_correctionWorkflow as IDesktopReviewLauncher)?.ConfigureDesktop(CreateDesktopActions());
-        StartDeveloperToggleListener(_hotkey);
+        if (DeveloperSwitches.Enabled) StartDeveloperToggleListener(_hotkey);
         ApplyAsrStatus(_asrStatus.Current);
         LogReleaseLifetime();
         ReportTermsStoreOnce();

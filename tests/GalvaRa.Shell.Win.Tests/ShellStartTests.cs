@@ -5,6 +5,7 @@ using Microsoft.Win32;
 namespace GalvaRa.Shell.Win.Tests;
 
 /// <summary>The program as a user starts it: the published executable, in developer mode with a generated model.</summary>
+[Collection("Shell")]
 public sealed class ShellStartTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("galvara-shell-").FullName;
