@@ -10,5 +10,10 @@ rid=win-$( [ "$(uname -m)" = aarch64 ] && echo arm64 || echo x64 )
 dotnet publish tests/GalvaRa.Shell.Win.Tests/GalvaRa.Shell.Win.Tests.csproj -c Release -r "$rid" --self-contained -o artifacts/shell-tests -nologo -clp:ErrorsOnly
 dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$rid" --self-contained -o artifacts/launch -nologo -clp:ErrorsOnly
 . scripts/wine-env.sh
-# A hung Wine run fails the command instead of holding it.
-timeout 1800 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)"
+# The desktop window's tests run the program's Main in the test process, which fixes process-wide
+# state (the developer data root), so they get a process of their own. A hung Wine run fails the
+# command instead of holding it.
+for filter in -class- -class; do
+  timeout 1800 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)" \
+    $filter GalvaRa.Shell.Win.Tests.DesktopWindowTests
+done

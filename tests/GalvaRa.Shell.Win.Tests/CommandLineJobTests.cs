@@ -14,12 +14,14 @@ public sealed class CommandLineJobTests : IDisposable
     [Fact]
     public void Export_writes_the_terms_once_and_refuses_an_existing_path()
     {
-        // A self-test reads the user's own store, not a developer root.
-        var store = Path.Combine(AppPaths.CreateDefault().ConfigRoot, "personal-terms.v1.bin");
+        // A self-test reads the user's own store, not a developer root (which an in-process start
+        // of the program may have fixed for this process).
+        var user = AppPaths.CreateFor(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        var store = Path.Combine(user.ConfigRoot, "personal-terms.v1.bin");
         var kept = File.Exists(store) ? File.ReadAllBytes(store) : null;
         try
         {
-            Assert.Equal(PersonalTermStoreStatus.Success, ProductionPersonalTermComposition.OpenStore(AppPaths.CreateDefault())
+            Assert.Equal(PersonalTermStoreStatus.Success, ProductionPersonalTermComposition.OpenStore(user)
                 .Save(new PersonalTermStoreSnapshot(true, [new PersonalTermDefinition("USER-1", "Kubernetes", ["kübernetis"], PersonalTermCasePolicy.TurkishIgnoreCase)])));
             var target = Path.Combine(_root, "terms.json");
 

@@ -114,6 +114,9 @@ public sealed class DesktopProgram : IDisposable
             On(dialog, dialog.Close);
         SingleInstanceActivation.TrySend(SingleInstanceActivation.Exit);
         _main.Join(60_000);
+        // The test classes after this one start the program with their own values.
+        foreach (var name in new[] { Program.DevDataRootVariable, DeveloperTestInput.Variable, DeveloperTestInput.ModelVariable, DeveloperAudioMode.FileVariable })
+            Environment.SetEnvironmentVariable(name, null);
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 

@@ -192,7 +192,7 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
     }
 
     [Fact]
-    public void The_microphone_is_listed_chosen_and_checked_and_the_hotkey_chosen_from_settings()
+    public void The_microphone_is_listed_chosen_and_checked_and_the_hotkey_chosen_or_captured_from_settings()
     {
         var window = Open("settings");
         var microphones = Find<ComboBox>(window, "microphone-choice");
@@ -209,6 +209,20 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
             window.HotkeyListClosed();
         });
         Assert.True(Until(() => !Registry(ProductRegistry.KeyPath).SequenceEqual(before), 10));
+
+        // "Başka tuş…": the key pressed twice in the window becomes the dictation key.
+        before = Registry(ProductRegistry.KeyPath);
+        On(window, () =>
+        {
+            window.Activate();
+            hotkeys.SelectedIndex = Enumerable.Range(0, hotkeys.Items.Count).First(i => hotkeys.Items[i] is HotkeyListItem { Other: true });
+            window.HotkeyListClosed();
+        });
+        Thread.Sleep(500);
+        const int VkF9 = 0x78;
+        DictationJobTests.Keys((VkF9, true), (VkF9, false));
+        DictationJobTests.Keys((VkF9, true), (VkF9, false));
+        Assert.True(Until(() => !Registry(ProductRegistry.KeyPath).SequenceEqual(before), 10), On(window, () => window.KeyCapture?.Text));
     }
 
     [Fact]
