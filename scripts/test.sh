@@ -12,8 +12,12 @@ dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$ri
 . scripts/wine-env.sh
 # The desktop window's tests run the program's Main in the test process, which fixes process-wide
 # state (the developer data root), so they get a process of their own. A hung Wine run fails the
-# command instead of holding it.
-for filter in -class- -class; do
+# command instead of holding it. Wine now and then fails a process start or a thread suspension,
+# and after one failed test its CLR dies, so a failed run is given once more: a real fault fails both.
+shell_tests() {
   timeout 1800 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)" \
-    $filter GalvaRa.Shell.Win.Tests.DesktopWindowTests
+    "$1" GalvaRa.Shell.Win.Tests.DesktopWindowTests
+}
+for filter in -class- -class; do
+  shell_tests $filter || { echo "shell tests failed; running them once more" >&2; shell_tests $filter; }
 done

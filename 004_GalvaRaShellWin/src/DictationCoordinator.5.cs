@@ -91,35 +91,8 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             _nextRecording = context;
             Interlocked.Add(ref _queuedAudioBytes, context.Reservation);
             RefreshVisibleSnapshot();
-            SilenceTracker silence = new();
-            long lastSound = 0;
-            int firstPosted = 0;
             context.Stopped = () => PostUnexpectedStop(generation, DictationAutoStopReason.CaptureEnded);
-            // Runs on the capture's thread, so lastSound and firstPosted go through Volatile and
-            // Interlocked. Silence stop fires once the time since the last sound reaches the
-            // window. Frames with no accepted audio are ignored.
-            context.Metrics = value =>
-            {
-                _overlayMetrics?.TryOffer(generation, value);
-                if (_options.SilenceAutoStop is { } silenceWindow && value.AcceptedFrames > 0)
-                {
-                    long elapsed = (long)value.Elapsed.TotalMilliseconds;
-                    if (silence.IsSound(value.Peak)) Volatile.Write(ref lastSound, elapsed);
-                    else if (elapsed - Volatile.Read(ref lastSound) >= silenceWindow.TotalMilliseconds)
-                        PostUnexpectedStop(generation, DictationAutoStopReason.Silence);
-                }
-                // The CompareExchange makes sure the first-audio command is posted at most once
-                // per generation. It is posted only while this generation is the visible
-                // recording.
-                if (value.AcceptedFrames > 0 && State == DictationState.Recording &&
-                    CurrentGeneration == generation && Interlocked.CompareExchange(ref firstPosted, 1, 0) == 0)
-                {
-                    command.Request.Trace.TryMark(DictationLatencyStage.FirstCurrentAudioPacket,
-                        Stopwatch.GetTimestamp());
-                    Post(new FirstAudioChunkCommand(generation,
-                        Math.Max(0, (long)value.Elapsed.TotalMilliseconds)));
-                }
-            };
+            context.Metrics = RecordingMetricsHandler(generation, command.Request.Trace);
             capture.RecordingStopped += context.Stopped;
             capture.DeviceLost += context.Stopped;
             capture.MetricsAvailable += context.Metrics;

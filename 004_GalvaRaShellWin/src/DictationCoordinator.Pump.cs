@@ -165,8 +165,11 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
     }
 
     /// <summary>
-    /// The single-mode twin of the overlapping capture's metrics observer: overlay level, silence
-    /// auto-stop and the one first-audio command. Runs on the capture's thread.
+    /// A recording's metrics observer, single or overlapping: overlay level, silence auto-stop and
+    /// the one first-audio command. Runs on the capture's thread, so lastSound and firstPosted go
+    /// through Volatile and Interlocked. Silence stop fires once the time since the last sound
+    /// reaches the window; frames with no accepted audio are ignored. The CompareExchange posts the
+    /// first-audio command at most once per generation, and only while it is the visible recording.
     /// </summary>
     private Action<AudioCaptureMetrics> RecordingMetricsHandler(
         DictationGeneration generation, IDictationLatencyTrace trace)

@@ -189,6 +189,27 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         Click(window, "toggle-personal-terms");
         program.Dictate();
         Assert.True(Until(() => On(window, () => { window.NavigateDesktop("home"); return Find<Control>(window, "last-dictation-text").Text; }).Contains("Zeytin"), 20));
+
+        // Daily learning: a word fixed in the home page's last dictation becomes a term (learning
+        // from corrections is on); its undo takes it back and offers it again, to save or undo by hand.
+        var last = Find<TextBox>(window, "last-dictation-text");
+        Assert.True(Until(() => On(window, () => !last.ReadOnly), 20), Message(window));
+        On(window, () => last.Text = string.Join(' ', last.Text.Split(' ')[..^1].Append("Karınca")));
+        Click(window, "save-daily-text");
+        Assert.Contains(" → Karınca", On(window, () => Find<Control>(window, "daily-term-proposal").Text));
+        bool Learned()
+        {
+            Open("terms");
+            var learned = On(window, () => Find<Control>(window, "term-rows").Controls.Cast<Control>().Any(tile => tile.AccessibleName!.Contains("→  Karınca")));
+            Open("home");
+            return learned;
+        }
+        Assert.True(Learned(), Message(window));
+        foreach (var (button, added) in new[] { ("undo-daily-term", false), ("save-daily-term", true), ("undo-daily-term", false) })
+        {
+            Click(window, button);
+            Assert.True(Learned() == added, button + ": " + Message(window));
+        }
     }
 
     [Fact]
@@ -267,8 +288,9 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         var window = Open("help");
         Click(window, "create-support-report");
         Assert.True(Until(() => Directory.GetFiles(Path.Combine(program.Root, "data"), "*.zip", SearchOption.AllDirectories).Length > 0, 60), Message(window));
-        Click(window, "copy-version");
-        Assert.Contains(QualityReviewForm.OwnInformationalVersion()!.Split('+')[0], On(window, Clipboard.GetText));
+        // A dictation of an earlier test may still hand the clipboard back a moment later.
+        var version = QualityReviewForm.OwnInformationalVersion()!.Split('+')[0];
+        Assert.True(Until(() => { Click(window, "copy-version"); Thread.Sleep(500); return On(window, Clipboard.GetText).Contains(version); }, 20));
         var item = TrayMenuItem("Öneri ya da sorun bildir");
         On(item.Owner!, item.PerformClick);
         Assert.True(Until(() => program.Log().Contains("\"support_link\""), 20));
