@@ -108,7 +108,11 @@ internal static partial class Program {
         Name = "KarincaAI model check" }.Start();
   }
 
-  internal static long NvidiaSmiVramMb(ProcessCriticalFailureRouter criticalFailures) {
+  /// <summary>An NVIDIA card answered nvidia-smi and its driver is installed.</summary>
+  internal static bool NvidiaPresent(ProcessCriticalFailureRouter criticalFailures) =>
+      NvidiaSmiVramMb(criticalFailures) >= 0 && ProductComponents.NvidiaDriverPresent();
+
+  static long NvidiaSmiVramMb(ProcessCriticalFailureRouter criticalFailures) {
     try {
       var path = SystemTools.InSystem32("nvidia-smi.exe");
       if (path is null) return -1;

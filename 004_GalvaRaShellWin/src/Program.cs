@@ -79,7 +79,7 @@ internal static partial class Program {
     }
 
     var criticalFailures = new ProcessCriticalFailureRouter();
-    bool nvidia = NvidiaSmiVramMb(criticalFailures) >= 0 && ProductComponents.NvidiaDriverPresent();
+    bool nvidia = NvidiaPresent(criticalFailures);
     var personal = ProductionPersonalTermComposition.Create(AppContext.BaseDirectory, paths);
     var terms = personal.Pipeline as IPersonalTermSettingsController;
     var textJournal = new TogglePreference(new RegistryToggleSettingStore(TogglePreference.TextJournalValueName), false);
@@ -192,7 +192,6 @@ internal static partial class Program {
     if (runtime.ModelSource != RuntimeModelSource.DevelopmentOverride) {
       return ProductionRuntimeConfigurationResolver.ProductionModel.Sha256;
     }
-    using var stream = File.OpenRead(runtime.ModelPath);
-    return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+    return ProductionDictationTelemetryIdentity.HashFile(runtime.ModelPath);
   }
 }

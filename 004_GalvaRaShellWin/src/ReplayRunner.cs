@@ -76,10 +76,7 @@ internal static class ReplayRunner
 
         var model = ReplayDataPaths.ModelOverride(paths, AppContext.BaseDirectory,
             DeveloperTestInput.Enabled ? DeveloperSwitches.Variable(DeveloperTestInput.ModelVariable) : null);
-        string sha = "";
-        if (File.Exists(model))
-            using (var stream = File.OpenRead(model))
-                sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+        var sha = File.Exists(model) ? ProductionDictationTelemetryIdentity.HashFile(model) : "";
         var recordings = Directory.Exists(Path.Combine(paths.ProductRoot, "LabCapture"))
             ? Directory.GetFiles(Path.Combine(paths.ProductRoot, "LabCapture"), "*.wav").Order().ToArray() : [];
         logger.Log("replay", text.ExtendCard(new { model = Path.GetFileName(model), modelSha256 = sha,
@@ -92,8 +89,7 @@ internal static class ReplayRunner
             OperationTimeout: TimeSpan.FromMinutes(2),
             ShutdownTimeout: TimeSpan.FromSeconds(5),
             WorkerPackage: ProductAsrWorkerPackageManifest.ReadEmbedded(AppContext.BaseDirectory),
-            Runtime: Program.NvidiaSmiVramMb(new ProcessCriticalFailureRouter()) >= 0
-                && ProductComponents.NvidiaDriverPresent() ? "Cuda12" : "Cpu",
+            Runtime: Program.NvidiaPresent(new ProcessCriticalFailureRouter()) ? "Cuda12" : "Cpu",
             DevAsrConfig: dev?.WorkerConfig ?? "");
         await using var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(options), logger.Log);
         engine.Start();

@@ -83,7 +83,7 @@ internal static class ProductionDictationTelemetryIdentity
         }
     }
 
-    private static string HashFile(string path)
+    internal static string HashFile(string path)
     {
         using FileStream stream = File.OpenRead(path);
         return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using GalvaRa.Core;
-using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win.Tests;
 
@@ -56,8 +55,8 @@ public sealed class BackgroundJobTests : IDisposable
             form.Show();
             for (var clock = Stopwatch.StartNew(); results.Count == 0 && clock.Elapsed < TimeSpan.FromMinutes(1);)
             { Application.DoEvents(); Thread.Sleep(20); }
-            note = Descendants(form).FirstOrDefault(control => control.Text == ModelSetupForm.NoNetworkText)?.Text;
-            retryShown = Descendants(form).Single(control => control.Name == "setup-retry").Visible && !form.Completed;
+            note = DesktopProgram.Descendants(form).FirstOrDefault(control => control.Text == ModelSetupForm.NoNetworkText)?.Text;
+            retryShown = DesktopProgram.Descendants(form).Single(control => control.Name == "setup-retry").Visible && !form.Completed;
             form.Close();
         });
         thread.SetApartmentState(ApartmentState.STA);
@@ -216,31 +215,11 @@ public sealed class BackgroundJobTests : IDisposable
         shell.Kill();
     }
 
-    private Dictionary<string, string> Model()
-    {
-        var model = Path.Combine(_root, "tiny.bin");
-        if (!File.Exists(model)) TinyWhisperModel.Write(model);
-        return new() { [DeveloperTestInput.Variable] = "1", [DeveloperTestInput.ModelVariable] = model };
-    }
+    private Dictionary<string, string> Model() => ShellProcess.TestInput(_root);
 
-    /// <summary>The program in developer mode under the test's data root, with only the given developer values.</summary>
-    private Process Start(Dictionary<string, string>? environment, params string[] args)
-    {
-        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
-            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
-        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe")) { UseShellExecute = false };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment[Program.DevDataRootVariable] = Path.Combine(_root, "data");
-        foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
-        return Process.Start(start)!;
-    }
+    private Process Start(Dictionary<string, string>? environment, params string[] args) => ShellProcess.StartWith(_root, environment ?? [], args);
 
-    private string Log() => !Directory.Exists(Path.Combine(_root, "data")) ? "" : string.Concat(
-        Directory.EnumerateFiles(Path.Combine(_root, "data"), "*.jsonl", SearchOption.AllDirectories).Select(file =>
-        {
-            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            return reader.ReadToEnd();
-        }));
+    private string Log() => ShellProcess.LogUnder(_root);
 
     private bool WaitForLog(string text, TimeSpan timeout)
     {
@@ -248,9 +227,6 @@ public sealed class BackgroundJobTests : IDisposable
             if (Log().Contains(text)) return true;
         return false;
     }
-
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 
     public void Dispose() => ShellProcess.Cleanup(_root);
 }

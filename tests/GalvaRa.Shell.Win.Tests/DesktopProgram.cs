@@ -33,9 +33,9 @@ public sealed class DesktopProgram : IDisposable
         Assert.True(Until(() => Log().Contains("\"asr_worker_ready\"")), Log());
     }
 
-    internal string Log() =>
-        string.Concat(Directory.Exists(Path.Combine(Root, "data")) ? Directory.EnumerateFiles(Path.Combine(Root, "data"), "*.jsonl", SearchOption.AllDirectories)
-            .Select(file => { using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); return reader.ReadToEnd(); }) : []);
+    internal string Log() => ShellProcess.LogUnder(Root);
+
+    internal static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 
     internal static bool Until(Func<bool> done, int seconds = 120)
     {

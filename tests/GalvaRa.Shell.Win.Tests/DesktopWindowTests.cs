@@ -299,6 +299,4 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         Click(window, "open-diagnostics");
         Assert.NotEqual(QualityReviewForm.DiagnosticsNotOpenedNote, Message(window));
     }
-
-    private static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 }

@@ -37,28 +37,39 @@ internal sealed class ShellProcess
 
     internal static ShellProcess Start(string root, params string[] args) => new(StartRaw(root, args), root);
 
-    internal static Process StartRaw(string root, params string[] args)
+    internal static Process StartRaw(string root, params string[] args) => StartWith(root, TestInput(root), args);
+
+    /// <summary>Test input on, with the generated model written once under the root.</summary>
+    internal static Dictionary<string, string> TestInput(string root)
+    {
+        var model = Path.Combine(root, "tiny.bin");
+        if (!File.Exists(model)) TinyWhisperModel.Write(model);
+        return new() { [DeveloperTestInput.Variable] = "1", [DeveloperTestInput.ModelVariable] = model };
+    }
+
+    /// <summary>The program in developer mode under the root's data folder, with only the given developer values.</summary>
+    internal static Process StartWith(string root, Dictionary<string, string> environment, params string[] args)
     {
         using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
             key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
-        var model = Path.Combine(root, "tiny.bin");
-        if (!File.Exists(model)) TinyWhisperModel.Write(model);
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe")) { UseShellExecute = false };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment[Program.DevDataRootVariable] = Path.Combine(root, "data");
-        start.Environment[DeveloperTestInput.Variable] = "1";
-        start.Environment[DeveloperTestInput.ModelVariable] = model;
+        foreach (var (name, value) in environment) start.Environment[name] = value;
         return Process.Start(start)!;
     }
 
-    internal string Log() =>
-        string.Concat(Directory.EnumerateFiles(Path.Combine(_root, "data"), "*.jsonl", SearchOption.AllDirectories)
+    internal string Log() => LogUnder(_root);
+
+    /// <summary>Every JSONL log line the program wrote under the root's data folder so far.</summary>
+    internal static string LogUnder(string root) => !Directory.Exists(Path.Combine(root, "data")) ? "" : string.Concat(
+        Directory.EnumerateFiles(Path.Combine(root, "data"), "*.jsonl", SearchOption.AllDirectories)
             .Select(file => { using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); return reader.ReadToEnd(); }));
 
     internal bool WaitForLog(string text, TimeSpan timeout)
     {
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < timeout && !Process.HasExited; Thread.Sleep(500))
-            if (Directory.Exists(Path.Combine(_root, "data")) && Log().Contains(text)) return true;
+            if (Log().Contains(text)) return true;
         return false;
     }
 
