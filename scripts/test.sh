@@ -15,7 +15,7 @@ dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$ri
 # command instead of holding it. Wine now and then fails a process start or a thread suspension,
 # and after one failed test its CLR dies, so a failed run is given once more: a real fault fails both.
 shell_tests() {
-  timeout 600 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)" \
+  timeout 300 "$wine" artifacts/launch/UnelevatedLaunch.exe "$(winpath artifacts/shell-tests/GalvaRa.Shell.Win.Tests.exe)" \
     "$1" GalvaRa.Shell.Win.Tests.DesktopWindowTests
 }
 for filter in -class- -class; do

@@ -140,9 +140,9 @@ internal static class CorrectionTrayCommand
             _ => throw new ArgumentOutOfRangeException(nameof(status)),
         };
 
-        // NotOffered means no clipboard step took place, so the base message with its "press Copy"
-        // hint stays, and only the recovery outcome is appended.
-        if (workflow.CopyOutcome == CorrectionCopyOutcome.NotOffered)
+        // NotOffered and NotRequested mean no clipboard step took place, so the base message with
+        // its "press Copy" hint stays, and only the recovery outcome is appended.
+        if (workflow.CopyOutcome is CorrectionCopyOutcome.NotOffered or CorrectionCopyOutcome.NotRequested)
         {
             return WithRecovery(baseResult, workflow.RecoveryOutcome);
         }

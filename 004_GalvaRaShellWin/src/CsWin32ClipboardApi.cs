@@ -146,31 +146,45 @@ internal sealed class ClipboardContentReceipt(IWin32ClipboardApi api)
 /// <summary>Marks clipboard snapshots whose restore may be claimed once.</summary>
 internal interface IClipboardLeaseState;
 
-/// <summary>Writes text to the clipboard from a short-lived STA thread, as the clipboard requires.</summary>
+/// <summary>
+/// Writes text to the clipboard from one STA thread that lives and pumps messages as long as the
+/// process: OLE keeps its clipboard window on the thread that first wrote, so a writer thread that
+/// ended would leave every later write without a window.
+/// </summary>
 internal static class StaClipboardWriter
 {
+    private static readonly Lazy<System.Windows.Forms.Control> Writer = new(() =>
+    {
+        var ready = new ManualResetEventSlim();
+        System.Windows.Forms.Control? writer = null;
+        var thread = new Thread(() =>
+        {
+            writer = new System.Windows.Forms.Control();
+            _ = writer.Handle;
+            ready.Set();
+            System.Windows.Forms.Application.Run();
+        }) { IsBackground = true, Name = "Clipboard write" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return writer!;
+    });
+
     internal static bool Write(string text)
     {
         if (string.IsNullOrEmpty(text)) return false;
-        var written = false;
-        var thread = new Thread(() =>
+        var write = Writer.Value.BeginInvoke(() =>
         {
             try
             {
                 System.Windows.Forms.Clipboard.SetDataObject(text, copy: true, retryTimes: 10, retryDelay: 50);
-                written = true;
+                return true;
             }
             catch (Exception error) when (error is ExternalException or ThreadStateException)
             {
+                return false;
             }
-            // OLE's clipboard window must not outlive this thread, or no later writer can open the clipboard.
-            finally { OleUninitialize(); }
-        }) { IsBackground = true, Name = "Clipboard write" };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return thread.Join(TimeSpan.FromSeconds(3)) && written;
+        });
+        return write.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(3)) && (bool)Writer.Value.EndInvoke(write)!;
     }
-
-    [DllImport("ole32.dll")]
-    private static extern void OleUninitialize();
 }

@@ -91,8 +91,10 @@ public sealed class DesktopProgram : IDisposable
         Thread.Sleep(1500);
         SingleInstanceActivation.TrySend(SingleInstanceActivation.Dictate);
         Assert.True(Until(() => Count("\"transcribed\"") > before), Log());
-        // A shown window takes a fresh dictation left on the clipboard back to its home page.
+        // A shown window takes a fresh dictation left on the clipboard back to its home page, and the
+        // clipboard the dictation found is given back a moment after the paste.
         Thread.Sleep(2500);
+        Assert.True(PasteClipboardKeeper.WhenRestoresDoneAsync(TimeSpan.FromSeconds(20)).Result);
     }
 
     internal int Count(string text) => Log().Split(text).Length - 1;

@@ -71,7 +71,7 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
     {
         if (program.Window is { } shown) On(shown, shown.Close);
         program.Dictate();
-        var samples = Samples().Length;
+        var (samples, corrections) = (Samples().Length, program.Count("\"correction_workflow\""));
         var item = TrayMenuItem("Son dikteyi düzelt");
         On(item.Owner!, () => { item.Owner!.BeginInvoke(item.PerformClick); });
         var dialog = Shown<CorrectionDialogForm>();
@@ -84,7 +84,8 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
             dialog.BeginInvoke(dialog.SaveButton.PerformClick);
             return dialog.Editor.Text;
         });
-        Assert.True(Until(() => program.Log().Contains("\"correction_workflow\"")), program.Log());
+        Assert.True(Until(() => program.Count("\"correction_workflow\"") > corrections), program.Log());
+        Assert.Contains("{\"status\":\"SavedAndLearned\"}", program.Log());
         Assert.Equal(samples + 1, Samples().Length);
         var window = Open("terms");
         Assert.Contains(On(window, () => Find<Control>(window, "term-rows").Controls.Cast<Control>().Select(tile => tile.AccessibleName)), tile => tile!.Contains("→  Karınca"));
