@@ -66,10 +66,10 @@ internal sealed class ShellProcess
         Directory.EnumerateFiles(Path.Combine(root, "data"), "*.jsonl", SearchOption.AllDirectories)
             .Select(file => { using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); return reader.ReadToEnd(); }));
 
-    internal bool WaitForLog(string text, TimeSpan timeout)
+    internal bool WaitForLog(string text, TimeSpan timeout, int count = 1)
     {
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < timeout && !Process.HasExited; Thread.Sleep(500))
-            if (Log().Contains(text)) return true;
+            if (Log().Split(text).Length > count) return true;
         return false;
     }
 
