@@ -244,6 +244,10 @@ public sealed partial class TrayContext : ICanceledUndoHost
         Volatile.Write(ref _lastPressMicrophoneLive, _micRecorderFactory.TryGetLiveLevel(out _) ? 1 : 0);
         _latencyTraces[trace.CorrelationId] = trace;
         _activeLatencyTrace = trace;
+        // A started dictation's trace is handed on to its text processing once Whisper completes.
+        if (trace is not DictationLatencyTrace measured) return;
+        measured.MarkDictationStarted();
+        if (_candidatePipeline is not null) measured.MarkCandidateDictationStarted();
     }
 
     private void ReleaseSubscriptions()
