@@ -41,7 +41,8 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
     private static Dictionary<string, object?> Registry(params string[] keys) =>
         keys.SelectMany(path => Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path) is { } key
             ? key.GetValueNames().Select(name => (path + "\\" + name, key.GetValue(name))) : [])
-            .ToDictionary(pair => pair.Item1, pair => pair.Item2 is byte[] bytes ? Convert.ToHexString(bytes) : pair.Item2);
+            // Wine can list a value twice while the program writes the key.
+            .DistinctBy(pair => pair.Item1).ToDictionary(pair => pair.Item1, pair => pair.Item2 is byte[] bytes ? Convert.ToHexString(bytes) : pair.Item2);
 
     [Fact]
     public void Tray_click_opens_the_window_and_every_page_opens_from_its_rail_or_a_page_command()
