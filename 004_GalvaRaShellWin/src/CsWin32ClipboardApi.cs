@@ -153,22 +153,30 @@ internal interface IClipboardLeaseState;
 /// </summary>
 internal static class StaClipboardWriter
 {
-    private static readonly Lazy<System.Windows.Forms.Control> Writer = new(() =>
+    private static readonly Lazy<System.Windows.Forms.Control> Writer =
+        new(() => OnOwnThread(() => new System.Windows.Forms.Control(), "Clipboard write"));
+
+    /// <summary>
+    /// A control made on a new background STA thread that pumps its messages for as long as the
+    /// process lives, so clipboard work through it always runs on that one thread.
+    /// </summary>
+    internal static T OnOwnThread<T>(Func<T> create, string name) where T : System.Windows.Forms.Control
     {
         var ready = new ManualResetEventSlim();
-        System.Windows.Forms.Control? writer = null;
+        T? control = null;
         var thread = new Thread(() =>
         {
-            writer = new System.Windows.Forms.Control();
-            _ = writer.Handle;
+            control = create();
+            control.CreateControl();
+            _ = control.Handle;
             ready.Set();
             System.Windows.Forms.Application.Run();
-        }) { IsBackground = true, Name = "Clipboard write" };
+        }) { IsBackground = true, Name = name };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
-        return writer!;
-    });
+        return control!;
+    }
 
     internal static bool Write(string text)
     {

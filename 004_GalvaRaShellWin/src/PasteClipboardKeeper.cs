@@ -23,27 +23,8 @@ internal sealed class ClipboardReadReceipts : IClipboardReadReceipts, IClipboard
     private const int WmRenderFormat = 0x0305;
     private const int WmRenderAllFormats = 0x0306;
     private const int WmDestroyClipboard = 0x0307;
-    private readonly OwnerWindow _window;
-    private readonly Thread _thread;
+    private readonly OwnerWindow _window = StaClipboardWriter.OnOwnThread(() => new OwnerWindow(), "Clipboard owner");
     private int _disposed;
-
-    internal ClipboardReadReceipts()
-    {
-        var ready = new ManualResetEventSlim();
-        OwnerWindow? window = null;
-        _thread = new Thread(() =>
-        {
-            window = new OwnerWindow();
-            window.CreateControl();
-            _ = window.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true, Name = "Clipboard owner" };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
-        ready.Wait();
-        _window = window!;
-    }
 
     public nint Handle => _window.Handle;
 
