@@ -23,7 +23,7 @@ public static class MetinGirdileri
         // hash.
         if (file == "bos") return new PersonalTermStoreSnapshot(true, Array.Empty<PersonalTermDefinition>());
         var envelope = JsonSerializer.Deserialize<Envelope>(ReadBounded(file, 1024 * 1024, out var sha),
-            new JsonSerializerOptions { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow });
+            new JsonSerializerOptions { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, PropertyNameCaseInsensitive = true });
         if (envelope == null || envelope.SchemaVersion != 1 || envelope.Terms == null || envelope.Terms.Count > 512) throw new InvalidDataException("kelimelerim_gecersiz");
         // The built dictionary is discarded. Any exception Create throws surfaces here, before a
         // snapshot is returned.

@@ -130,8 +130,8 @@ internal sealed class CanceledUndoFlow
         {
             // These kinds are not a final outcome for the generation; the resumed link stays until
             // an ending update arrives.
-            case DictationUpdateKind.Queued or DictationUpdateKind.SttSkipped
-                or DictationUpdateKind.Started or DictationUpdateKind.Canceled
+            case DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted
+                or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.Canceled
                 or DictationUpdateKind.IgnoredBusy:
                 return;
         }
@@ -140,7 +140,7 @@ internal sealed class CanceledUndoFlow
         Volatile.Write(ref _resumed, null);
 
         // Önceki kelimeler yeni diktenin önüne katıldıysa iptal kayıtları geçmişten düşer.
-        if (resumed.Joined && update.Kind is DictationUpdateKind.Delivered or DictationUpdateKind.Pasted)
+        if (resumed.Joined && update.Kind is DictationUpdateKind.Completed or DictationUpdateKind.CompletedDegraded)
         {
             foreach (var kept in resumed.Kept) Host.RemoveCanceled(kept);
             Host.Log("cancel_resume_done", new { Outcome = "Joined" });

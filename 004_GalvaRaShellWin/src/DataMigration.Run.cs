@@ -10,7 +10,7 @@ internal static partial class DataMigration
     /// Moves the legacy data root into the new one: small files are copied (the legacy copy stays
     /// until LegacyCleanup), the model and runtime folders are moved whole, then the registry key is
     /// copied. The marker is written last, so an interrupted run repeats on the next start; files
-    /// already copied with the same content are skipped then.
+    /// already in the new root are skipped then.
     /// </summary>
     /// <param name="copyRegistry">Copies the legacy key; returns the number of values copied.</param>
     /// <param name="resetRegistry">Lets the next registry read choose its key again.</param>
@@ -39,7 +39,8 @@ internal static partial class DataMigration
             foreach (var source in SmallFiles(legacy))
             {
                 var target = Path.Combine(root, Path.GetRelativePath(legacy, source));
-                if (File.Exists(target) && SameContent(source, target)) continue;
+                // A file already in the new root is kept: a copy from an interrupted run, or newer data.
+                if (File.Exists(target)) continue;
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Copy(source, target, overwrite: true);
                 files++;

@@ -18,8 +18,8 @@ internal static partial class DataMigration
     internal static readonly string[] MovedFolders = { "Models", "Runtimes" };
 
     internal static Result RunCurrentUser(string localRoot)
-        => Run(localRoot, static () => ProductRegistry.Copy("Software\\GalvaRa",
-            "Software\\KarincaAI"), ProductRegistry.Reset, null, null);
+        => Run(localRoot, static () => ProductRegistry.Copy(ProductRegistry.LegacyKeyPath,
+            ProductRegistry.NewKeyPath), ProductRegistry.Reset, null, null);
 
     private static IEnumerable<string> SmallFiles(string legacy)
     {

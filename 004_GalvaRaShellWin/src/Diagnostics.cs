@@ -211,7 +211,7 @@ internal static class PlacementOutcomeSemantics
                 or PlacementStatus.UnsafeElevated or PlacementStatus.ReadOnly
                 or PlacementStatus.ClipboardUnavailable
                 or PlacementStatus.ClipboardUnsupported
-                or PlacementStatus.ActivationDisabled
+                or PlacementStatus.ActivationDisabled or PlacementStatus.DeferredToUser
                 => DeliveryCertainty.NotAttempted,
             _ => DeliveryCertainty.DispatchedUnverified
         };

@@ -30,30 +30,20 @@ internal enum DictationUpdateKind
 {
     Idle,
     RecordingArmed,
-    Recording,
     RecordingStarted,
-    Started,
-    Queued,
     ProcessingStarted,
-    SttSkipped,
     Completed,
     CompletedDegraded,
-    Delivered,
-    Inserted,
-    Pasted,
-    Copied,
-    Finished,
     NoText,
-    NoSpeech,
-    Empty,
     TooShort,
     TimedOut,
     Failed,
     Canceled,
-    Rejected,
     IgnoredBusy,
     PressSessionCanceled,
     PressSessionStopped,
+    // A silent recording ends as one with no text.
+    Empty = NoText,
 }
 
 /// <summary>How a transcription attempt ended.</summary>

@@ -46,7 +46,7 @@ internal static class LegacyCleanup
     /// unless migration was recorded there.
     /// </summary>
     internal static Result RunCurrentUser(string localRoot, DateTimeOffset now)
-        => Run(localRoot, now, () => DeleteKey(@"Software\KarincaAI", @"Software\GalvaRa"));
+        => Run(localRoot, now, () => DeleteKey(ProductRegistry.NewKeyPath, ProductRegistry.LegacyKeyPath));
 
     /// <param name="deleteRegistry">Eski kayıt anahtarını siler; silindiyse true döner.</param>
     internal static Result Run(string localRoot, DateTimeOffset now, Func<bool> deleteRegistry)

@@ -17,10 +17,10 @@ internal sealed record ProductionAsrWorkerResult(
     IReadOnlyList<AlfabeEvent> Alfabe,
     PromptTokenCounts? PromptCounts);
 
-internal sealed class ProductionAsrWorkerSessionFactory(ProductionAsrWorkerOptions options) : IProductionAsrWorkerSessionFactory
+internal sealed class ProductionAsrWorkerSessionFactory(Func<ProductionAsrWorkerOptions> options) : IProductionAsrWorkerSessionFactory
 {
     public async Task<IProductionAsrWorkerSession> StartAsync(long generation, CancellationToken cancellationToken)
-        => await ProductionAsrWorkerSession.StartAsync(options with { WorkerGeneration = generation }, cancellationToken)
+        => await ProductionAsrWorkerSession.StartAsync(options() with { WorkerGeneration = generation }, cancellationToken)
             .ConfigureAwait(false);
 }
 

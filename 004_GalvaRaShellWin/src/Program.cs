@@ -38,12 +38,7 @@ internal static partial class Program {
       DictationSounds.Set(false);
     }
 
-    var schema = PreferenceSchema.UpgradeCurrentUser();
-    string localRoot = devRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-    var migration = DataMigration.RunCurrentUser(localRoot);
-    var legacy = LegacyCleanup.RunCurrentUser(localRoot, DateTimeOffset.Now);
-
-    // A second start hands its command to the running tray and leaves.
+    // A second start hands its command to the running tray and leaves, touching no data.
     using var activation = TryCreateDesktopActivation();
     if (activation is null) {
       if (SingleInstanceActivation.CommandFor(args) is { } command) {
@@ -51,6 +46,11 @@ internal static partial class Program {
       }
       return 0;
     }
+
+    var schema = PreferenceSchema.UpgradeCurrentUser();
+    string localRoot = devRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    var migration = DataMigration.RunCurrentUser(localRoot);
+    var legacy = LegacyCleanup.RunCurrentUser(localRoot, DateTimeOffset.Now);
 
     var runElevated = new TogglePreference(
         new RegistryToggleSettingStore(TogglePreference.RunElevatedValueName), TogglePreference.RunElevatedDefault);
@@ -72,7 +72,12 @@ internal static partial class Program {
       runtime = runtime.Code, modelSource = runtime.ModelSource.ToString(),
     });
 
-    if (ModelSetup.CanFetch(runtime) && ModelSetup.Run(ModelSetup.Target(paths, ""), logger.Log, activation)) {
+    if (ModelSetup.CanFetch(runtime)) {
+      // The setup window says that closing it ends the program.
+      if (!ModelSetup.Run(ModelSetup.Target(paths, ""), logger.Log, activation)) {
+        runtime.Dispose();
+        return 0;
+      }
       runtime.Dispose();
       runtime = resolver.Resolve(selftest);
       logger.Log("startup_model", new { runtime = runtime.Code, modelSource = runtime.ModelSource.ToString() });
@@ -145,7 +150,21 @@ internal static partial class Program {
         WorkerPackage: ProductAsrWorkerPackageManifest.ReadEmbedded(AppContext.BaseDirectory),
         Runtime: nvidia ? "Cuda12" : "Cpu",
         CudaRuntime: nvidia ? cuda : null);
-    var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(options), logger.Log);
+    // A model that was missing at the start is looked for again at each worker start, so a retry finds it.
+    ProductionAsrWorkerOptions WorkerOptions() {
+      if (options.ModelPath != "") {
+        return options;
+      }
+      var found = resolver.Resolve(selftest);
+      if (found.ModelPath is null) {
+        found.Dispose();
+        return options;
+      }
+      runtime.Dispose();
+      runtime = found;
+      return options = options with { ModelPath = found.ModelPath, ModelSha256 = ModelSha256(found) };
+    }
+    var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(WorkerOptions), logger.Log);
 
     var ctx = new TrayContext(logger, paths, criticalFailures, engine, engine, placement, ticket, history, autoPaste,
         quickStart, textJournal, journal, runElevated, fieldLearning, text, terms, overlay, capture, microphones,

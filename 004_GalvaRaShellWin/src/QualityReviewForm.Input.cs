@@ -316,6 +316,7 @@ internal partial class QualityReviewForm : Form
         if (_hotkeyChoice.SelectedItem is HotkeyListItem { Other: true })
         {
             _displayedHotkey = null;
+            _shownWork = null;
             RefreshDesktopState();
             BeginKeyCapture();
             return;
@@ -632,6 +633,8 @@ internal partial class QualityReviewForm : Form
         finally
         {
             _desktopCommandOpen = false;
+            // The save set the controls directly, so the refresh below may not skip them as shown.
+            _shownWork = null;
             // The read time is stamped even when the save fails, so a refresh on return does not
             // follow at once.
             _microphonesReadAt = Environment.TickCount64;

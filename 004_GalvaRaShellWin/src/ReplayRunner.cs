@@ -29,10 +29,13 @@ internal static class ReplayRunner
         ReplayTextOptions text;
         PersonalTermStoreSnapshot words = new(true, []);
         string? source = null, rejection = null;
+        string model;
         ReplayDevConfig? dev;
         try
         {
             paths = ReplayDataPaths.Select(args, selftest: true) ?? throw new ArgumentException("veri_kok_eksik");
+            model = ReplayDataPaths.ModelOverride(paths, AppContext.BaseDirectory,
+                DeveloperTestInput.Enabled ? DeveloperSwitches.Variable(DeveloperTestInput.ModelVariable) : null);
             text = ReplayTextOptions.Resolve(args, () => SpokenNumberPreference.Enabled,
                 () => TermCorrectionPreference.Enabled, () => TermRulesV4Preference.Enabled);
             if (!ReplayDevConfig.TryRead(out dev, out var refused, Console.Error.WriteLine,
@@ -58,11 +61,11 @@ internal static class ReplayRunner
             Console.Error.WriteLine("REPLAY_RED " + (error is ArgumentException ? error.Message : error.GetType().Name));
             return 2;
         }
-        return RunAsync(paths, text, words, source, rejection, dev).GetAwaiter().GetResult();
+        return RunAsync(paths, text, words, source, rejection, dev, model).GetAwaiter().GetResult();
     }
 
     static async Task<int> RunAsync(AppPaths paths, ReplayTextOptions text, PersonalTermStoreSnapshot words,
-        string? source, string? rejection, ReplayDevConfig? dev)
+        string? source, string? rejection, ReplayDevConfig? dev, string model)
     {
         var logger = new JsonlLogger(ProductionRuntimeConfigurationResolver.SelectLogPath(paths.LogRoot, true, false),
             JsonlLoggerOptions.ProductDefault);
@@ -74,8 +77,6 @@ internal static class ReplayRunner
         text = text with { BuiltHat = hat.Secilen is YeniHatKabukKoprusu ? "yeni" : "eski" };
         if (text.Settings.Terms) await correction.Warm();
 
-        var model = ReplayDataPaths.ModelOverride(paths, AppContext.BaseDirectory,
-            DeveloperTestInput.Enabled ? DeveloperSwitches.Variable(DeveloperTestInput.ModelVariable) : null);
         var sha = File.Exists(model) ? ProductionDictationTelemetryIdentity.HashFile(model) : "";
         var recordings = Directory.Exists(Path.Combine(paths.ProductRoot, "LabCapture"))
             ? Directory.GetFiles(Path.Combine(paths.ProductRoot, "LabCapture"), "*.wav").Order().ToArray() : [];
@@ -91,7 +92,7 @@ internal static class ReplayRunner
             WorkerPackage: ProductAsrWorkerPackageManifest.ReadEmbedded(AppContext.BaseDirectory),
             Runtime: Program.NvidiaPresent(new ProcessCriticalFailureRouter()) ? "Cuda12" : "Cpu",
             DevAsrConfig: dev?.WorkerConfig ?? "");
-        await using var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(options), logger.Log);
+        await using var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(() => options), logger.Log);
         engine.Start();
         int failed = 0;
         foreach (var recording in recordings)

@@ -47,6 +47,7 @@ internal sealed class SingleInstanceActivation : IDisposable
     /// <summary>The command a start with these arguments hands on; null when it hands on nothing.</summary>
     internal static byte? CommandFor(IReadOnlyList<string> args) =>
         args.Count == 0 ? OpenDesktop
+        : args.Count == 1 && args[0] == AppUpdater.CheckNowArgument ? CheckUpdate
         : args.Count == 2 && args[0] == TaskArgument && byte.TryParse(args[1], out var command) && command > 0 ? command
         : null;
 

@@ -443,7 +443,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // when it ends, on any terminal kind. IgnoredBusy tells them nothing.
         if (update.Generation is DictationGeneration ruleGeneration)
         {
-            if (kind is DictationUpdateKind.Recording or DictationUpdateKind.ProcessingStarted)
+            if (kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted)
             {
                 _userRules?.DikteBasladi(ruleGeneration.Id);
                 _ruleDownloader?.DikteBasladi(ruleGeneration.Id);
@@ -457,7 +457,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // Every update with a generation except Recording, ProcessingStarted and IgnoredBusy ends
         // the recording notices for that id.
         if (update.Generation is DictationGeneration terminalGeneration
-            && kind is not (DictationUpdateKind.Recording or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
+            && kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
             _recordingNotices.RecordingEnded(terminalGeneration.Id);
         // A canceled dictation's destination reservation retires HERE. Checking
         // only inside DestinationOf conflated "a title popup is open right now"
@@ -504,7 +504,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // The end-sound epoch is taken for the same set of kinds that ended the recording notices
         // above.
         long? recordedStartSound = update.Generation is DictationGeneration generation
-            && update.Kind is not (DictationUpdateKind.Recording or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy)
+            && update.Kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy)
             ? DictationSounds.RecordingEnded(generation.Id)
             : null;
         // Only the measured press task may play the canceled-audio end cue; the
@@ -527,10 +527,10 @@ public sealed partial class TrayContext : ApplicationContext {
             : null;
         // Hold is queued before the update is applied. Release is queued after it, and it
         // re-checks on the UI thread that no new recording has begun in between.
-        if (update.Kind is DictationUpdateKind.Recording or DictationUpdateKind.ProcessingStarted)
+        if (update.Kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted)
             Marshal(_feedback.Hold);
         Marshal(() => ApplyCoordinatorUpdate(update, terminalSnapshot));
-        if (update.Kind is not (DictationUpdateKind.Recording or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
+        if (update.Kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
             // Releasing the hold is the signal that pauses the pill — which only
             // matters while the 500 ms window can still decide. Released EARLIER,
             // the toast's 1 ms poll imports a PAUSED 60 ms tone (Audio-Test-Spec

@@ -247,7 +247,7 @@ public sealed partial class TrayContext : ApplicationContext
             _micRecorderFactory.RequestStandbyReconcile(
                 TimeSpan.FromMilliseconds(300));
         }
-        if (outcome is null || update.Generation is not { Id: var id })
+        if (outcome is null || update.Generation is not { Id: var id, Sequence: var sequence })
         {
             return;
         }
@@ -258,6 +258,7 @@ public sealed partial class TrayContext : ApplicationContext
         {
             return;
         }
+        (trace as DictationLatencyTrace)?.GenerationSequence = sequence;
         if (_labCaptureFolder is not null &&
             trace is DictationLatencyTrace measured &&
             _startupSpelling.Complete(measured, _candidatePipeline is not null, update.Kind is DictationUpdateKind.Completed or DictationUpdateKind.CompletedDegraded))
@@ -536,8 +537,12 @@ public sealed partial class TrayContext : ApplicationContext
         {
             return;
         }
-        _ = Task.Run(() => updater.CheckAsync("request", true));
+        _ = ShowUpdateCheckAsync(updater);
     }
+
+    // The tray's check answers with a notice, as the window's button answers on its page.
+    private async Task ShowUpdateCheckAsync(AppUpdater updater) => Notify(new TrayNotice("Güncellemeyi denetle",
+        UpdateCheckMessage(await Task.Run(() => updater.AskAsync("request", null)).ConfigureAwait(true))), TrayNotificationReason.UpdateReady);
 
     private void OpenDesktopPage(DesktopRequest request)
     {

@@ -257,9 +257,10 @@ public sealed partial class TrayContext : ApplicationContext
     {
         // Nothing armed means no exit is waiting on this dictation.
         if (_exitAfterDictation is not UpdateOnExit mode) return;
-        // An idle, failed or canceled outcome drops the pending exit instead of closing, so the
+        // An idle, failed, timed-out or canceled outcome drops the pending exit instead of closing, so the
         // user can react to the failure first.
-        if (update?.Kind is DictationUpdateKind.Idle or DictationUpdateKind.Failed or DictationUpdateKind.Canceled)
+        if (update?.Kind is DictationUpdateKind.Idle or DictationUpdateKind.Failed or DictationUpdateKind.TimedOut
+            or DictationUpdateKind.Canceled)
         {
             _exitAfterDictation = null;
             _log.Log("exit_after_dictation_dropped", new { kind = update.Kind.ToString() });
@@ -267,10 +268,9 @@ public sealed partial class TrayContext : ApplicationContext
         }
         // Updates that are not terminal return while keeping the exit armed; a null update comes
         // only from the direct call and goes straight on.
-        if (update is not null && update.Kind is not (DictationUpdateKind.Inserted
-            or DictationUpdateKind.Copied or DictationUpdateKind.Finished
-            or DictationUpdateKind.Empty or DictationUpdateKind.Rejected
-            or DictationUpdateKind.NoSpeech)) return;
+        if (update is not null && update.Kind is not (DictationUpdateKind.Completed
+            or DictationUpdateKind.CompletedDegraded or DictationUpdateKind.NoText
+            or DictationUpdateKind.TooShort)) return;
         // Cleared before the async step so a later update cannot start a second exit wait.
         _exitAfterDictation = null;
         _ = FinishExitAfterDictationAsync(mode);

@@ -407,9 +407,11 @@ internal sealed class DictationLatencyTrace : IDictationLatencyTrace
     DictationCaptureFacts? _captureFacts;
     private static int _processDictationStarted;
     private bool _processFirst;
-    private readonly long _generationSequence;
+    private long _generationSequence;
     private readonly DictationTelemetryIdentity _identity;
     private TraceState _state;
+    /// <summary>A trace is made before its generation; the sequence is set once the generation is known.</summary>
+    internal long GenerationSequence { set => _generationSequence = value; }
     internal bool TextProcessEntered => Volatile.Read(ref _textProcessEntered) != 0;
     internal YeniHatIzleme? TextObservation
     {

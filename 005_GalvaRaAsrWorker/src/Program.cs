@@ -59,20 +59,29 @@ internal static class Program
 
         await using (engine)
         {
-            while (true)
+            // A shell that ends without a stop closes the pipe: the worker then ends quietly.
+            try
             {
-                using var frame = await ProductControlCodec.ReadFrameAsync(pipe, ProductAsrProtocol.MaximumControlFrameBytes, default);
-                if (frame.Kind == ProductAsrProtocol.StopKind)
+                while (true)
                 {
-                    link.Accept(frame.Decode<ProductStop>(), ProductAsrProtocol.StopKind);
-                    return 0;
+                    using var frame = await ProductControlCodec.ReadFrameAsync(pipe, ProductAsrProtocol.MaximumControlFrameBytes, default);
+                    if (frame.Kind == ProductAsrProtocol.StopKind)
+                    {
+                        link.Accept(frame.Decode<ProductStop>(), ProductAsrProtocol.StopKind);
+                        return 0;
+                    }
+                    var header = frame.Decode<ProductAudioHeader>();
+                    link.Accept(header, ProductAsrProtocol.AudioHeaderKind);
+                    using var audio = await ProductAudioCodec.ReadAsync(pipe, header, capability, default);
+                    var (ok, resultCode, transcript, trace) = await TranscribeAsync(engine, dev!, header, audio.Samples);
+                    await link.WriteAsync(new ProductResult(1, W, link.NextOut(), ProductAsrProtocol.ResultKind, link.Session, generation, header.RecordingId, header.RequestId,
+                        ok, resultCode, transcript, trace, ""));
                 }
-                var header = frame.Decode<ProductAudioHeader>();
-                link.Accept(header, ProductAsrProtocol.AudioHeaderKind);
-                using var audio = await ProductAudioCodec.ReadAsync(pipe, header, capability, default);
-                var (ok, resultCode, transcript, trace) = await TranscribeAsync(engine, dev!, header, audio.Samples);
-                await link.WriteAsync(new ProductResult(1, W, link.NextOut(), ProductAsrProtocol.ResultKind, link.Session, generation, header.RecordingId, header.RequestId,
-                    ok, resultCode, transcript, trace, ""));
+            }
+            catch (Exception error) when (error is IOException
+                or ProductAsrProtocolException { Code: ProductAsrProtocolError.FrameTruncated })
+            {
+                return 0;
             }
         }
     }

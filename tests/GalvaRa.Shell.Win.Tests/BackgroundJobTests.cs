@@ -2,8 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using GalvaRa.Core;
+using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win.Tests;
 
@@ -21,7 +23,7 @@ public sealed class BackgroundJobTests : IDisposable
         var options = new ProductionAsrWorkerOptions(Path.Combine(AppContext.BaseDirectory, "AsrWorker", "GalvaRa.AsrWorker.exe"),
             model, "", 1, TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(2), TimeSpan.FromSeconds(5),
             WorkerPackage: ProductAsrWorkerPackageManifest.ReadEmbedded(AppContext.BaseDirectory), Runtime: "Cpu");
-        await using var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(options), (_, _) => { });
+        await using var engine = new ProductionAsrEngine(options, new ProductionAsrWorkerSessionFactory(() => options), (_, _) => { });
         engine.Start();
         for (var clock = Stopwatch.StartNew(); engine.Current.State != ProductionAsrState.Failed && clock.Elapsed < TimeSpan.FromMinutes(2);)
             await Task.Delay(200);
@@ -69,6 +71,33 @@ public sealed class BackgroundJobTests : IDisposable
     }
 
     [Fact]
+    public void Closing_the_model_setup_window_ends_the_program()
+    {
+        // No model: the setup window comes up. The proxy points at this machine, so its download fails here.
+        var shell = Start(new() { [DeveloperTestInput.Variable] = "1", ["HTTP_PROXY"] = "http://127.0.0.1:9", ["HTTPS_PROXY"] = "http://127.0.0.1:9" });
+        Assert.True(WaitForLog("\"model_download\"", TimeSpan.FromMinutes(2)), Log());
+        // The title bar's X: the failed download asks nothing more.
+        Windows(shell).ForEach(window => PostMessage(window, 0x0010, 0, 0));
+        Assert.True(shell.WaitForExit(60_000), Log());
+        Assert.Contains("\"phase\":\"closed\"", Log());
+    }
+
+    [Fact]
+    public void A_retry_starts_the_engine_with_a_model_that_appeared_after_the_start()
+    {
+        var environment = Model();
+        var model = environment[DeveloperTestInput.ModelVariable] = Path.Combine(_root, "later.bin");
+        var shell = Start(environment);
+        Assert.True(WaitForLog("ASR_MODEL_MISSING", TimeSpan.FromMinutes(2)), Log());
+        TinyWhisperModel.Write(model);
+        // The window's home page offers the retry.
+        Start(Model()).WaitForExit(60_000);
+        Assert.True(ClickButton(shell, "Yeniden dene"), Log());
+        Assert.True(WaitForLog("\"asr_worker_ready\"", TimeSpan.FromMinutes(2)), Log());
+        shell.Kill();
+    }
+
+    [Fact]
     public void A_model_damaged_after_its_check_is_reported_to_the_tray_and_the_gpu_package_stays_off()
     {
         // The production model's size, verified earlier (its stamp), whose bytes have since rotted.
@@ -95,7 +124,7 @@ public sealed class BackgroundJobTests : IDisposable
         // Not an installed copy: the check ends at once and asks no server.
         var shell = Start(Model());
         Assert.True(WaitForLog("\"asr_worker_ready\"", TimeSpan.FromMinutes(3)), Log());
-        using (var second = Start(null, SingleInstanceActivation.TaskArgument, SingleInstanceActivation.CheckUpdate.ToString()))
+        using (var second = Start(null, AppUpdater.CheckNowArgument))
             Assert.True(second.WaitForExit(60_000));
         Assert.True(WaitForLog("\"update_check\",\"data\":{\"reason\":\"request\",\"result\":\"not_installed\"", TimeSpan.FromSeconds(30)), Log());
         shell.Kill();
@@ -146,6 +175,15 @@ public sealed class BackgroundJobTests : IDisposable
         Directory.CreateDirectory(Path.Combine(legacy, "Models"));
         File.WriteAllText(Path.Combine(legacy, "Config", "not.txt"), "eski");
         File.WriteAllText(Path.Combine(legacy, "Models", "m.bin"), "model");
+        // A backup that already stands in the new root is kept.
+        var config = Directory.CreateDirectory(Path.Combine(data, ProductDataLocation.DataDirectoryName, "Config")).FullName;
+        File.WriteAllText(Path.Combine(legacy, "Config", "preferences.v0.bak.json"), "eski");
+        File.WriteAllText(Path.Combine(config, "preferences.v0.bak.json"), "yeni");
+        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.LegacyKeyPath))
+        {
+            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+            key.SetValue(TogglePreference.TextJournalValueName, 1, RegistryValueKind.DWord);
+        }
 
         var shell = Start(Model());
         Assert.True(WaitForLog("\"startup\"", TimeSpan.FromMinutes(2)), Log());
@@ -153,7 +191,11 @@ public sealed class BackgroundJobTests : IDisposable
         var product = AppPaths.CreateFor(data).ProductRoot;
         Assert.Equal("eski", File.ReadAllText(Path.Combine(product, "Config", "not.txt")));
         Assert.True(File.Exists(Path.Combine(product, "Models", "m.bin")));
-        Assert.True(File.Exists(Path.Combine(product, "Config", "preferences.v0.bak.json")));
+        Assert.Equal("yeni", File.ReadAllText(Path.Combine(product, "Config", "preferences.v0.bak.json")));
+        // The legacy key is copied to the key the program reads, and the program reads it from then on.
+        using (var key = Registry.CurrentUser.OpenSubKey(ProductRegistry.NewKeyPath)!)
+            Assert.Equal((ProductRegistry.LegacyKeyPath[9..], 1), (key.GetValue(ProductRegistry.MigratedValueName), key.GetValue(TogglePreference.TextJournalValueName)));
+        Assert.Equal(ProductRegistry.NewKeyPath, ProductRegistry.ChooseFor(ProductRegistry.NewKeyPath, ProductRegistry.LegacyKeyPath));
         shell.Kill();
         shell.WaitForExit(30_000);
 
@@ -163,6 +205,7 @@ public sealed class BackgroundJobTests : IDisposable
         shell = Start(Model());
         Assert.True(WaitForLog("\"legacy\":{\"Outcome\":2", TimeSpan.FromMinutes(2)), Log());
         Assert.False(Directory.Exists(Path.Combine(legacy, "Config")));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(ProductRegistry.LegacyKeyPath));
         shell.Kill();
     }
 
@@ -216,6 +259,46 @@ public sealed class BackgroundJobTests : IDisposable
     }
 
     private Dictionary<string, string> Model() => ShellProcess.TestInput(_root);
+
+    /// <summary>The program's visible top-level windows.</summary>
+    private static List<nint> Windows(Process shell)
+    {
+        var windows = new List<nint>();
+        EnumWindows((window, _) =>
+        {
+            if (GetWindowThreadProcessId(window, out var owner) != 0 && owner == shell.Id && IsWindowVisible(window)) windows.Add(window);
+            return true;
+        }, 0);
+        return windows;
+    }
+
+    /// <summary>Clicks the visible button with this text in one of the program's windows, once there is one.</summary>
+    internal static bool ClickButton(Process shell, string text)
+    {
+        for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(500))
+        {
+            nint button = 0;
+            foreach (var window in Windows(shell))
+                EnumChildWindows(window, (child, _) =>
+                {
+                    var name = new StringBuilder(256);
+                    GetWindowText(child, name, name.Capacity);
+                    if (name.ToString() == text && IsWindowVisible(child)) button = child;
+                    return button == 0;
+                }, 0);
+            if (button != 0) return PostMessage(button, 0x00F5, 0, 0); // BM_CLICK
+        }
+        return false;
+    }
+
+    private delegate bool EachWindow(nint window, nint data);
+
+    [DllImport("user32.dll")] private static extern bool EnumWindows(EachWindow each, nint data);
+    [DllImport("user32.dll")] private static extern bool EnumChildWindows(nint parent, EachWindow each, nint data);
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
+    [DllImport("user32.dll")] private static extern bool PostMessage(nint window, int message, nint wParam, nint lParam);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(nint window, StringBuilder text, int size);
 
     private Process Start(Dictionary<string, string>? environment, params string[] args) => ShellProcess.StartWith(_root, environment ?? [], args);
 

@@ -31,6 +31,10 @@ public sealed class CommandLineJobTests : IDisposable
 
             (code, output) = Run(null, "--selftest", PersonalTermExport.Argument, target);
             Assert.Equal((2, "KELIMELERIM_DISA_RED hedef_var"), (code, output.Trim()));
+
+            // The replay self-test takes the exported file as its words.
+            (code, output) = Run(ShellProcess.TestInput(_root), "--selftest", "--replay", "--veri-kok", Path.Combine(_root, "veri"), "--kelimelerim", target);
+            Assert.True(code == 0, output);
         }
         finally
         {

@@ -177,14 +177,24 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         Open("recent");
         var heard = On(window, () => Find<RecentDictationList>(window, "recent-list").Rows.First(row => row.Entry is not null).Entry!.Text.Split(' ')[0]);
         Open("terms");
-        On(window, () => { Find<TextBox>(window, "term-heard").Text = heard; Find<TextBox>(window, "term-correct").Text = "Zeytin"; });
-        Click(window, "add-term");
+        foreach (var (spoken, written) in new[] { ("armut", "Armut Ağacı"), ("ceviz", "Ceviz Kabuğu"), (heard, "Zeytin") })
+        {
+            On(window, () => { Find<TextBox>(window, "term-heard").Text = spoken; Find<TextBox>(window, "term-correct").Text = written; });
+            Click(window, "add-term");
+        }
+        // The list, and each panel around it up to the scrolling page, is tall enough for every tile it holds.
+        static bool Fits(Control control) => control.Parent is not { } parent || parent is ScrollableControl { AutoScroll: true }
+            || control.Bottom <= parent.ClientSize.Height && Fits(parent);
+        bool AllShown() => On(window, () => Find<Control>(window, "term-rows") is var rows && rows.Controls.Count == 3
+            && rows.Controls.Cast<Control>().All(Fits));
+        Assert.True(AllShown());
         Control Tile() => On(window, () => Find<Control>(window, "term-rows").Controls.Cast<Control>().SingleOrDefault(tile => tile.AccessibleName!.StartsWith(heard + " ")))!;
         Assert.NotNull(Tile());
         On(window, () => Tile().Controls.OfType<Button>().Single().PerformClick());
         Assert.True(Until(() => Tile() is null, 10));
         Click(window, "undo-term-remove");
         Assert.NotNull(Tile());
+        Assert.True(AllShown());
 
         Click(window, "toggle-personal-terms");
         Assert.False(On(window, () => window.Controls.Find("personal-terms-state", true).Single().Text.Contains("Yukarıdaki")));
@@ -222,6 +232,11 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         Assert.True(Until(() => On(window, () => microphones.Enabled && microphones.Items.Count > 0), 30), Message(window));
         Click(window, "start-microphone-check");
         Assert.True(Until(() => On(window, () => Find<Control>(window, "microphone-check-status").Text).StartsWith("Kontrol bitti"), 40));
+        // Another microphone from the list is saved, and the page's controls are usable again after.
+        On(window, () => { microphones.SelectedIndex = (microphones.SelectedIndex + 1) % microphones.Items.Count; window.MicrophoneChosen(); });
+        Assert.True(Until(() => Message(window).StartsWith("Mikrofon kaydedildi"), 20), Message(window));
+        Assert.True(Until(() => On(window, () => Find<ComboBox>(window, "hotkey-choice").Enabled
+            && Find<Button>(window, "refresh-microphones").Enabled && Find<Button>(window, "start-microphone-check").Enabled), 10));
 
         var hotkeys = Find<ComboBox>(window, "hotkey-choice");
         var before = Registry(ProductRegistry.KeyPath);

@@ -47,6 +47,16 @@ public sealed class DictationRuleTests
     }
 
     [Fact]
+    public void Text_only_left_on_the_clipboard_was_never_typed_and_a_silent_recording_ends_as_one_with_no_text()
+    {
+        Assert.False(PlacementOutcomeSemantics.RequiresDuplicateRiskConfirmation(new(PlacementStatus.DeferredToUser, null, "clipboard")));
+        Assert.True(PlacementOutcomeSemantics.RequiresDuplicateRiskConfirmation(new(PlacementStatus.DispatchedUnverified, null, "paste")));
+        var silent = new DictationCoordinatorUpdate(DictationUpdateKind.Empty, GalvaRa.Core.DictationState.Idle, new(Guid.NewGuid(), 1));
+        Assert.True(TerminalUpdateEffects.IsTerminal(silent.Kind));
+        Assert.Equal("NoText", TrayContext.LatencyOutcomeCode(silent));
+    }
+
+    [Fact]
     public void Unpasted_text_stays_on_disk_even_past_its_day_and_leaves_once_placed()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("galvara-pending-").FullName, "pending.v1.dpapi");

@@ -73,6 +73,17 @@ public sealed class WorkerTests : IDisposable
     }
 
     [Fact]
+    public async Task Ends_quietly_when_the_shell_closes_its_pipe_without_a_stop()
+    {
+        var model = Path.Combine(_folder, "tiny.bin");
+        TinyWhisperModel.Write(model);
+        Assert.True((await StartAsync(model)).IsSuccess);
+        _pipe.Dispose();
+        await _worker.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, _worker.ExitCode);
+    }
+
+    [Fact]
     public async Task Refuses_a_challenge_with_a_forged_mac()
     {
         await _pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(30));
