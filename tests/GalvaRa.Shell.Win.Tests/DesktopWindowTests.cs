@@ -256,6 +256,8 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
             hotkeys.SelectedIndex = Enumerable.Range(0, hotkeys.Items.Count).First(i => hotkeys.Items[i] is HotkeyListItem { Other: true });
             window.HotkeyListClosed();
         });
+        // While the key is awaited, the box shows the key in force, not "Başka tuş…".
+        Assert.True(On(window, () => hotkeys.SelectedItem is HotkeyListItem { Other: false }));
         Thread.Sleep(500);
         const int VkF9 = 0x78;
         DictationJobTests.Keys((VkF9, true), (VkF9, false));
