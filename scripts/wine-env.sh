@@ -16,11 +16,16 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 if [ ! -f "$WINEPREFIX/.galvara-fonts" ]; then
   "$wine" wineboot --init >/dev/null 2>&1 || true
+  # A fresh prefix now and then refuses the first write while it is still starting: it is given once more.
+  substitute() {
+    local key='HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes'
+    "$wine" reg add "$key" /v "$1" /t REG_SZ /d "$2" /f >/dev/null || { sleep 2; "$wine" reg add "$key" /v "$1" /t REG_SZ /d "$2" /f >/dev/null; }
+  }
   for font in "Segoe UI" "Segoe UI Semibold" "Segoe UI Variable Text" "Segoe UI Variable Text Semibold" "Microsoft Sans Serif" "Tahoma"; do
-    "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans" /f >/dev/null
+    substitute "$font" "DejaVu Sans"
   done
   for font in "Consolas" "Cascadia Mono" "Cascadia Mono SemiBold" "Cascadia Code"; do
-    "$wine" reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v "$font" /t REG_SZ /d "DejaVu Sans Mono" /f >/dev/null
+    substitute "$font" "DejaVu Sans Mono"
   done
   touch "$WINEPREFIX/.galvara-fonts"
 fi
