@@ -177,7 +177,7 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         Open("recent");
         var heard = On(window, () => Find<RecentDictationList>(window, "recent-list").Rows.First(row => row.Entry is not null).Entry!.Text.Split(' ')[0]);
         Open("terms");
-        foreach (var (spoken, written) in new[] { ("armut", "Armut Ağacı"), ("ceviz", "Ceviz Kabuğu"), (heard, "Zeytin") })
+        foreach (var (spoken, written) in new[] { ("armut", "Armut Ağacı"), ("ceviz", "Ceviz Kabuğu"), ("incir", "İncir Reçeli"), (heard, "Zeytin") })
         {
             On(window, () => { Find<TextBox>(window, "term-heard").Text = spoken; Find<TextBox>(window, "term-correct").Text = written; });
             Click(window, "add-term");
@@ -185,7 +185,7 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
         // The list, and each panel around it up to the scrolling page, is tall enough for every tile it holds.
         static bool Fits(Control control) => control.Parent is not { } parent || parent is ScrollableControl { AutoScroll: true }
             || control.Bottom <= parent.ClientSize.Height && Fits(parent);
-        bool AllShown() => On(window, () => Find<Control>(window, "term-rows") is var rows && rows.Controls.Count == 3
+        bool AllShown() => On(window, () => Find<Control>(window, "term-rows") is var rows && rows.Controls.Count == 4
             && rows.Controls.Cast<Control>().All(Fits));
         Assert.True(AllShown());
         Control Tile() => On(window, () => Find<Control>(window, "term-rows").Controls.Cast<Control>().SingleOrDefault(tile => tile.AccessibleName!.StartsWith(heard + " ")))!;
