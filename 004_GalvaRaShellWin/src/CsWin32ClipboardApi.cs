@@ -164,19 +164,33 @@ internal static class StaClipboardWriter
     {
         var ready = new ManualResetEventSlim();
         T? control = null;
+        uint id = 0;
         var thread = new Thread(() =>
         {
             control = create();
             control.CreateControl();
             _ = control.Handle;
+            id = GetCurrentThreadId();
             ready.Set();
             System.Windows.Forms.Application.Run();
         }) { IsBackground = true, Name = name };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        // At exit Windows Forms has every window it made closed on that window's own thread. This loop is
+        // ended and waited for, so no window of it is still being destroyed when the process ends (under
+        // Wine that left the process hanging after the tray's "Çıkış").
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            PostThreadMessage(id, WmQuit, 0, 0);
+            thread.Join(TimeSpan.FromSeconds(2));
+        };
         return control!;
     }
+
+    private const int WmQuit = 0x0012;
+    [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
+    [DllImport("user32.dll")] private static extern bool PostThreadMessage(uint thread, int message, nint wParam, nint lParam);
 
     internal static bool Write(string text)
     {

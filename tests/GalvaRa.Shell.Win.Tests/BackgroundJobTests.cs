@@ -291,7 +291,31 @@ public sealed class BackgroundJobTests : IDisposable
         return false;
     }
 
+    /// <summary>Opens the tray icon's menu with a right click and clicks its last item, as the mouse does.</summary>
+    internal static bool ClickLastTrayMenuItem(Process shell)
+    {
+        for (var tries = 0; tries < 4; tries++)
+        {
+            DesktopProgram.ClickTrayIcon(right: true);
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(5); Thread.Sleep(200))
+                foreach (var menu in Windows(shell))
+                {
+                    // The menu is the program's one untitled window of a menu's size.
+                    if (GetWindowText(menu, new StringBuilder(8), 8) > 0 || !GetWindowRect(menu, out var r) || r.Bottom - r.Top < 100 || r.Right - r.Left > 500) continue;
+                    var point = (r.Bottom - r.Top - 14) << 16 | 40;
+                    PostMessage(menu, 0x0200, 0, point); // WM_MOUSEMOVE, then the left button down and up
+                    Thread.Sleep(300);
+                    return PostMessage(menu, 0x0201, 1, point) && PostMessage(menu, 0x0202, 0, point);
+                }
+        }
+        return false;
+    }
+
     private delegate bool EachWindow(nint window, nint data);
+
+    private record struct Rect(int Left, int Top, int Right, int Bottom);
+
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint window, out Rect rect);
 
     [DllImport("user32.dll")] private static extern bool EnumWindows(EachWindow each, nint data);
     [DllImport("user32.dll")] private static extern bool EnumChildWindows(nint parent, EachWindow each, nint data);

@@ -25,10 +25,11 @@ public sealed class ShellStartTests : IDisposable
     }
 
     [Fact]
-    public void Exit_after_the_windows_help_and_terms_pages_ends_the_process()
+    public void Quitting_from_the_tray_menu_after_the_windows_help_and_terms_pages_ends_the_process()
     {
         var shell = ShellProcess.Start(_root);
         Assert.True(shell.WaitForLog("\"asr_worker_ready\"", TimeSpan.FromMinutes(3)), shell.Log());
+        DesktopProgram.ClickTrayIcon();
         foreach (var (page, button, line) in new[] { (DesktopRequest.Help, "Hata raporu hazırla", "\"support_report\""),
             (DesktopRequest.Help, "Sürümü kopyala", "\"version_copy\""), (DesktopRequest.Terms, null, "\"pencere\"") })
         {
@@ -37,8 +38,9 @@ public sealed class ShellStartTests : IDisposable
             Assert.True(button is null || BackgroundJobTests.ClickButton(shell.Process, button), shell.Log());
             Assert.True(shell.WaitForLog(line, TimeSpan.FromSeconds(30)), shell.Log());
         }
-        using (var exit = ShellProcess.StartRaw(_root, SingleInstanceActivation.TaskArgument, "2")) Assert.True(exit.WaitForExit(60_000));
+        Assert.True(BackgroundJobTests.ClickLastTrayMenuItem(shell.Process));
         Assert.True(shell.Process.WaitForExit(60_000), shell.Log());
+        Assert.Contains("\"exit_requested\"", shell.Log());
     }
 
     public void Dispose() => ShellProcess.Cleanup(_root);
