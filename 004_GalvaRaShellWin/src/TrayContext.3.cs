@@ -439,8 +439,8 @@ public sealed partial class TrayContext : ApplicationContext {
     private void OnCoordinatorUpdated(DictationCoordinatorUpdate update)
     {
         DictationUpdateKind kind = update.Kind;
-        // Rule sources are told when a generation starts, on Recording or ProcessingStarted, and
-        // when it ends, on any terminal kind. IgnoredBusy tells them nothing.
+        // Rule sources are told when a generation starts, on RecordingArmed, RecordingStarted or
+        // ProcessingStarted, and when it ends, on any terminal kind. IgnoredBusy tells them nothing.
         if (update.Generation is DictationGeneration ruleGeneration)
         {
             if (kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted)
@@ -454,8 +454,8 @@ public sealed partial class TrayContext : ApplicationContext {
                 _ruleDownloader?.DikteBitti(ruleGeneration.Id);
             }
         }
-        // Every update with a generation except Recording, ProcessingStarted and IgnoredBusy ends
-        // the recording notices for that id.
+        // Every update with a generation except RecordingArmed, RecordingStarted, ProcessingStarted and
+        // IgnoredBusy ends the recording notices for that id.
         if (update.Generation is DictationGeneration terminalGeneration
             && kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
             _recordingNotices.RecordingEnded(terminalGeneration.Id);
