@@ -223,11 +223,11 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
             {
                 Array.Clear(samples);
             }
+            // The result is posted last, so the gate is released and the buffer is cleared before
+            // the coordinator reacts; here it also comes from the early returns (no speech, no
+            // text). Every catch assigns one; only a critical failure leaves none to post.
+            if (result is not null) Post(new TranscriptionFinishedCommand(result));
         }
-        // The result is posted after the finally block has run, so the gate is released and the
-        // buffer is cleared before the coordinator reacts. A null result is not possible, because
-        // every catch assigns one.
-        Post(new TranscriptionFinishedCommand(result));
     }
 
     /// <summary>The unfinished remainder, if the recording warmed while the user was still

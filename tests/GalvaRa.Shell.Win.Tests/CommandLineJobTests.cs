@@ -86,9 +86,11 @@ public sealed class CommandLineJobTests : IDisposable
 
     private static ReplayTextOptions Resolve(params string[] args) => ReplayTextOptions.Resolve(args, () => true, () => true, () => true);
 
-    /// <summary>The program with its output read, as a script redirecting it would.</summary>
+    /// <summary>The program in developer mode with its output read, as a script redirecting it would.</summary>
     internal static (int Code, string Output) Run(Dictionary<string, string>? environment, params string[] args)
     {
+        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
+            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe"))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
