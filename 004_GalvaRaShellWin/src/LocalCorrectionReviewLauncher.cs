@@ -58,7 +58,13 @@ internal sealed partial class LocalCorrectionReviewLauncher : ICorrectionReviewL
         _warm.Start();
     }
 
-    public void OpenDesktop(IWin32Window owner) => Reveal(Form());
+    /// <summary>The hidden window opens on home: the hidden warm-up may have left it on any page.</summary>
+    public void OpenDesktop(IWin32Window owner)
+    {
+        var form = Form();
+        form.NavigateDesktop("home");
+        Reveal(form);
+    }
 
     public bool TryHandleDesktopRequest(DesktopRequest request)
     {

@@ -395,6 +395,10 @@ internal partial class QualityReviewForm : Form
         }
         Add(leftColumn, mouseHeading);
         content.Controls.Add(leftColumn, 0, 0);
+        // The page measures this table as if it had no width limit, where the left column's texts
+        // stay on one line; laid out at its real width the column is taller, so the table is held
+        // to at least its height.
+        leftColumn.SizeChanged += (_, _) => content.MinimumSize = new(0, leftColumn.Height);
         var topics = new TableLayoutPanel
         {
             Name = "help-topics",

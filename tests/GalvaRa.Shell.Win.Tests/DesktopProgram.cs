@@ -51,6 +51,9 @@ public sealed class DesktopProgram : IDisposable
 
     internal static void On(Control control, Action act) => control.Invoke(act);
 
+    /// <summary>The desktop window shown or not, once there is one: hidden, it is the one the warm-up builds.</summary>
+    internal static QualityReviewForm? AnyWindow() => Windows().Select(Control.FromHandle).OfType<QualityReviewForm>().FirstOrDefault();
+
     /// <summary>A click on the program's icon in Wine's system tray, as the mouse gives it.</summary>
     internal static void ClickTrayIcon(bool right = false)
     {

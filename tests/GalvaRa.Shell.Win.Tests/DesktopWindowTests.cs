@@ -8,14 +8,21 @@ namespace GalvaRa.Shell.Win.Tests;
 [Collection("Shell")]
 public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<DesktopProgram>
 {
+    /// <summary>
+    /// The window from a tray click, on home even when the hidden warm-up (which it first waits for to
+    /// leave home) or the last use left it on another page; then on <paramref name="page"/>.
+    /// </summary>
     private QualityReviewForm Open(string? page = null)
     {
+        var hidden = program.Window is null;
+        if (hidden) Assert.True(Until(() => AnyWindow() is { } form && On(form, () => form.Warm || form.DesktopPage != "home"), 60));
         Assert.True(Enumerable.Range(0, 3).Any(_ =>
         {
             if (program.Window is null) ClickTrayIcon();
             return Until(() => program.Window is not null, 10);
         }), program.Log());
         var window = program.Window!;
+        if (hidden) Assert.Equal("home", On(window, () => window.DesktopPage));
         if (page is not null) Assert.True(On(window, () => window.NavigateDesktop(page)));
         return window;
     }
@@ -305,6 +312,13 @@ public sealed class DesktopWindowTests(DesktopProgram program) : IClassFixture<D
     public void Help_makes_the_support_report_copies_the_version_opens_the_logs_and_the_suggestion_link()
     {
         var window = Open("help");
+        // Each row of the mouse list lies inside its list, the left column and the table that holds it.
+        Assert.All(On(window, () => Find<Control>(window, "help-mouse").Controls.Cast<Control>().Select(row =>
+        {
+            var column = Find<Control>(window, "help-left");
+            return (row.Text, Inside: new[] { row.Parent!, column, column.Parent! }.All(panel =>
+                panel.RectangleToScreen(panel.ClientRectangle).Contains(row.RectangleToScreen(row.ClientRectangle))));
+        }).ToList()), row => Assert.True(row.Inside, row.Text));
         Click(window, "create-support-report");
         Assert.True(Until(() => Directory.GetFiles(Path.Combine(program.Root, "data"), "*.zip", SearchOption.AllDirectories).Length > 0, 60), Message(window));
         // A dictation of an earlier test may still hand the clipboard back a moment later.
