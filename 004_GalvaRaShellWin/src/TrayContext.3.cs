@@ -439,11 +439,15 @@ public sealed partial class TrayContext : ApplicationContext {
     private void OnCoordinatorUpdated(DictationCoordinatorUpdate update)
     {
         DictationUpdateKind kind = update.Kind;
-        // Rule sources are told when a generation starts, on RecordingArmed, RecordingStarted or
-        // ProcessingStarted, and when it ends, on any terminal kind. IgnoredBusy tells them nothing.
+        // A generation starts on RecordingArmed, RecordingStarted or ProcessingStarted; every other
+        // kind but IgnoredBusy ends its recording.
+        bool starting = kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted;
+        bool recordingEnded = !starting && kind is not DictationUpdateKind.IgnoredBusy;
+        // Rule sources are told when a generation starts, and when it ends, on any terminal kind.
+        // IgnoredBusy tells them nothing.
         if (update.Generation is DictationGeneration ruleGeneration)
         {
-            if (kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted)
+            if (starting)
             {
                 _userRules?.DikteBasladi(ruleGeneration.Id);
                 _ruleDownloader?.DikteBasladi(ruleGeneration.Id);
@@ -454,10 +458,8 @@ public sealed partial class TrayContext : ApplicationContext {
                 _ruleDownloader?.DikteBitti(ruleGeneration.Id);
             }
         }
-        // Every update with a generation except RecordingArmed, RecordingStarted, ProcessingStarted and
-        // IgnoredBusy ends the recording notices for that id.
-        if (update.Generation is DictationGeneration terminalGeneration
-            && kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
+        // Every update with a generation that ends its recording ends the recording notices for that id.
+        if (update.Generation is DictationGeneration terminalGeneration && recordingEnded)
             _recordingNotices.RecordingEnded(terminalGeneration.Id);
         // A canceled dictation's destination reservation retires HERE. Checking
         // only inside DestinationOf conflated "a title popup is open right now"
@@ -504,7 +506,7 @@ public sealed partial class TrayContext : ApplicationContext {
         // The end-sound epoch is taken for the same set of kinds that ended the recording notices
         // above.
         long? recordedStartSound = update.Generation is DictationGeneration generation
-            && update.Kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy)
+            && recordingEnded
             ? DictationSounds.RecordingEnded(generation.Id)
             : null;
         // Only the measured press task may play the canceled-audio end cue; the
@@ -527,10 +529,10 @@ public sealed partial class TrayContext : ApplicationContext {
             : null;
         // Hold is queued before the update is applied. Release is queued after it, and it
         // re-checks on the UI thread that no new recording has begun in between.
-        if (update.Kind is DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted)
+        if (starting)
             Marshal(_feedback.Hold);
         Marshal(() => ApplyCoordinatorUpdate(update, terminalSnapshot));
-        if (update.Kind is not (DictationUpdateKind.RecordingArmed or DictationUpdateKind.RecordingStarted or DictationUpdateKind.ProcessingStarted or DictationUpdateKind.IgnoredBusy))
+        if (recordingEnded)
             // Releasing the hold is the signal that pauses the pill — which only
             // matters while the 500 ms window can still decide. Released EARLIER,
             // the toast's 1 ms poll imports a PAUSED 60 ms tone (Audio-Test-Spec
