@@ -77,7 +77,7 @@ public sealed class BackgroundJobTests : IDisposable
         var shell = Start(new() { [DeveloperTestInput.Variable] = "1", ["HTTP_PROXY"] = "http://127.0.0.1:9", ["HTTPS_PROXY"] = "http://127.0.0.1:9" });
         Assert.True(WaitForLog("\"model_download\"", TimeSpan.FromMinutes(2)), Log());
         // The title bar's X: the failed download asks nothing more.
-        Windows(shell).ForEach(window => PostMessage(window, 0x0010, 0, 0));
+        DictationJobTests.Windows(shell).ForEach(window => PostMessage(window, 0x0010, 0, 0));
         Assert.True(shell.WaitForExit(60_000), Log());
         Assert.Contains("\"phase\":\"closed\"", Log());
     }
@@ -260,25 +260,13 @@ public sealed class BackgroundJobTests : IDisposable
 
     private Dictionary<string, string> Model() => ShellProcess.TestInput(_root);
 
-    /// <summary>The program's visible top-level windows.</summary>
-    private static List<nint> Windows(Process shell)
-    {
-        var windows = new List<nint>();
-        EnumWindows((window, _) =>
-        {
-            if (GetWindowThreadProcessId(window, out var owner) != 0 && owner == shell.Id && IsWindowVisible(window)) windows.Add(window);
-            return true;
-        }, 0);
-        return windows;
-    }
-
     /// <summary>Clicks the visible button with this text in one of the program's windows, once there is one.</summary>
     internal static bool ClickButton(Process shell, string text)
     {
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(500))
         {
             nint button = 0;
-            foreach (var window in Windows(shell))
+            foreach (var window in DictationJobTests.Windows(shell))
                 EnumChildWindows(window, (child, _) =>
                 {
                     var name = new StringBuilder(256);
@@ -298,7 +286,7 @@ public sealed class BackgroundJobTests : IDisposable
         {
             DesktopProgram.ClickTrayIcon(right: true);
             for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(5); Thread.Sleep(200))
-                foreach (var menu in Windows(shell))
+                foreach (var menu in DictationJobTests.Windows(shell))
                 {
                     // The menu is the program's one untitled window of a menu's size.
                     if (GetWindowText(menu, new StringBuilder(8), 8) > 0 || !GetWindowRect(menu, out var r) || r.Bottom - r.Top < 100 || r.Right - r.Left > 500) continue;
@@ -317,9 +305,7 @@ public sealed class BackgroundJobTests : IDisposable
 
     [DllImport("user32.dll")] private static extern bool GetWindowRect(nint window, out Rect rect);
 
-    [DllImport("user32.dll")] private static extern bool EnumWindows(EachWindow each, nint data);
     [DllImport("user32.dll")] private static extern bool EnumChildWindows(nint parent, EachWindow each, nint data);
-    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint window);
     [DllImport("user32.dll")] private static extern bool PostMessage(nint window, int message, nint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(nint window, StringBuilder text, int size);
