@@ -68,7 +68,7 @@ public static class MetinGirdileri
             KuralPaketi.Default.Activate(ready!);
             return true;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or JsonException
             or InvalidOperationException or KeyNotFoundException or ArgumentException or NotSupportedException or System.Security.SecurityException)
         { KuralPaketi.Default.UseEmbedded(); reason = "paket: okunamadi"; return false; }
     }
