@@ -148,6 +148,7 @@ public sealed class YeniU8Araci
         TermList terms;
         WordFrequencyTable frequency;
         (terms, frequency) = Tablolar.Value;
+        Bilinmeyen = false;
         // Extra Turkish words are merged into a copy, so the caller's set is never modified.
         if (_ek.TrKelimeler.Count > 0)
         {
