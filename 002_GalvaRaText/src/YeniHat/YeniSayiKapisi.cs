@@ -7,7 +7,7 @@ public static class YeniSayiKapisi {
     /// Sign and percent words are allowed only before the first atom; later atoms may not begin
     /// with yüzde, eksi or artı, so "eksi iki yüzde üç" splits into two values instead of one.
     /// </summary>
-    const string Body = @"(?:" + Prefix + "+" + Atom + @"(?:\s+(?!(?:yüzde|eksi|artı)\b)" + Atom + @")*|(?!" + Prefix + ")" + Atom + @"(?:\s+" + Atom + ")*)(?:['’]?\\p{L}+)?";
+    const string Body = @"(?:" + Prefix + "+" + Atom + @"(?:\s+(?!(?:yüzde|eksi|artı)\b)" + Atom + @")*|(?!" + Prefix + ")" + Atom + @"(?:\s+(?!(?:yüzde|eksi|artı)\b)" + Atom + ")*)(?:['’]?\\p{L}+)?";
     /// <summary>
     /// Every pattern has a 200 ms timeout; a RegexMatchTimeoutException is not caught here and
     /// reaches the caller.
