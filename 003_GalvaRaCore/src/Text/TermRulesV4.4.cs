@@ -382,7 +382,7 @@ public static partial class TermRulesV4
                 // Each sentence gets a projection over its own slice of cells but shares events
                 // and diagnostics with the whole text; the slices are concatenated back in order
                 // afterwards.
-                var sentenceProjection = new Projection(projection.Cells.GetRange(range.Start, range.End - range.Start)) { Events = projection.Events, Tani = projection.Tani, KabulDenetimi = projection.KabulDenetimi };
+                var sentenceProjection = new Projection(projection.Cells.GetRange(range.Start, range.End - range.Start)) { Events = projection.Events, Tani = projection.Tani, KabulDenetimi = projection.KabulDenetimi, MaskeDenetimi = projection.MaskeDenetimi };
                 int legacyIndex = -1;
                 foreach (var rule in SentenceRules)
                 {
