@@ -268,7 +268,7 @@ public static partial class TermRulesV4
     private static readonly Regex N8nContext = new(@"(?<![\p{L}\p{M}])(?<term>" + K + @"n8n(?:" + HistorySuffix + @")?)(?=\s+(?:workflow|trigger|node|nodes|server|instance|api|webhook|json))", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex RealMatrix = new(@"(?<!\w)(?<term>" + K + @"matris(?:" + HistorySuffix + @")?)(?=\s+gerçek)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex MatrixContext = new(@"(?<!\w)(?<term>" + K + @"matris(?:" + HistorySuffix + @")?)(?=\s+(?:film|izle|bak|blade))", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
-    private static readonly Regex Aviation = new(@"(?<term>" + K + @"ivme)(?:\s+(?:sensörü|sensor))?(?<!\w)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
+    private static readonly Regex Aviation = new(@"(?<term>" + K + @"ivme)(?:\s+(?:sensörü|sensor))?(?!\w)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex Racing = new(@"(?<!\w)(?<term>" + K + @"yarış(?:" + HistorySuffix + @")?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     private static readonly Regex Orifice = new(@"(?<!\w)(?<term>" + K + @"orifis(?:" + HistorySuffix + @")?)(?=\s|$|[.,!?;:])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Compiled);
     /// <summary>
