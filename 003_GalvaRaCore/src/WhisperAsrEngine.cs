@@ -151,7 +151,7 @@ public sealed class WhisperAsrEngine : IAsrEngine, IAsyncDisposable
         });
 
         RuntimeLibrary[] order = opts.AllowCpuFallback
-            ? [RuntimeLibrary.Cuda12, RuntimeLibrary.Cpu]
+            ? opts.Runtime == AsrBackend.Cpu ? [RuntimeLibrary.Cpu] : [Library(opts.Runtime), RuntimeLibrary.Cpu]
             : [Library(opts.Runtime)];
         RuntimeOptions.RuntimeLibraryOrder = [.. order];
         _log("RuntimeLibraryOrder zorlandi: [" + string.Join(", ", RuntimeOptions.RuntimeLibraryOrder) + "]");
