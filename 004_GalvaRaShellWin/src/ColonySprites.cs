@@ -100,9 +100,9 @@ internal static class ColonySprites
                     AntShape(buffer, s, step * MathF.PI * 2f / Steps, ink, 0, 0, 0, shine: shine), outline);
                 AntCache[(ink.ToArgb(), Key(scale), step, dir, outline, shine)] = sprite;
             }
+            float u = Key(scale) / 20f;
+            Stamp(graphics, sprite, x, y, u, dir, alpha, Left, Right, Top, squash, dim);
         }
-        float u = Key(scale) / 20f;
-        Stamp(graphics, sprite, x, y, u, dir, alpha, Left, Right, Top, squash, dim);
     }
 
     /// <summary>An ant whose lift, feeler sweep and head turn follow the job
@@ -566,11 +566,14 @@ internal static class ColonySprites
         float x, float y, float u, float alpha, float dim = 1f)
     {
         var (size, grow) = CargoScale(u);
-        var picture = Cargo(kind, size, accent);
-        // Without cargo art, the drawn load stands in at 80% of the ant scale used by Warm,
-        // without an outline.
-        if (picture is null) { DrawLoadAt(graphics, Fallback(kind), 'a', 1, accent, x, y, u * 1.2648221f * 0.8f, alpha, anchoredBelow: true, outline: false); return; }
-        Blit(graphics, picture, CargoGrip(picture.Size), x, y, grow, alpha, dim);
+        lock (Gate)
+        {
+            var picture = Cargo(kind, size, accent);
+            // Without cargo art, the drawn load stands in at 80% of the ant scale used by Warm,
+            // without an outline.
+            if (picture is null) { DrawLoadAt(graphics, Fallback(kind), 'a', 1, accent, x, y, u * 1.2648221f * 0.8f, alpha, anchoredBelow: true, outline: false); return; }
+            Blit(graphics, picture, CargoGrip(picture.Size), x, y, grow, alpha, dim);
+        }
     }
 
     /// <summary>A cargo lying on the ground, its bottom centre at x/foot.</summary>
@@ -578,11 +581,14 @@ internal static class ColonySprites
         float x, float foot, float u, float alpha)
     {
         var (size, grow) = CargoScale(u);
-        var picture = Cargo(kind, size, accent);
-        if (picture is null) { DrawLoadAt(graphics, Fallback(kind), 'a', 1, accent, x, foot - 2 * u, u * 1.2648221f * 0.8f, alpha, outline: false); return; }
-        // The pivot is one row below the last pixel row, so the art's bottom edge sits exactly on
-        // foot.
-        Blit(graphics, picture, new(picture.Width / 2, picture.Height), x, foot, grow, alpha, 1f);
+        lock (Gate)
+        {
+            var picture = Cargo(kind, size, accent);
+            if (picture is null) { DrawLoadAt(graphics, Fallback(kind), 'a', 1, accent, x, foot - 2 * u, u * 1.2648221f * 0.8f, alpha, outline: false); return; }
+            // The pivot is one row below the last pixel row, so the art's bottom edge sits exactly on
+            // foot.
+            Blit(graphics, picture, new(picture.Width / 2, picture.Height), x, foot, grow, alpha, 1f);
+        }
     }
 
     /// <summary>Draws pixel art at an integer enlargement with nearest-neighbour
@@ -645,11 +651,11 @@ internal static class ColonySprites
                     LoadShape(buffer, kind, letter, accent, s, z), outline);
                 LoadCache[key] = sprite;
             }
+            float u = Key(scale) / 20f;
+            // A dir of 0 is drawn facing right. Loads not anchored below are lowered by 2.2 times
+            // size times u.
+            Stamp(graphics, sprite, x, anchoredBelow ? y : y + 2.2f * size * u, u, dir == 0 ? 1 : dir, alpha, 8, 8, 14);
         }
-        float u = Key(scale) / 20f;
-        // A dir of 0 is drawn facing right. Loads not anchored below are lowered by 2.2 times size
-        // times u.
-        Stamp(graphics, sprite, x, anchoredBelow ? y : y + 2.2f * size * u, u, dir == 0 ? 1 : dir, alpha, 8, 8, 14);
     }
 
     /// <summary>The load shapes in unit space, scaled by s and the load's
@@ -813,22 +819,22 @@ internal static class ColonySprites
                 source = RenderNest(key / 20f);
                 NestCache[key] = source;
             }
-        }
-        float scale = NestScale * key / 20f;
-        // At rest the bitmap is placed on whole pixels with no transform; 5 is NestLeft.
-        if (breathe < 0.002f)
-        {
-            graphics.DrawImage(source, new System.Drawing.Rectangle((int)Math.Round(door - 5 * scale),
-                (int)Math.Round(ground - NestTop * scale), source.Width, source.Height));
-        }
-        else
-        {
-            var state = graphics.Save();
-            NestFrame(graphics, door, ground, key / 20f, breathe);
-            // Dividing by scale maps the bitmap back into nest units, so NestFrame's scale
-            // restores its pixel size before the breathing stretch.
-            graphics.DrawImage(source, new System.Drawing.RectangleF(-5, -NestTop, source.Width / scale, source.Height / scale));
-            graphics.Restore(state);
+            float scale = NestScale * key / 20f;
+            // At rest the bitmap is placed on whole pixels with no transform; 5 is NestLeft.
+            if (breathe < 0.002f)
+            {
+                graphics.DrawImage(source, new System.Drawing.Rectangle((int)Math.Round(door - 5 * scale),
+                    (int)Math.Round(ground - NestTop * scale), source.Width, source.Height));
+            }
+            else
+            {
+                var state = graphics.Save();
+                NestFrame(graphics, door, ground, key / 20f, breathe);
+                // Dividing by scale maps the bitmap back into nest units, so NestFrame's scale
+                // restores its pixel size before the breathing stretch.
+                graphics.DrawImage(source, new System.Drawing.RectangleF(-5, -NestTop, source.Width / scale, source.Height / scale));
+                graphics.Restore(state);
+            }
         }
         if (glow > 0.01f)
         {
