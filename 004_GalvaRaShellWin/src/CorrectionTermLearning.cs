@@ -256,7 +256,8 @@ internal static class CorrectionTermLearning
         {
             // Runs the stored pair back through Suggest so only a single variant that would be
             // learned again can be saved.
-            if (term is null || term.Variants.Count != 1 || Suggest(term.Variants[0], term.Canonical) is null)
+            if (term is null || term.Variants.Count != 1
+                || Suggest(term.Variants[0], term.Canonical, out _, allowSymbolicShort: true) is null)
                 return false;
             var snapshot = controller.Snapshot;
             if (!snapshot.Enabled) return false;
