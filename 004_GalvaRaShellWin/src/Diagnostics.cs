@@ -87,6 +87,11 @@ internal sealed class PlacementDispatchLease
             }
             Volatile.Write(ref _placementReserved, 1);
         }
+        else if (!PlacementCommitWon)
+        {
+            _dispatchGate.Release();
+            return null;
+        }
         // Retirement is checked only before reserving, and Retire waits on the same gate, so once
         // a permit exists the lease cannot retire until that permit is disposed.
         return new PlacementNativeDispatchPermit(this, isCleanup: false);
