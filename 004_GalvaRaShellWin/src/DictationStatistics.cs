@@ -341,7 +341,8 @@ internal sealed class DictationStatistics
         // Keys are matched with the invariant "yyyy-MM-dd" pattern, because Clear and Snapshot
         // parse them exactly with it and would throw on anything else.
         store.Days = store.Days.Where(pair =>
-            DateOnly.TryParseExact(pair.Key, "yyyy-MM-dd", out _) && pair.Value is not null).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+            DateOnly.TryParseExact(pair.Key, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out _) && pair.Value is not null).ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
         return store;
     }
 
