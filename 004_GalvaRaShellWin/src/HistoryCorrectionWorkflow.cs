@@ -245,7 +245,7 @@ internal sealed class HistoryCorrectionWorkflow
             return new DesktopCommandResult("İlk hâline dön şu anda kapalı.", false);
         try
         {
-        return new DesktopCommandResult(_history.RestoreFirst(id, pairs =>
+        return _history.RestoreFirst(id, pairs =>
         {
             // An entry that learned nothing restores its text without touching the store.
             if (pairs.Count == 0) return true;
@@ -266,7 +266,7 @@ internal sealed class HistoryCorrectionWorkflow
             foreach (var p in pairs) try { _memory?.Delete(p.Variant, p.Canonical); }
                 catch (Exception error) when (!AudioEndpointExceptionPolicy.IsCritical(error)) { }
             return true;
-        }) ? "İlk hâline döndü." : "İlk hâline dönülemedi; kayıt korunuyor.", false);
+        }) ? new DesktopCommandResult("İlk hâline döndü.", true) : new DesktopCommandResult("İlk hâline dönülemedi; kayıt korunuyor.", false);
         }
         catch (Exception error) when (!AudioEndpointExceptionPolicy.IsCritical(error))
         { return new DesktopCommandResult("İlk hâline dönülemedi; kayıt korunuyor.", false); }
