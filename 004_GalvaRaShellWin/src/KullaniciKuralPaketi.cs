@@ -96,6 +96,7 @@ internal sealed class KullaniciKuralPaketi : IDisposable
                     if (buffer.Length > MaxBytes) { Finish("red", "paket: boyut"); return; }
                 }
                 var json = Encoding.UTF8.GetString(buffer.ToArray());
+                if (json.StartsWith('\uFEFF')) json = json[1..];
                 using var document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 16 });
                 var claimed = document.RootElement.GetProperty("surum").GetString();
                 if (TryVersion(claimed, out _)) version = claimed;
