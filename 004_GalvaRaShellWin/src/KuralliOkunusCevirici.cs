@@ -114,7 +114,9 @@ internal sealed class KuralliOkunusCevirici : IOkunusCevirici
 		string[] parts = input.Split('.', ',');
 		// Only the first separator counts: "2.5" gives "ikibuçuk", "2,25" gives
 		// "ikivirgülyirmibeş"; any later part is dropped.
-		return Integer(parts[0]) + (parts.Length == 1 ? "" : parts[1] == "5" ? "buçuk" : "virgül" + Integer(parts[1]));
+		return Integer(parts[0]) + (parts.Length == 1 ? "" : parts[1] == "5" ? "buçuk" : "virgül"
+			+ string.Concat(Enumerable.Repeat(Ones[0], parts[1].Length - parts[1].TrimStart('0').Length))
+			+ (parts[1].TrimStart('0').Length == 0 ? "" : Integer(parts[1])));
 	}
 
 	internal bool LexiconDetectionEnabled { get; init; }
