@@ -596,7 +596,7 @@ internal sealed class RecentDictationList : Control
     protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        if (ThumbGrip().Contains(e.Location)) return;
+        if (_dragGrab >= 0 || ThumbGrip().Contains(e.Location)) return;
         UpdateHover(e.Location);
         var part = PartAt(e.Location, out var index);
         if (index < 0 || _rows[index].Entry is not { } entry) return;
