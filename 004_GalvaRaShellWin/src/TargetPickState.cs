@@ -264,9 +264,6 @@ internal sealed class TargetPickState
         if (at <= 0) at = System.Diagnostics.Stopwatch.GetTimestamp();
         lock (_gate)
         {
-            // While a lock is held, or once the armed recording has a decision, clicks do not move
-            // the target.
-            if (source == StickySource.Click && (_locked is not null || _decisions.ContainsKey(_recording))) return; // explicit lock wins foreground movement
             // Clicks from before the start press belong to the previous state and are ignored.
             if (source == StickySource.Click && ((_preparingStartAt > 0 && at < _preparingStartAt) || (_decisions.ContainsKey(_recording) && at < _startPressedAt))) return;
             if (source == StickySource.Click)

@@ -44,6 +44,13 @@ public sealed class DictationRuleTests
         // A window that came forward by itself a moment ago, or the program's own window, is not trusted.
         Assert.True(StartTargetPolicy.Decide(null, false, front, false, true, false, 200, null, null) is { ClipboardOnly: true, Window: null });
         Assert.True(StartTargetPolicy.Decide(null, false, null, true, false, false, null, null, null).ClipboardOnly);
+
+        // A window picked on the capsule stays the lock until a click on another window takes its place.
+        var picks = new TargetPickState(_ => true);
+        Assert.True(picks.PickChanged(locked, captureStartRequestIfIdle: true));
+        picks.Stick(front, StickySource.Click);
+        Assert.Null(picks.Locked);
+        Assert.Same(front, picks.Choice);
     }
 
     [Fact]
