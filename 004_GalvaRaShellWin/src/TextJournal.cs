@@ -244,7 +244,7 @@ internal sealed class TextJournal
             // append of each new day.
             if (_lastPruned != today)
             {
-                Prune(today);
+                PruneSafely(today);
                 _lastPruned = today;
             }
 
