@@ -268,7 +268,12 @@ internal sealed class ProductControlFrameLease : IDisposable
             var length = BinaryPrimitives.ReadInt32LittleEndian(frame);
             // This parse does not apply the depth and comment limits used in ValidateExactSchema;
             // the full checks happen only when Decode<T> runs.
-            using var document = JsonDocument.Parse(frame.AsMemory(4, length));
+            JsonDocument parsed;
+            try { parsed = JsonDocument.Parse(frame.AsMemory(4, length)); }
+            catch (JsonException inner) { throw new ProductAsrProtocolException(ProductAsrProtocolError.MalformedJson, $"control JSON is malformed: {inner.GetType().Name}"); }
+            using var document = parsed;
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+                throw new ProductAsrProtocolException(ProductAsrProtocolError.InvalidMessage, "control JSON must be an object");
             string? kind = null;
             foreach (var @field in document.RootElement.EnumerateObject())
             {
