@@ -12,14 +12,14 @@ dev=0
 if [ "${1:-}" = "--dev" ]; then dev=1; shift; fi
 rid=win-$( [ "$(uname -m)" = aarch64 ] && echo arm64 || echo x64 )
 
-dotnet publish 004_GalvaRaShellWin/GalvaRa.Shell.Win.csproj -c Release -r "$rid" --self-contained -o artifacts/shell -nologo -clp:ErrorsOnly
+dotnet publish GalvaRa.Shell.Win/GalvaRa.Shell.Win.csproj -c Release -r "$rid" --self-contained -o artifacts/shell -nologo -clp:ErrorsOnly
 dotnet publish stubs/UnelevatedLaunch/UnelevatedLaunch.csproj -c Release -r "$rid" --self-contained -o artifacts/launch -nologo -clp:ErrorsOnly
 
 . scripts/wine-env.sh
 
 if [ "$dev" = 1 ]; then
   # The product's own registry key, read from the code rather than written out here.
-  key=$(sed -n 's/.*NewKeyPath = @"\([^"]*\)".*/\1/p' 004_GalvaRaShellWin/src/ProductRegistry.cs)
+  key=$(sed -n 's/.*NewKeyPath = @"\([^"]*\)".*/\1/p' GalvaRa.Shell.Win/src/ProductRegistry.cs)
   "$wine" reg add "HKCU\\$key" /v DeveloperMode /t REG_DWORD /d 1 /f >/dev/null
   # Inside the prefix's C: drive: the program refuses paths through links, and Z: is one.
   dev_dir=$WINEPREFIX/drive_c/galvara-dev
