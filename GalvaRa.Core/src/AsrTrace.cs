@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace GalvaRa.Core;
 
 /// <summary>
-/// One inference's story for the AI <c>trace</c> key (SPIKE-1-ASR-DURUSU.md).
+/// One inference's story for the AI <c>trace</c> key.
 /// It speaks process-relative milliseconds — inside one run those decide everything,
 /// and the file's own timestamps serve the cross-run question. Stages <c>Add</c>, so
 /// the two distorting passes (normal, then twice more suppressed) sum rather than

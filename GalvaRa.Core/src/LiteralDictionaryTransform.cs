@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace GalvaRa.Core;
 
 /// <summary>
-/// Applies ADR-0035's deterministic phrase rules. Canonical spellings are treated as literal
+/// Applies the deterministic phrase rules. Canonical spellings are treated as literal
 /// output, and path/link regions are protected through a linear area-tracking scan. No transcript
 /// text enters logs or diagnostics from this type.
 /// </summary>

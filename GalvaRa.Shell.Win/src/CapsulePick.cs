@@ -2,7 +2,7 @@
 namespace GalvaRa.Shell.Win;
 
 /// <summary>The PAUSE SURFACE's choice and the CLOCK ERROR's timestamps can only agree if they pass
-/// through ONE function each — held level by level (#1872's lesson). The regiment itself lives in
+/// through ONE function each — held level by level. The regiment itself lives in
 /// THE ONE GATE (`DictationAuthority`) now; a row you can SEE reads through `Windows()` exactly the
 /// rows you can CHOOSE, so the choice and the display cannot disagree. HWNDs cross as numbers.</summary>
 internal static class CapsulePick
@@ -19,10 +19,10 @@ internal static class CapsulePick
     internal static Func<PickedWindow, bool>? ChooseFront { get; set; }
     internal static Action<object>? Report { get; set; }
     /// <summary>How the user is CHOOSING ("hover" or "click") — a header items[1] MUST describe;
-    /// classic's `isHover` is the same single source (#1352).</summary>
+    /// classic's `isHover` is the same single source.</summary>
     internal static string ChoosingBy { get; set; } = "click";
 
-    /// <summary>THE REGIMENT MOVED under the surface (frontend#3230) — whoever holds the rows invalidates
+    /// <summary>THE REGIMENT MOVED under the surface — whoever holds the rows invalidates
     /// and REPOLLS now; a click aimed at the vacated seat is refused, not painted wrong.</summary>
     internal static event Action? WindowsMoved;
     /// <summary>

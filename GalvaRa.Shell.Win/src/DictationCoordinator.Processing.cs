@@ -173,7 +173,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
                 TryForgetCorrection(generation.Id);
             }
             // A kept discard keeps the recording in hand: the worker parks its result on the
-            // release instead of sharing the coordinator's buffer (CL-16).
+            // release instead of sharing the coordinator's buffer.
             if (TakeCanceledKeep(generation))
             {
                 handedOff = true;
@@ -294,7 +294,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
     }
 
     /// <summary>What the processing watchdog reports the moment it fires, assembled from the
-    /// progress numbers written by the in-flight pass (CL-13).</summary>
+    /// progress numbers written by the in-flight pass.</summary>
     private ProcessingTimeoutReport TimeoutReport()
     {
         // One statement per counter read.
@@ -384,7 +384,7 @@ internal sealed partial class DictationCoordinator : IAsyncDisposable, IDictatio
         }
         // TAM Latin — the lexical engine hearing TAT when there is no Turkish proof — keeps the
         // transcript for the learning queue instead of dismissing it with the generic notice: the
-        // audio is recorded, the user dictated it, and the dictionary can still grow from it (CL-19, grill.md G4).
+        // audio is recorded, the user dictated it, and the dictionary can still grow from it.
         if (result.TamLatinDisi)
         {
             try { if (!string.IsNullOrWhiteSpace(result.Text)) KeepUnrecognized?.Invoke(result.Text, result.Generation.Id); }

@@ -95,10 +95,10 @@ internal sealed class OverlayTargetFeed : IDisposable
     private int _previewing;
     private int _sequence;
 
-    /// <summary>KarincaAI's own process id (nozzle 4: tray clicks are never an answer).</summary>
+    /// <summary>KarincaAI's own process id (tray clicks are never an answer).</summary>
     private readonly uint _ownProcessId;
 
-    /// <summary>What the name is allowed to answer with (nozzle 4: tray ⇒ Ask, not the host's frozen answer).</summary>
+    /// <summary>What the name is allowed to answer with (tray ⇒ Ask, not the host's frozen answer).</summary>
     private bool _asking;
 
     /// <summary>What the armed window said, for noticing later that the answer changed.</summary>
@@ -129,7 +129,7 @@ internal sealed class OverlayTargetFeed : IDisposable
     /// <summary>
     /// What the row was titled when its name was decided. Another file in the same program has
     /// the same name and a different destination, and the program is unchanged here: the title
-    /// is the one thing that says he moved (KARINCA_2 §6.6, the carried diagnostic).
+    /// is the one thing that says he moved (the carried diagnostic).
     /// </summary>
     private string? _shownCaption;
 
@@ -184,8 +184,8 @@ internal sealed class OverlayTargetFeed : IDisposable
     internal Action<StickyWrite>? Warned { get; set; }
 
     /// <summary>
-    /// What happens to a frozen name while the preview carries the decision instead (KARINCA_3
-    /// §3.5). Ghost Black installs it; a host with none is dictation's (bullet 6), and its name
+    /// What happens to a frozen name while the preview carries the decision instead. Ghost Black
+    /// installs it; a host with none is dictation's, and its name
     /// keeps its old behaviour.
     /// </summary>
     internal Func<StartTargetDecision?>? Routing { get; set; }
@@ -283,9 +283,9 @@ internal sealed class OverlayTargetFeed : IDisposable
         _judgedInput = clock.LastInput;
         // A destination handed in wins over the foreground and is named through the Sticky path,
         // not by judging focus.
-        if (destination is { } handed) NamePicked(handed); // his target, known before this line began (bullet 13)
+        if (destination is { } handed) NamePicked(handed); // his target, known before this line began
         else NameOrAsk(peek().Target);                      // a switch by now has restarted the moment
-        _titleWatch.Start(); // a window's caption changes with the document (Plan 2 §3.3)
+        _titleWatch.Start(); // a window's caption changes with the document
     }
 
     /// <summary>
@@ -397,8 +397,8 @@ internal sealed class OverlayTargetFeed : IDisposable
     }
 
     /// <summary>
-    /// The same pick the hotkey made, which the feed could not see while it was preview-owned (bullet
-    /// 13). A late pick is only acted on while nothing has settled yet, so the preview keeps deciding
+    /// The same pick the hotkey made, which the feed could not see while it was preview-owned. A late
+    /// pick is only acted on while nothing has settled yet, so the preview keeps deciding
     /// from then on.
     /// </summary>
     internal void Pick(PickedWindow? picked)
@@ -408,7 +408,7 @@ internal sealed class OverlayTargetFeed : IDisposable
             var current = routing();
             // With routing wired, a pick counts only if the routing still holds that exact window;
             // a stale or replaced pick is ignored.
-            if (current is null || !Equals(current.Window, picked)) return; // superseded first (nozzle 9)
+            if (current is null || !Equals(current.Window, picked)) return; // superseded first
         }
         _picked = picked;
         // The pick is stored for the next Start, but nothing is drawn while no line is active.
@@ -437,7 +437,7 @@ internal sealed class OverlayTargetFeed : IDisposable
     /// </summary>
     /// <param name="pastesCanceledText">
     /// Ghost Black's Ctrl+Space delivers a line that is still in flight, and the word paste
-    /// authorises an insertion (Plan 2 §4): only then must the overlay deliver rather than
+    /// authorises an insertion: only then must the overlay deliver rather than
     /// dismiss. The flag rides on the update instead of the coordinator state at the time it
     /// arrives, which moves to Idle the moment the cancellation returns.
     /// </param>
@@ -605,8 +605,8 @@ internal sealed class OverlayTargetFeed : IDisposable
         if (!_active) return;
         // With a preview wired, every tick re-runs the preview; its answer can change even when
         // the caption does not.
-        if (_listening && Routing?.Invoke()?.Preview is not null) { Settle(); return; } // a renamed document is one caption, not another line (bullet 11)
-        if (_picked is { } handed) { NamePicked(handed); return; } // the Developer's hosted pick (bullet 13)
+        if (_listening && Routing?.Invoke()?.Preview is not null) { Settle(); return; } // a renamed document is one caption, not another line
+        if (_picked is { } handed) { NamePicked(handed); return; } // the Developer's hosted pick
         var jump = clock.LastInput;
         // Any new physical input triggers a fresh judgement, since it may have switched windows
         // without changing a caption.
@@ -632,7 +632,7 @@ internal sealed class OverlayTargetFeed : IDisposable
         _settle.Stop();
         if (_listening && Routing?.Invoke()?.Preview is { } preview)
         {
-            // KARINCA_3 §3.5, bullet 5: the preview carries the foreground question, this one only
+            // The preview carries the foreground question, this one only
             // shows the answer it reached.
             RefreshPreview(preview);
             return;
@@ -650,7 +650,7 @@ internal sealed class OverlayTargetFeed : IDisposable
                 inputOnShell: clock.LastInputOnShell);
         if (verdict == StopTargetVerdict.UserChose)
         {
-            // His taskbar choice, and the decision to write here (Design §3.4), both live in the clock.
+            // His taskbar choice, and the decision to write here, both live in the clock.
             clock.MarkLineChoice(current, Stopwatch.GetTimestamp());
             Name(current, remember: true);
         }
@@ -717,7 +717,7 @@ internal sealed class OverlayTargetFeed : IDisposable
         });
     }
 
-    /// <summary>His own pick: the same host window and rule Starting lands on (bullet 13).</summary>
+    /// <summary>His own pick: the same host window and rule Starting lands on.</summary>
     private void NamePicked(PickedWindow picked)
     {
         var target = Of(picked);
@@ -751,7 +751,7 @@ internal sealed class OverlayTargetFeed : IDisposable
                 {
                     // A line that is going anyway may still take this: what it costs is deciding when
                     // the hidden row could be shown instead, and the value is that a line ending by a
-                    // truncated file still gets the name of where it was heading (KARINCA_2 §6.5 keep).
+                    // truncated file still gets the name of where it was heading.
                     if (!_late) return;
                     _late = false;
                     Show(named, target, caption); // this line's own window, not the live Named
@@ -830,7 +830,7 @@ internal sealed class OverlayTargetFeed : IDisposable
                 if (remember && !trayPath && _listening)
                 {
                     // The decision restarts the stopwatch in the clock, without writing here: that
-                    // is the difference between showing a window and writing to it (Design §3.4).
+                    // is the difference between showing a window and writing to it.
                     clock.MarkLineShown(target, Stopwatch.GetTimestamp());
                 }
             });

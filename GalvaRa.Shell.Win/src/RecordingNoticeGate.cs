@@ -3,7 +3,7 @@ using System;
 namespace GalvaRa.Shell.Win;
 
 /// Owns the neighbouring notifications for the "dictation is being prepared"
-/// beat (R162 evidence): between hotkey and preview opening there is no
+/// beat: between hotkey and preview opening there is no
 /// recordingGeneration, so a previous result's or a timeout's slow
 /// notification would cover "preparing". While a recording is being
 /// prepared, such notifications are not shown.
@@ -39,8 +39,7 @@ internal sealed class RecordingNoticeGate
     }
 
     /// Runs `show` unless a dictation is being prepared, atomically with the
-    /// check — so a recording cannot start between the decision and the show
-    /// (R163 F4).
+    /// check — so a recording cannot start between the decision and the show.
     internal bool TryShow(Action show)
     {
         lock (_sync)

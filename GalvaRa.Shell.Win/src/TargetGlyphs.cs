@@ -14,8 +14,8 @@ internal static class TargetGlyphs
     internal static readonly Color TileBottom = Color.FromArgb(255, 42, 36, 32);
     // The LIT state (the row UNDER the pointer): the SAME object as the one you are committed to — the
     // mark goes BRIGHT and the colour BRIGHTENS. It is a TRANSITION toward "chosen", not a third
-    // appearance, so the eye is not being teased with two similar things (#1193's two-sources-of-truth
-    // rule). Indicatiors are bright or they are not there.
+    // appearance, so the eye is not being teased with two similar things.
+    // Indicatiors are bright or they are not there.
     internal static readonly Color TileInk = Color.FromArgb(255, 242, 199, 166);
     internal static readonly Color ChosenInk = Color.FromArgb(255, 26, 18, 13);
 
@@ -45,7 +45,7 @@ internal static class TargetGlyphs
         ["Telegram"] = TargetGlyph.Chat, ["WhatsApp"] = TargetGlyph.Chat, ["WhatsApp.Root"] = TargetGlyph.Chat,
         ["Discord"] = TargetGlyph.Chat, ["slack"] = TargetGlyph.Chat, ["Teams"] = TargetGlyph.Chat,
         ["ms-teams"] = TargetGlyph.Chat, ["Signal"] = TargetGlyph.Chat, ["Zoom"] = TargetGlyph.Chat,
-        // assistant surfaces where people dictate PROMPTS — chat-shaped, not prose (#1352)
+        // assistant surfaces where people dictate PROMPTS — chat-shaped, not prose
         ["claude"] = TargetGlyph.Chat, ["ChatGPT"] = TargetGlyph.Chat,
         ["OUTLOOK"] = TargetGlyph.Chat, ["olk"] = TargetGlyph.Chat, ["thunderbird"] = TargetGlyph.Chat,
         // code surfaces without their own mark — an initial letter still is not the answer
@@ -97,9 +97,9 @@ internal static class TargetGlyphs
         return TargetGlyph.Window;
     }
 
-    /// <summary>A regiment row's glyph. This is EXTRACTION plus ONE taxonomy (#1352 — the bar puts the
-    /// UPSTREAM condition FIRST): a minimized row IS that state AND a row nobody can paste into
-    /// (T1–T5). Then the process answers; process-less rows (browser tabs, NATIVE VIRTUAL DESKTOP
+    /// <summary>A regiment row's glyph. This is EXTRACTION plus ONE taxonomy (the bar puts the
+    /// UPSTREAM condition FIRST): a minimized row IS that state AND a row nobody can paste into.
+    /// Then the process answers; process-less rows (browser tabs, NATIVE VIRTUAL DESKTOP
     /// TABS — the tab's OWN handle, `AlwaysOnTopFinder`'s proof) read their names.</summary>
     internal static TargetGlyph For(PickableWindow row)
     {
@@ -157,7 +157,7 @@ internal static class TargetGlyphs
             // The glyph sits inset 18% of the width on every side, e.g. a 25-wide tile leaves a
             // 16-wide glyph box.
             var inset = tile.Width * 0.18f;
-            // ONE DRAWING (#1352): the glyph path data is the SAME Lucide used everywhere printed.
+            // ONE DRAWING: the glyph path data is the SAME Lucide used everywhere printed.
             Draw(graphics, glyph, RectangleF.Inflate(tile, -inset, -inset), Color.FromArgb(alpha, ink));
         }
         finally
@@ -169,7 +169,7 @@ internal static class TargetGlyphs
     }
 
     /// <summary>One glyph, drawn into a 16-unit, 1.8-stroke viewBox — the SAME menu as the pause
-    /// rows, so a glyph cannot read differently down the flow (#1193's two-sources-of-truth rule).</summary>
+    /// rows, so a glyph cannot read differently down the flow.</summary>
     internal static void Draw(Graphics graphics, TargetGlyph glyph, RectangleF box, Color ink)
     {
         // Draw also saves state because it changes the transform, which must not survive into

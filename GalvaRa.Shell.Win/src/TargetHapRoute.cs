@@ -2,14 +2,14 @@ namespace GalvaRa.Shell.Win;
 
 /// <summary>
 /// Routes the Turkish-Q / tray HAP edge through the same <see cref="TargetPickState"/> and
-/// <see cref="OverlayTargetFeed"/> presentation path as the preview lane (KARINCA_3 §3.5).
+/// <see cref="OverlayTargetFeed"/> presentation path as the preview lane.
 /// </summary>
 /// <remarks>
 /// Ownership follows Developer's turn order: open follows a closed button, close waits for an
 /// open one, so a fast press cannot lose the close behind a late open. Presentation (<c>Pressed</c>)
-/// only discards the feed's own rows: a host answer, a dismissed notice, nothing captured (nozzle
-/// 12). Neither part says live, so the route runs inside the worker's render gate (KARINCA_3
-/// §5.2.2), never from the input thread.
+/// only discards the feed's own rows: a host answer, a dismissed notice, nothing captured.
+/// Neither part says live, so the route runs inside the worker's render gate, never from the
+/// input thread.
 /// </remarks>
 internal static class TargetHapRoute
 {
@@ -25,11 +25,11 @@ internal static class TargetHapRoute
     /// Ownership first, presentation second — the order the host's rule needs, since a late press
     /// must find the pick it is about to settle already open or closed. Ghost Black's passthrough
     /// calls it with <paramref name="updateOwnership"/> false: the client already owns the pick and
-    /// only published the line's lifecycle (KARINCA_3 §5.2).
+    /// only published the line's lifecycle.
     /// </summary>
     /// <remarks>
-    /// The presentation lookup falls back to Current only for the paste lane (KARINCA_3 §3.5
-    /// bullet 10): after an Orphan final result, the still-open picker's window is the foreground
+    /// The presentation lookup falls back to Current only for the paste lane: after an Orphan
+    /// final result, the still-open picker's window is the foreground
     /// the overlay paste types to.
     /// </remarks>
     internal static void Apply(

@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win;
 
-/// R168 F2: the `TermRulesV4` per-user registry preference. ONE writer
+/// The `TermRulesV4` per-user registry preference. ONE writer
 /// (`ProductMigrationWriter`), ONE parser (`null|0` = kapalı, else açık), ONE
 /// written artifact (`0`/`1`), ONE reader — so an empty key, the wrong value
 /// kind, or a revoked permission can never mean a different thing to the

@@ -4,7 +4,7 @@ using GalvaRa.Core;
 namespace GalvaRa.Shell.Win;
 
 /// A worker update's terminal presentation state, captured ATOMICALLY on the
-/// coordinator lane (S5). Providers and text services run outside that lane,
+/// coordinator lane. Providers and text services run outside that lane,
 /// so reading their live properties at the Notify handler could attach one
 /// update's degradation labels / persistence status to ANOTHER update's
 /// completion — e.g. a user's manual clipboard copy, or a queued worker
@@ -16,7 +16,7 @@ namespace GalvaRa.Shell.Win;
 /// (`SpeechService.LastSpeechTextObservation`): that is producer-lane
 /// progress UX, recaptured per frame — a missing snapshot must still reach
 /// the shared terminal effects, and the known coalesced-worker-frame gap
-/// behind this is a separate finding, not part of S5 or this cut.
+/// behind this is a separate finding.
 internal sealed record TerminalUpdateSnapshot(
 DictationStageTimings? Stages = null,
 ProcessingTimeoutReport? Timeout = null,
@@ -53,12 +53,12 @@ bool TextProcessEntered = false)
             textProcessEntered);
 
     /// A completed dictation whose recovery record still failed to persist:
-    /// the same result visibility as any terminal dictation failure (S-H0-3).
+    /// the same result visibility as any terminal dictation failure.
     internal bool RecoveryFailed => Persistence is
         PendingPersistenceStatus.FailedIoError or PendingPersistenceStatus.FailedBadData or PendingPersistenceStatus.FailedUnauthorized;
 }
 
-/// F2 (azaltma-planı §Yüzey 3) + S5: the shared side effect of a worker
+/// The shared side effect of a worker
 /// (dictation) terminal update — diagnostics, the processing-timeout path
 /// split, and the single main-owner overlay path — used by BOTH the initial
 /// dictation update and the deterministic shortcut-during-processing fixture's
@@ -111,7 +111,7 @@ internal static class TerminalUpdateEffects
                     numbersMs = tdCompleted?.NumbersMs,
                     termMs = tdCompleted?.TermMs,
                     budgetMs = tdCompleted?.BudgetMs,
-                    // R169 F1: observability only. These travel inside the
+                    // Observability only. These travel inside the
                     // snapshot taken with this same producer turn.
                     yeniHat = snapshot.YeniHatSecili ? "yeni" : "eski",
                     termRoundtrip = "r168-k1/1",
@@ -254,7 +254,7 @@ internal static class TerminalUpdateEffects
                         : "Metin yalnız bellekte. KarıncaAI'yi kapatmadan Önceki dikteler'den al.");
             }
 
-            // WP-N3-Final: all-or-refuse. Only the complete background success
+            // All-or-refuse. Only the complete background success
             // may claim delivery; absent/refused/partial outcomes tell the user
             // to use history rather than leaking an internal target.
             PlacementOutcomeSummary? placement = update.Placement;

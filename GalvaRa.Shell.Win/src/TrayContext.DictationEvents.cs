@@ -17,7 +17,7 @@ public sealed partial class TrayContext : ApplicationContext {
         _targetPicks = picks;
         // The truthful "saved here" signal for a pick chip: after a release the
         // coordinator knows which dictation that release stopped, so a hold can
-        // tell whether it stopped one — same moment, no race (issue 0054).
+        // tell whether it stopped one — same moment, no race.
         _toggleBridge.ReadStopDiagnostics = picks.StopDiagnostics;
         // Identity alone is not admission: Control, Enter, and stale menu
         // commands may return it without releasing a gesture. The ticket additionally
@@ -36,12 +36,12 @@ public sealed partial class TrayContext : ApplicationContext {
         _targetFeed.Decorate = picks.Decorate;
         // The capsule's one unlock: the key-cap is exactly where the gesture
         // would have released, so it speaks like every other stop and reveals
-        // the rows (issue 0030).
+        // the rows.
         CapsulePick.Unlock = picks.TryUnlockFromCap;
         // Mirroring, not lock-lite: the feed only ever REPLACES its own target,
         // so a chosen pick outranks every refresh. A window that reappeared is
         // actively mirrored again — today's assignment skipped a renamed or vanished
-        // pick because it was already non-empty (issue 0030).
+        // pick because it was already non-empty.
         ProcessElevationProbe elevation = new();
         // The probe, the elevation answer and the process id are read once here and shared by the
         // window list, the sticky wiring and every click below.
@@ -59,13 +59,13 @@ public sealed partial class TrayContext : ApplicationContext {
         CapsulePick.Named = () => _targetFeed.NamedWindow;
         // The right-click's first choice: the window frontmost right now, quite
         // possibly one a moment ago. Chosen WITHOUT switching focus — the click
-        // already decided (issue 0057).
+        // already decided.
         CapsulePick.ChooseFront = picks.ChooseFront;
         // A report model that is not a string-keyed dictionary is logged as null fields rather
         // than rejected.
         CapsulePick.Report = model => _log.Log("secenek", model as Dictionary<string, object?>);
         // Moving the pasting window repositions the rows, so they can never hang
-        // above a menu that left (issue 0047).
+        // above a menu that left.
         _hotkey.ForegroundMoved += _windowsMoved = () => Marshal(_resting.PointTargetChanged);
         AttachStickyTarget(picks, elevation, selfElevated, ownProcessId);
     }
@@ -74,13 +74,13 @@ public sealed partial class TrayContext : ApplicationContext {
     /// filter that names the reason writes were refused and lets an armed gesture's
     /// issue path reject them, the writability/removal feed, and the click signal
     /// that makes a click on a remembered window count as the user having put the
-    /// words there (issues 0069 and 0070).
+    /// words there.
     private void AttachStickyTarget(TargetPickState picks, IProcessElevationProbe elevation, bool selfElevated, int ownProcessId) {
         // Describe a function that COMPETES with pressing: every identity read
-        // it makes holds the one lock the gesture's own reads need (issues
-        // 0065/0066), so the whole body returns null the moment the lock cannot
-        // be taken — a release must never wait behind a memory read (issue
-        // 0082). The off-lock revalidations use Unverified with it, never the
+        // it makes holds the one lock the gesture's own reads need, so the whole
+        // body returns null the moment the lock cannot be taken — a release must
+        // never wait behind a memory read. The off-lock revalidations use
+        // Unverified with it, never the
         // synchronous Undamaged.
         picks.Describe = front => BackgroundWindows.Describe(
             front.WindowHandle, front.ProcessId, ownProcessId, elevation);
@@ -97,7 +97,7 @@ public sealed partial class TrayContext : ApplicationContext {
             // result are bound Changed-then-Writable on the capsule's one sequential
             // channel, carrying the very same front/ticket the resolution already has.
             // ticketProbe is continuous and drops the budget to zero while the two
-            // readings disagree (issue 0079).
+            // readings disagree.
             targetFeed.Writable = (window, front, ticket) => StickyRoute.Check(
                 window, front, ticket, (uint)ownProcessId, elevation, selfElevated);
             // Only closure is forgotten here. Writability is re-checked on each call through
@@ -138,7 +138,7 @@ public sealed partial class TrayContext : ApplicationContext {
                     bool counted = StickyClick.Counts(facts);
                     // A BAD READING (timed out, or a higher point fades it) is the
                     // case the signal raises: nothing else on the gesture's path
-                    // records that the click was not read (Gate G, lens 4).
+                    // records that the click was not read.
                     if (StickyClick.Slow(facts)) {
                         // Only slow or faded readings are logged. Ordinary clicks leave no line.
                         _log.Log("sticky_click", new { counted, facts.HitTimedOut, facts.HitMs });
@@ -146,7 +146,7 @@ public sealed partial class TrayContext : ApplicationContext {
                     if (!counted) return;
                     // The overlap case names its own remedy: an already-addressed pick
                     // is REFRESHED in place — new input, same fate, and the label keeps
-                    // explaining the send (issue 0080). Remembering starts ONLY from a
+                    // explaining the send. Remembering starts ONLY from a
                     // first stick and its own-address placement armed.
                     if (picks.StickAgain((nint)root, (uint)processId, at)) return;
                     var window = BackgroundWindows.Describe((nint)root, (uint)processId, ownProcessId, elevation);
@@ -266,8 +266,8 @@ public sealed partial class TrayContext : ApplicationContext {
 
     /// <summary>
     /// A refused arm is one animated sentence + one attention sound, once,
-    /// reusing this app's overlay (issue 0032). A temporary top ring in the
-    /// recording state color points at the start key (issue 0036). When overlay
+    /// reusing this app's overlay. A temporary top ring in the
+    /// recording state color points at the start key. When overlay
     /// creation is transiently unavailable, do not attach the paused idle
     /// capsule to the refused physical-control surface.
     /// </summary>
@@ -302,7 +302,7 @@ public sealed partial class TrayContext : ApplicationContext {
         return (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
     }
 
-    /// <summary>The longest a canceled-text offer may stay on screen (issue 0034).</summary>
+    /// <summary>The longest a canceled-text offer may stay on screen.</summary>
     /// <remarks>
     /// The notice's visible time, plus however long the key was held, plus a
     /// small slack — but never longer than UndoOfferLongest.
@@ -319,7 +319,7 @@ public sealed partial class TrayContext : ApplicationContext {
     }
 
     /// <summary>
-    /// Is a hotkey press the user's undo attempt at this moment (issue 0034)? On
+    /// Is a hotkey press the user's undo attempt at this moment? On
     /// the 500 ms discrimination edge a non-press may still be RUNNING, clearing
     /// the offer off-thread; Enter edges on the window thread and cannot race. A
     /// false answer loses only the restore, never the dictation that just began.
@@ -339,7 +339,7 @@ public sealed partial class TrayContext : ApplicationContext {
     /// <summary>
     /// Was the press the tray is arming started while the canceled-text offer
     /// was showing — either as the bridge recorded it for that generation, or
-    /// because the offer is on screen at this very instant (issue 0034)?
+    /// because the offer is on screen at this very instant?
     /// </summary>
     internal static bool ArmedDuringOffer(DictationToggleBridge? bridge, Guid? generation, Func<bool> offerShowingNow) {
         // Either source is enough. A null bridge or an unknown generation falls through to the
@@ -349,14 +349,14 @@ public sealed partial class TrayContext : ApplicationContext {
 
     /// <summary>
     /// One offer ends — timeout, the user's new press, a record edit, or a
-    /// whole dictation (issue 0034).
+    /// whole dictation.
     /// </summary>
     private void DismissUndoOffer() {
         _undo.Dismiss();
     }
 
     /// <summary>
-    /// Arrives on the native text-process thread (issue 0087), which is
+    /// Arrives on the native text-process thread, which is
     /// either the shell's message loop or an idle worker — so the notice is
     /// marshalled to the shell thread rather than touching the renderer from
     /// an arbitrary thread.
@@ -377,13 +377,13 @@ public sealed partial class TrayContext : ApplicationContext {
 
     /// <summary>
     /// The tray's "Dikteyi başlat/durdur" item means what a toggle press means,
-    /// forever (§2.9) — sent through the hotkey's own request edge, so a hold
+    /// forever — sent through the hotkey's own request edge, so a hold
     /// already running has priority and the tray can never steal or double a
     /// gesture. The menu's choice only counts while the state it was shown
-    /// for is still the current one (issue 0037).
+    /// for is still the current one.
     /// </summary>
     private void TrayDictate(object? shownAt) {
-        // Off-thread with every other press edge, behind the same gate (issue 0037).
+        // Off-thread with every other press edge, behind the same gate.
         if (_hotkey != null) {
             // The state is read now and compared with the state the menu was shown for. Any change
             // turns the choice into None.
@@ -400,20 +400,20 @@ public sealed partial class TrayContext : ApplicationContext {
             requests.RequestCapsuleToggle();
         }
         else if (step == TrayDictateStep.Stop) {
-            // A running capture always yields to the menu's Dur (issue 0037);
+            // A running capture always yields to the menu's Dur;
             // Kaydı bırakınca is pipeline-only.
             requests.RequestStopFromMenu();
         }
     }
 
     /// <summary>What the still-open menu may say THIS instant: the dictation in
-    /// progress wins over everything else (issue 0088).</summary>
+    /// progress wins over everything else.</summary>
     internal static TrayDictateStep TaskCommandStep(DictationState state)
         => state == DictationState.Recording ? TrayDictateStep.Stop : TrayDictateStep.Start;
 
     /// <summary>What a tray choice means given the state the shown surface's
     /// wording was computed from — and what the same iteration computes now.
-    /// Only "none" may become a visible rejection, so there it says why (issue 0087).</summary>
+    /// Only "none" may become a visible rejection, so there it says why.</summary>
     internal static TrayDictateStep TrayDictateStepFor(object? shownAt, DictationState now)
         => shownAt is DictationState showed && showed == now
             ? showed switch {
@@ -535,8 +535,7 @@ public sealed partial class TrayContext : ApplicationContext {
         if (recordingEnded)
             // Releasing the hold is the signal that pauses the pill — which only
             // matters while the 500 ms window can still decide. Released EARLIER,
-            // the toast's 1 ms poll imports a PAUSED 60 ms tone (Audio-Test-Spec
-            // §2, issue 0034).
+            // the toast's 1 ms poll imports a PAUSED 60 ms tone.
             Marshal(() => { if (_coordinator.State != DictationState.Recording) _feedback.Release(); });
         if (_correctionWorkflow is IDesktopReviewLauncher reviewChanges)
             Marshal(reviewChanges.StatusChanged);

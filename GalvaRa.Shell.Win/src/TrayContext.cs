@@ -19,7 +19,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private MemorySnapshot _memory;
     private IdleHeapCompaction _heapCompaction;
     private UiStallWatchdog _stallWatchdog;
-    // Package 12 P2-02: the dictation domain half of "stalls happen, but a
+    // The dictation domain half of "stalls happen, but a
     // user running a real sentence sees no sign". Re-examined on the same
     // 15-minute cadence `_stallWatchdog` uses.
     private DictationStallState _stallDictation;
@@ -34,7 +34,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private TargetPickState _targetPicks;
     private Action<PickedWindow> _targetPickChanged;
 
-    // Package 19 U-09: the one standing UI-Automation subscription; opened in the
+    // The one standing UI-Automation subscription; opened in the
     // constructor off the UI thread, released by `Exit`.
     private Action _windowsMoved;
     private NativeFocusCollector _deliveryIntentCollector;
@@ -44,17 +44,17 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     // The menu's recent rows, removable from the overflow child; the one item the first-context rule rewrites.
     private Forms.ToolStripMenuItem _recentMenu;
 
-    // Program 7 Phase B / issue #1304: Windows owns paste presentation. Activity, setup,
+    // Windows owns paste presentation. Activity, setup,
     // overlay acknowledgement, undo, and diary observe this value but never bypass it,
     // select text, retype, or choose a second paste method.
     private readonly AutoPastePreference _autoPaste;
 
-    // Program B3: the live-microphone expectation latched when the key goes down, so the finished
+    // The live-microphone expectation latched when the key goes down, so the finished
     // bubble knows whether the press said the microphone was on. Observation only; never read by
     // delivery.
     private int _lastPressMicrophoneLive;
 
-    // Program 5 T1 / issue #1114: the coordinator's hot path asks this instead of asking ASR.
+    // The coordinator's hot path asks this instead of asking ASR.
     private readonly IAsrEngine _engine;
     private readonly TogglePreference _quickStart;
     private readonly TogglePreference _textJournal;
@@ -73,7 +73,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private Forms.ToolStripMenuItem _sleepItem;
     private AppUpdater _updater;
 
-    // Package 18 one-constructor rule: the CudaComponentFetcher this very construction built,
+    // The CudaComponentFetcher this very construction built,
     // so it can never differ from the one the tray controller observes.
     private CudaComponentFetcher _cudaFetcher;
     private volatile GalvaRa.Text.TermCorrectionService _termCorrection;
@@ -96,7 +96,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private readonly IPersonalTermSettingsController _personalTermSettings;
     private readonly HotkeyListener _hotkey;
 
-    // ---- Package 15 r-006: the resting ant's taps ----
+    // ---- The resting ant's taps ----
     private RestingCapsuleForm _resting;
     private Action _capsuleFinish;
     private Action _capsuleCancel;
@@ -118,33 +118,33 @@ public sealed partial class TrayContext : Forms.ApplicationContext
 
     private readonly Forms.NotifyIcon _tray;
 
-    // 3.1 taban onarımı: E yüzeyi ile A disk hattı tray'in ortak alanlarına yayılmıştı; rozet diliminin ilk adımı hepsini TrayFeedback altında ad alanlarır.
+    // E yüzeyi ile A disk hattı tray'in ortak alanlarına yayılmıştı; hepsi TrayFeedback altında toplanır.
     private readonly TrayFeedback _feedback;
     private readonly Forms.ContextMenuStrip _trayMenu;
     private readonly Forms.Form _anchor;
 
-    // Package 39 D2: Cancel, Exit and ExitAndApplyUpdate release resources in the same
+    // Cancel, Exit and ExitAndApplyUpdate release resources in the same
     // order through this plan.
     private readonly TrayResourceCleanupPlan _resourceCleanupPlan;
 
-    // Package 18 in-proc-001: sender-boundary latency reading. Repeats and busy presses
+    // Sender-boundary latency reading. Repeats and busy presses
     // reset it to 0 ("no reading") so a later session can never inherit a stale stamp.
     private long _dictationStartRequestedTimestamp;
 
     private readonly DictationToggleBridge _toggleBridge;
 
-    // Package 24 §9.3: the one trace the CoreAudio device-switch observer reports into.
+    // The one trace the CoreAudio device-switch observer reports into.
     private IDictationLatencyTrace _activeLatencyTrace;
 
     /// <summary>
-    /// Package 2 V2: the nonzero presses the Preparing / Restarting guards turned away,
+    /// The nonzero presses the Preparing / Restarting guards turned away,
     /// counted here rather than scraped from the coordinator's dispatch report: a press
     /// the guard turns away reaches no dispatch, so the report could never count it.
     /// </summary>
     private long _preparingPresses;
     private long _restartingPresses;
 
-    // Package 16: the live AnkaAI candidate being driven.
+    // The live AnkaAI candidate being driven.
     private YeniHatKabukKoprusu _candidatePipeline;
     private bool _exitPromptOpen;
     private UpdateOnExit? _exitAfterDictation;
@@ -157,20 +157,20 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private readonly MicrophonePreference _microphonePreference;
     private readonly MicrophoneSnapshotReader _microphoneReader;
 
-    // Package 18 P1-3-b2 §B7 / §B8: the microphone sentence check.
+    // The microphone sentence check.
     private readonly MicrophoneCheckService _microphoneCheck;
 
     private bool _hotkeyLost;
     private Forms.ToolStripMenuItem _rebindHotkeyItem;
 
-    // Package 17: the ask's own handler (one hook -- see NativeFocusCollector.FocusRequested).
+    // The ask's own handler (one hook -- see NativeFocusCollector.FocusRequested).
     private Action<int, int, long, int> _windowClicked;
     private readonly CanceledUndoFlow _undo;
 
     private Action<WindowsThemeSnapshot> _skinWatch;
     private UserPreferenceChangedEventHandler _skinContrast;
 
-    // Hot loop 5 (r-040 TS-B): arrived while Busy -> run after the current attempt.
+    // Arrived while Busy -> run after the current attempt.
     private DictationHotkey? _deferredHotkey;
     private bool _silenceGuardReported;
     private bool _termsStoreReported;
@@ -181,7 +181,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     private RecentDictationRemoval _recentRemoval;
     private RemovedTerm _lastRemovedTerm;
 
-    // Package 11 P2-06 (JK-09): the note the Terms/Corrections door shows when the records
+    // The note the Terms/Corrections door shows when the records
     // are closed.
     internal const string TermsClosedNote =
         " Kelimelerim şu an kapalı; sayfanın altından açabilirsin.";
@@ -218,13 +218,13 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     internal const string CopyWaitsMessage = "Yazı hazırlanıyor; birazdan kopyalayabilirsin.";
 
     /// <summary>
-    /// Package 18 P1-2-C5b §8: publishes the day's rule counts. Called once from Program.Main.
+    /// Publishes the day's rule counts. Called once from Program.Main.
     /// </summary>
     internal void AttachRuleCounts(KuralSayaci counts) =>
         _ruleCounts = counts;
 
     /// <summary>
-    /// Owner P0-3: attaches the bounded usage-learning source. Called once from Program.Main.
+    /// Attaches the bounded usage-learning source. Called once from Program.Main.
     /// </summary>
     internal void AttachUserRules(KullaniciKuralPaketi rules) =>
         _userRules = rules;
@@ -234,7 +234,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
     /// dictation; any other workflow never blocks.
     /// </summary>
     private bool _qualityReviewOpen =>
-        // Program 15 Lot 7 (r-032): the smart-sentence choice dialog belongs to a correction.
+        // The smart-sentence choice dialog belongs to a correction.
         _correctionWorkflow is ICorrectionReviewLauncher review && review.BlocksDictation;
 
     /// <summary>
@@ -288,7 +288,7 @@ public sealed partial class TrayContext : Forms.ApplicationContext
         // ordinary; anything else still propagates.
         try { _notes.Say(reason, source); }
         catch (Exception exception) when (ProcessCriticalFailureCatchPolicy.IsOrdinary(exception, _criticalFailures))
-        // Program 10 P1-a: one unrelated thrower must never be able to abort
+        // One unrelated thrower must never be able to abort
         // the handler that called in. The tray note is best-effort by
         // definition — nobody reads it as state.
         {
