@@ -91,7 +91,7 @@ internal static class Program
         try
         {
             var dev = AsrDevConfig.FromCanonical(start.DevConfig);
-            var options = H9TermBoostPreference.Apply(new WhisperEngineOptions
+            var options = TermBoostPreference.Apply(new WhisperEngineOptions
             {
                 ModelPath = start.ModelPath,
                 Language = start.Language,

@@ -50,14 +50,14 @@ public sealed class WhisperAsrEngine : IAsrEngine, IAsyncDisposable
     /// </summary>
     private void PrepareTermBoost(WhisperProcessor processor, string? hints = null)
     {
-        if (!_opts.H9TermBoostEnabled)
+        if (!_opts.TermBoostEnabled)
             return;
         if (!_termBoostTried)
         {
             _termBoostTried = true;
             var realScorer = Scorer();
             if (realScorer is not null)
-                _termBoost = WhisperTermBoost.TryCreate(realScorer, _opts.H9TermBoostBeta, _log);
+                _termBoost = WhisperTermBoost.TryCreate(realScorer, _opts.TermBoostBeta, _log);
             else
                 _log("h9_term_boost off:tokenizer_unavailable");
         }

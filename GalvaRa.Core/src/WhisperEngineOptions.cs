@@ -49,7 +49,7 @@ public sealed record WhisperEngineOptions
 
     public AsrTuning Tuning { get; init; } = AsrTuning.Product;
 
-    public bool H9TermBoostEnabled { get; init; } = true;
+    public bool TermBoostEnabled { get; init; } = true;
 
-    public float H9TermBoostBeta { get; init; } = 2.0f;
+    public float TermBoostBeta { get; init; } = 2.0f;
 }

@@ -267,7 +267,7 @@ internal static class DictationSounds
 internal sealed class DictationSoundGate(Action stopPlayback)
 {
     private readonly object _sync = new();
-    private Action cry = stopPlayback;
+    private Action _stopPlayback = stopPlayback;
     private Guid? _recording;
     private long _epoch;
 
@@ -281,7 +281,7 @@ internal sealed class DictationSoundGate(Action stopPlayback)
             // Bumping the epoch makes a pending PlayEnd see a mismatch rather than
             // reviving a tone under the microphone.
             _epoch++;
-            cry(); // holding _sync: a tone mid-alloc yields to us rather than playing.
+            _stopPlayback(); // holding _sync: a tone mid-alloc yields to us rather than playing.
         }
     }
 

@@ -38,7 +38,7 @@ internal static class OverlayNote
         // Two width estimates are taken and the wider wins: one is padded TextRenderer text at the
         // smaller sizing font plus a fixed allowance, the other is the exact drawn text between
         // the side margins.
-        int controlled = Scale(Sign + (icon ? 23 : 0) + 16, dpi) + MeasureR77(text, dpi);
+        int controlled = Scale(Sign + (icon ? 23 : 0) + 16, dpi) + MeasureForSizing(text, dpi);
         // With an icon this adds 22 logical px for the sign and its gap; at 96 dpi the margins
         // alone are 12 + 22 + 12 = 46 px before the words.
         int natural = Scale(Left + (icon ? 22 : 0) + Right, dpi) + WordsWidth(text, dpi);
@@ -122,7 +122,7 @@ internal static class OverlayNote
         }
         graphics.Restore(state);
     }
-    internal static int MeasureR77(string text, int dpi, FontStyle style = FontStyle.Regular)
+    internal static int MeasureForSizing(string text, int dpi, FontStyle style = FontStyle.Regular)
     {
         using var font = CreateFont(dpi, style, SizingPixels);
         var size = TextRenderer.MeasureText(text, font);

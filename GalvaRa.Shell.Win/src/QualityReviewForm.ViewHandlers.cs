@@ -14,15 +14,15 @@ internal partial class QualityReviewForm : Form
 {
     private enum RecentStatusAct { None, ClearSearch, Undo, UndoCorrection }
     internal enum StatsRange { Today, Week, Month, Year, All, Custom }
-    private sealed partial class aer
+    private sealed partial class HomeRecentHandlers
     {
         internal void OnRecentMouseClick(object sender, MouseEventArgs e)
         {
             // IndexFromPoint returns a negative value (ListBox.NoMatches) for a click below the
             // last item, so nothing happens then.
-            var index = ifn._homeRecent.IndexFromPoint(e.Location);
+            var index = form._homeRecent.IndexFromPoint(e.Location);
             RecentDictationEntry entry;
-            if (index >= 0 && ifn._homeRecent.Items[index] is RecentListItem item)
+            if (index >= 0 && form._homeRecent.Items[index] is RecentListItem item)
             {
                 entry = item.Entry;
             }
@@ -34,21 +34,21 @@ internal partial class QualityReviewForm : Form
             // The right 110 logical pixels of each row act as the copy area, scaled to device
             // pixels so the area stays the same size at any DPI. A click anywhere else opens the
             // entry.
-            if (e.X >= ifn._homeRecent.ClientSize.Width - ifn.LogicalToDeviceUnits(110))
+            if (e.X >= form._homeRecent.ClientSize.Width - form.LogicalToDeviceUnits(110))
             {
-                ifn.CopyRecentEntry(entry.Id);
+                form.CopyRecentEntry(entry.Id);
             }
             else
             {
-                ifn.OpenRecent(entry);
-                ifn.NavigateDesktop("recent");
+                form.OpenRecent(entry);
+                form.NavigateDesktop("recent");
             }
         }
 
         internal void OnRecentKeyDown(object sender, KeyEventArgs e)
         {
             RecentDictationEntry entry;
-            if (ifn._homeRecent.SelectedItem is RecentListItem li)
+            if (form._homeRecent.SelectedItem is RecentListItem li)
             {
                 entry = li.Entry;
             }
@@ -61,20 +61,20 @@ internal partial class QualityReviewForm : Form
             // click zones.
             if (e.KeyCode == Keys.F2)
             {
-                ifn.CopyRecentEntry(entry.Id);
+                form.CopyRecentEntry(entry.Id);
                 e.Handled = true;
             }
             else if (e.KeyCode == Keys.Enter)
             {
-                ifn.OpenRecent(entry);
-                ifn.NavigateDesktop("recent");
+                form.OpenRecent(entry);
+                form.NavigateDesktop("recent");
                 e.Handled = true;
             }
         }
 
         internal void FitRecent(object sender, EventArgs e)
         {
-            ifn.FitHomeRecent(page, card);
+            form.FitHomeRecent(page, card);
         }
     }
 

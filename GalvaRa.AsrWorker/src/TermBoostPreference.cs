@@ -3,7 +3,7 @@ using GalvaRa.Core;
 
 namespace GalvaRa.AsrWorker;
 
-internal static class H9TermBoostPreference
+internal static class TermBoostPreference
 {
     internal static WhisperEngineOptions Apply(WhisperEngineOptions options)
     {
@@ -49,8 +49,8 @@ internal static class H9TermBoostPreference
 
         return options with
         {
-            H9TermBoostEnabled = true,
-            H9TermBoostBeta = beta,
+            TermBoostEnabled = true,
+            TermBoostBeta = beta,
         };
     }
 }
