@@ -20,7 +20,7 @@ internal static class ProductAudioCodec
     /// The digest is computed over exactly the bytes WriteAsync will send for the same chunkBytes,
     /// so the receiver can verify it chunk by chunk.
     /// </summary>
-    internal static ProductAudioHeader CreateHeader(byte[] capability, ProductAsrIdentity identity, long sequence, ReadOnlySpan<float> samples, int chunkBytes = 1_048_576, string hints = "", bool piece = false, string[]? termBoostTerms = null)
+    internal static ProductAudioHeader CreateHeader(byte[] capability, ProductAsrIdentity identity, long sequence, ReadOnlySpan<float> samples, int chunkBytes = ProductAsrProtocol.MaximumAudioChunkBytes, string hints = "", bool piece = false, string[]? termBoostTerms = null)
     {
         ValidateChunkSize(chunkBytes);
         ValidateSampleCount(samples.Length);
@@ -100,7 +100,7 @@ internal static class ProductAudioCodec
         var samples = new float[header.SampleCount];
         var prefix = new byte[sizeof(int)];
         // Sized to the largest chunk the reader accepts, whatever chunk size the sender used.
-        var chunk = new byte[1_048_576];
+        var chunk = new byte[ProductAsrProtocol.MaximumAudioChunkBytes];
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         try
         {
@@ -114,7 +114,7 @@ internal static class ProductAudioCodec
                 if (length == 0) break;
                 // Checked before reading so a hostile length cannot overrun the buffer or split a
                 // sample.
-                if (length < 0 || length > 1_048_576 || length % sizeof(float) != 0) throw Error(ProductAsrProtocolError.InvalidChunk, "audio chunk length is invalid");
+                if (length < 0 || length > ProductAsrProtocol.MaximumAudioChunkBytes || length % sizeof(float) != 0) throw Error(ProductAsrProtocolError.InvalidChunk, "audio chunk length is invalid");
                 // Written as a subtraction so receivedBytes plus length cannot overflow; this also
                 // keeps sampleOffset inside the samples array.
                 if (receivedChunks >= header.ChunkCount || receivedBytes > header.PayloadBytes - length) throw Error(ProductAsrProtocolError.ExtraAudio, "audio exceeds authenticated length");
@@ -158,8 +158,8 @@ internal static class ProductAudioCodec
     /// <summary>
     /// 19,680,000 equals RecordingAudioLimits.MaximumCapturedSamples: 1,230 seconds at 16 kHz.
     /// </summary>
-    private static void ValidateSampleCount(int sampleCount) { if (sampleCount <= 0 || sampleCount > 19_680_000) throw Error(ProductAsrProtocolError.InvalidAudioShape, "audio sample count is outside policy"); }
-    private static void ValidateChunkSize(int chunkBytes) { if (chunkBytes <= 0 || chunkBytes > 1_048_576 || chunkBytes % sizeof(float) != 0) throw Error(ProductAsrProtocolError.InvalidChunk, "audio chunk size is outside policy"); }
+    private static void ValidateSampleCount(int sampleCount) { if (sampleCount <= 0 || sampleCount > ProductAsrProtocol.MaximumAudioSamples) throw Error(ProductAsrProtocolError.InvalidAudioShape, "audio sample count is outside policy"); }
+    private static void ValidateChunkSize(int chunkBytes) { if (chunkBytes <= 0 || chunkBytes > ProductAsrProtocol.MaximumAudioChunkBytes || chunkBytes % sizeof(float) != 0) throw Error(ProductAsrProtocolError.InvalidChunk, "audio chunk size is outside policy"); }
     private static async Task<bool> ReadExactlyAsync(System.IO.Stream source, Memory<byte> destination, CancellationToken cancellationToken)
     {
         var offset = 0;

@@ -214,7 +214,7 @@ internal static class ProductControlCodec
     /// Results may carry transcripts, so they are allowed 1 MiB (1048576 bytes). Every other
     /// message type is limited to 64 KiB (65536 bytes).
     /// </summary>
-    private static int LimitFor<T>() => typeof(T) == typeof(ProductResult) ? 1048576 : 65536;
+    private static int LimitFor<T>() => typeof(T) == typeof(ProductResult) ? ProductAsrProtocol.MaximumResultFrameBytes : ProductAsrProtocol.MaximumControlFrameBytes;
     /// <summary>
     /// Value range checks for the optional sections. These run on both the encode and decode paths.
     /// </summary>

@@ -820,10 +820,10 @@ internal static class ColonySprites
                 NestCache[key] = source;
             }
             float scale = NestScale * key / 20f;
-            // At rest the bitmap is placed on whole pixels with no transform; 5 is NestLeft.
+            // At rest the bitmap is placed on whole pixels with no transform.
             if (breathe < 0.002f)
             {
-                graphics.DrawImage(source, new System.Drawing.Rectangle((int)Math.Round(door - 5 * scale),
+                graphics.DrawImage(source, new System.Drawing.Rectangle((int)Math.Round(door - NestLeft * scale),
                     (int)Math.Round(ground - NestTop * scale), source.Width, source.Height));
             }
             else
@@ -832,7 +832,7 @@ internal static class ColonySprites
                 NestFrame(graphics, door, ground, key / 20f, breathe);
                 // Dividing by scale maps the bitmap back into nest units, so NestFrame's scale
                 // restores its pixel size before the breathing stretch.
-                graphics.DrawImage(source, new System.Drawing.RectangleF(-5, -NestTop, source.Width / scale, source.Height / scale));
+                graphics.DrawImage(source, new System.Drawing.RectangleF(-NestLeft, -NestTop, source.Width / scale, source.Height / scale));
                 graphics.Restore(state);
             }
         }

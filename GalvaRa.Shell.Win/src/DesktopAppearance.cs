@@ -128,7 +128,7 @@ internal sealed class DesktopAppearance : IDisposable
     }
 
     internal static string UiFace(bool strong = false) { return Variable.Value ? (strong ? "Segoe UI Variable Text Semibold" : "Segoe UI Variable Text") : (strong ? "Segoe UI Semibold" : "Segoe UI"); }
-    internal DesktopLeadLabel Lead(string lead, string text = "", float leadSize = 10.5F, float size = 10F) { return new DesktopLeadLabel { Lead = lead, LeadFont = Type(leadSize, System.Drawing.FontStyle.Bold), LeadColor = Ink, Text = text, AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false, Font = Type(size), ForeColor = Muted, Margin = new Padding(0, 0, 0, 10) }; }
+    internal DesktopLeadLabel Lead(string lead, string text = "", float leadSize = HeadSize, float size = BodySize) { return new DesktopLeadLabel { Lead = lead, LeadFont = Type(leadSize, System.Drawing.FontStyle.Bold), LeadColor = Ink, Text = text, AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false, Font = Type(size), ForeColor = Muted, Margin = new Padding(0, 0, 0, 10) }; }
     /// <summary>
     /// Constructing a FontFamily for a missing family throws ArgumentException, used here as the
     /// installed test; the probe is disposed at once.

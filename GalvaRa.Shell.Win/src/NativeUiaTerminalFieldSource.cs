@@ -247,7 +247,7 @@ internal sealed class NativeUiaTerminalFieldSource : INativeTerminalFieldSource 
         /// </summary>
         public INativeTerminalUiaNode? GetParent( INativeTerminalUiaNode node ) => Wrap( _automation.RawViewWalker.GetParentElementBuildCache( ((Element)node).Native, PidCache() ) );
         public NativeSelectionState ReadSelection( INativeTerminalUiaNode node ) {
-            if (((Element)node).Native.GetCurrentPattern( 10014 ) is not IUIAutomationTextPattern pattern) {
+            if (((Element)node).Native.GetCurrentPattern( UIA_PatternIds.UIA_TextPatternId ) is not IUIAutomationTextPattern pattern) {
                 return NativeSelectionState.Unknown;
             }
             IUIAutomationTextRangeArray? selection = pattern.GetSelection();

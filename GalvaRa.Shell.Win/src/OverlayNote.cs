@@ -112,7 +112,7 @@ internal static class OverlayNote
                 // tone that is already translucent stays proportionally fainter.
                 var signColour = Color.FromArgb((int)Math.Round(cue.A * Math.Clamp(signAlpha, 0, 1)), cue);
                 DrawIcon(graphics, i == 0 ? OverlayNoteIcon.Done : OverlayNoteIcon.Warning,
-                    clipBox.Left + Scale(12, dpi), middle, Scale(7, dpi), signColour,
+                    clipBox.Left + Scale(Left, dpi), middle, Scale(7, dpi), signColour,
                     drawnMs: signMs);
             }
             if (textAlpha > 0.01)

@@ -435,8 +435,7 @@ internal static partial class OverlaySceneRenderer
     {
         var height = size.Height;
         var scale = height / LogicalSize.Height;
-        // This is fixed at 7, the same as MatrixRows, so middle is row 3.
-        var rows = 7;
+        var rows = MatrixRows;
         var middle = rows / 2;
         // The dot pitch scales with the overlay; each dot leaves a 2 px gap.
         var pitch = Math.Max(3, (int)Math.Round(4 * scale, MidpointRounding.AwayFromZero));
@@ -688,7 +687,7 @@ internal static partial class OverlaySceneRenderer
     }
 
     // The cell the walking caret stands on for a carry position.
-    internal static int AsciiWalkAt(double carries, int cells = 14) => Math.Min(cells, (int)((carries - Math.Floor(carries)) * (cells + 1)));
+    internal static int AsciiWalkAt(double carries, int cells = AsciiCells) => Math.Min(cells, (int)((carries - Math.Floor(carries)) * (cells + 1)));
 
     static void DrawAscii(Graphics g, SizeF size, OverlayLook look, Color accent, OverlaySceneFrame f)
     {

@@ -47,7 +47,7 @@ internal static class OverlayWarmup
             g.DrawString(CaptionText, f, b, 6, 8);
             OverlayCapsule.Measure("Terminal", f);
         }
-        using Font notes = OverlayNote.CreateFont(dpi, FontStyle.Regular, 14.833333f);
+        using Font notes = OverlayNote.CreateFont(dpi, FontStyle.Regular, OverlayNote.TextPixels);
         g.DrawString(FooterDone, notes, b, 6, 20);
     }
 

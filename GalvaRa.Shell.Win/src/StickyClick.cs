@@ -83,8 +83,7 @@ internal static class StickyClick
     {
         var winClass = BackgroundWindows.ClassOf(root);
         var visible = BackgroundWindows.Native.IsWindowVisible(root);
-        // -20 is GWL_EXSTYLE.
-        var exStyle = BackgroundWindows.Native.GetWindowLongPtrW(root, -20);
+        var exStyle = BackgroundWindows.Native.GetWindowLongPtrW(root, BackgroundWindows.Native.GwlExStyle);
         var inWindow = BackgroundWindows.Native.GetWindowRect(root, out var windowRect) && Inside(windowRect, x, y);
         var inClient = false;
         if (BackgroundWindows.Native.GetClientRect(root, out var clientRect))
