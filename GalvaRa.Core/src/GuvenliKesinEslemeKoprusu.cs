@@ -10,8 +10,7 @@ public static class YeniKesinEslemeKoprusu
     {
         // The package path is fixed relative to baseDirectory.
         string path = Path.Combine(baseDirectory, "Rules", "lexicon", "developer-ai.v1.json");
-        var sozluk = LiteralDictionaryTransform.Load(path);
-        return sozluk.Govdeler;
+        return LiteralDictionaryTransform.Load(path).Govdeler;
     }
     public static Func<string, IReadOnlyList<KesinGovde>> Kelimelerim(IEnumerable<PersonalTermDefinition> terms, bool enabled)
     {
@@ -37,7 +36,6 @@ public static class YeniKesinEslemeKoprusu
                 boundaryOnly = true
             })
         });
-        var sozluk = LiteralDictionaryTransform.FromJson(json);
-        return sozluk.Govdeler;
+        return LiteralDictionaryTransform.FromJson(json).Govdeler;
     }
 }

@@ -172,7 +172,7 @@ internal sealed class ForegroundSwitchClock
         // The stored process was written sign-extended from ProcessId, while the comparison
         // zero-extends it. The two agree only for ids below 2^31.
         return Volatile.Read(ref _lineRoot) == target.WindowHandle
-            && Volatile.Read(ref _lineProcess) == unchecked((long)(uint)target.ProcessId)
+            && Volatile.Read(ref _lineProcess) == unchecked((long)target.ProcessId)
                 ? timestamp : 0;
     }
 

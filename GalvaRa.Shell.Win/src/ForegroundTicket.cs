@@ -210,8 +210,7 @@ namespace GalvaRa.Shell.Win
         {
             if (HasStartDecision?.Invoke(recordingId) == true)
             {
-                StopAdoption decided = AdoptStopTarget(signal, recordingId);
-                return decided.Adopted;
+                return AdoptStopTarget(signal, recordingId).Adopted;
             }
             ForegroundTarget target;
             long epoch;

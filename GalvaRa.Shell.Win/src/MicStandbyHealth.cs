@@ -186,7 +186,7 @@ internal static class MicStandbyHealth
         // The window is 10 seconds in Stopwatch ticks, so timestamps must come from
         // Stopwatch.GetTimestamp. A stamp later than now is treated as no signal.
         return ended != 0 && now >= ended
-            && now - ended <= 10 * (long)Stopwatch.Frequency;
+            && now - ended <= 10 * Stopwatch.Frequency;
     }
 
     internal static void ResetZeroForTests()

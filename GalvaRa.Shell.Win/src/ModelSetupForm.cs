@@ -581,7 +581,7 @@ internal sealed class ModelSetupForm : Form
                     failure,
                     brokeMidway: advanced,
                     networkUp,
-                    (_file.Size + _file.PackedSize + (long)(256 << 20)) / 1e9,
+                    (_file.Size + _file.PackedSize + (256 << 20)) / 1e9,
                     ProductComponents.Folder.Host);
                 ShowProblem(sentence, autoRetry: wait);
                 break;
@@ -701,7 +701,7 @@ internal sealed class ModelSetupForm : Form
         {
             // Without animation the verdict appears at once and the close follows one
             // step later.
-            Interval = (int)(animated ? 250 : 333),
+            Interval = animated ? 250 : 333,
         };
         var clock = _finishClock;
         clock.Tick += (_, _) =>

@@ -125,8 +125,7 @@ internal static class OverlayNote
     internal static int MeasureForSizing(string text, int dpi, FontStyle style = FontStyle.Regular)
     {
         using var font = CreateFont(dpi, style, SizingPixels);
-        var size = TextRenderer.MeasureText(text, font);
-        return size.Width;
+        return TextRenderer.MeasureText(text, font).Width;
     }
     internal static int Measure(string text, int dpi, float pixels, FontStyle style = FontStyle.Regular)
     {

@@ -33,7 +33,7 @@ internal sealed class ClipboardReadReceipts : IClipboardReadReceipts, IClipboard
         if (Volatile.Read(ref _disposed) != 0 || string.IsNullOrEmpty(text)) return ClipboardReadLease.None;
         try
         {
-            return (ClipboardReadLease)_window.Invoke(() => _window.Stage(text));
+            return _window.Invoke(() => _window.Stage(text));
         }
         catch (Exception error) when (error is InvalidOperationException or ObjectDisposedException)
         {

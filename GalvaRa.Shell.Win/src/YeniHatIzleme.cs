@@ -63,8 +63,7 @@ internal static class KabukHatSecimi
     {
         if (!yeniEtkin) { return eski; }
         // The new pipeline is built only when selected.
-        var pipeline = yeni();
-        return pipeline;
+        return yeni();
     }
 }
 
