@@ -957,11 +957,11 @@ internal static class OverlayCapsule
             if (restOut > 0.01)
                 Label(graphics, previousRest, restFont,
                     Color.FromArgb((int)Math.Round(restColour.A * restOut), restColour),
-                    Moved(restBox, -5 * scale * (float)(1 - restOut)), ellipsis: false);
+                    Moved(restBox, -RestRisePx * scale * (float)(1 - restOut)), ellipsis: false);
         }
         if (rest.Length > 0 && restIn > 0.01)
             Label(graphics, rest, restFont, Color.FromArgb((int)Math.Round(restColour.A * restIn), restColour),
-                Moved(restBox, 5 * scale * (float)(1 - restIn)), ellipsis: false);
+                Moved(restBox, RestRisePx * scale * (float)(1 - restIn)), ellipsis: false);
     }
 
     /// <summary>A padlock: one arc above a square body with a keyhole stroke, laid out on a 14 logical tile.</summary>
