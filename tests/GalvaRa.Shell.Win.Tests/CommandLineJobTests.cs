@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using GalvaRa.Core;
 using GalvaRa.Text;
-using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win.Tests;
 
@@ -71,8 +70,7 @@ public sealed class CommandLineJobTests : IDisposable
         Assert.Null(ReplayDataPaths.Select(["--replay", "--veri-kok", _root], selftest: false));
         Assert.Equal(new MetinProfili(false, false, true), Resolve("--profil", "musteri").Settings);
 
-        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
-            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+        ShellProcess.DeveloperMode();
         Environment.SetEnvironmentVariable(ReplayDevConfig.VariablePrefix + "EXP", "loopguard");
         try
         {
@@ -89,8 +87,7 @@ public sealed class CommandLineJobTests : IDisposable
     /// <summary>The program in developer mode with its output read, as a script redirecting it would.</summary>
     internal static (int Code, string Output) Run(Dictionary<string, string>? environment, params string[] args)
     {
-        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
-            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+        ShellProcess.DeveloperMode();
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe"))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using GalvaRa.Shell.Win;
-using Microsoft.Win32;
 
 namespace GalvaRa.Shell.Win.Tests;
 
@@ -17,8 +16,7 @@ public sealed class DesktopProgram : IDisposable
 
     public DesktopProgram()
     {
-        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
-            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+        ShellProcess.DeveloperMode();
         Directory.CreateDirectory(Root);
         TinyWhisperModel.Write(Path.Combine(Root, "tiny.bin"));
         WriteTone(Path.Combine(Root, "speech.wav"));

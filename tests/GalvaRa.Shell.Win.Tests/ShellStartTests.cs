@@ -69,13 +69,19 @@ internal sealed class ShellProcess
     /// <summary>The program in developer mode under the root's data folder, with only the given developer values.</summary>
     internal static Process StartWith(string root, Dictionary<string, string> environment, params string[] args)
     {
-        using (var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath))
-            key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
+        DeveloperMode();
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvaRa.Shell.Win.exe")) { UseShellExecute = false };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment[Program.DevDataRootVariable] = Path.Combine(root, "data");
         foreach (var (name, value) in environment) start.Environment[name] = value;
         return Process.Start(start)!;
+    }
+
+    /// <summary>Developer mode on for this user, as the start script's --dev sets it.</summary>
+    internal static void DeveloperMode()
+    {
+        using var key = Registry.CurrentUser.CreateSubKey(ProductRegistry.UserKeyPath);
+        key.SetValue(DeveloperSwitches.ValueName, 1, RegistryValueKind.DWord);
     }
 
     internal string Log() => LogUnder(_root);
